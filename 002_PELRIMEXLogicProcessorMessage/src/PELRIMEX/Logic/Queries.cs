@@ -1,0 +1,796 @@
+using PELRIMEX.Logic.Processor;
+using PELRIMEX.Logic.Processor.Message;
+using PELRIMEX.Logic.Processor.Message.NFF;
+using PELRIMEX.Logic.Processor.Message.SPC;
+using System;
+using System.Data;
+using System.Linq;
+
+namespace PELRIMEX.Logic
+{
+	internal static class Queries
+	{
+		private const string READ_BASIS_INFO = "select code1, code2, isnull(value_i, 0) value_i, isnull(value_s, '') value_s from tb_enviroment";
+		private const string SELECT_OLD_PRODUCT = "select b.loc_id, \r\n" + "       c.id, \r\n" + "       a.eqp_id, \r\n" + "       a.lot_id, \r\n" + "       a.tray_id, \r\n" + "       a.product_id, \r\n" + "       a.review_pc_ip \r\n" + "  from tb_cur_product a, tb_eqp_list b, tb_review_pc c \r\n" + " where a.req_time < dateadd(second, -120, SYSDATETIME()) \r\n" + "   and a.eqp_id = b.eqp_id \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n";
+		private const string SELECT_FTP_LIST = "select eqp_id, ftp_path from tb_eqp_list where ftp_path is not null and ftp_path != '' ";
+
+		internal static string DeleteCurProduct(this Engine engine, string lot_id, string tray_id, string product_id, string eqp_id)
+		{
+			return $"delete from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+		}
+
+		internal static string DeleteProduct(this Engine engine, string lot_id, string tray_id, string product_id, string eqp_id)
+		{
+			return $"delete from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+		}
+
+		internal static string InsertHistProduct(this Engine engine, int endCode, string lot_id, string tray_id, string product_id, string eqp_id)
+		{
+			return " insert into tb_hist_product(req_time, eqp_id, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $"         select a.req_time, a.eqp_id, SYSDATETIME(), a.model, a.lot_id, a.tray_id, a.product_id, a.review_pc_ip, '', {endCode}, b.user_id, message \r\n" + "           from tb_cur_product a, tb_user b \r\n" + $"         where a.lot_id = '{lot_id}' \r\n" + $"           and a.tray_id = '{tray_id}' \r\n" + $"            and a.product_id = '{product_id}' \r\n" + "           and a.review_pc_ip = b.review_pc_ip \r\n" + "            and b.state = 'Y' \r\n";
+		}
+
+		internal static string InsertProductHist(this Engine engine, string lot_id, string tray_id, string product_id, string product_judge, int end_code)
+		{
+			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $"select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, '{product_judge}', {end_code}, '', message \r\n" + $"  from tb_cur_product \r\n" + $"where lot_id = '{lot_id}' \r\n" + $"  and tray_id = '{tray_id}' \r\n" + $"  and product_id = '{product_id}' \r\n";
+		}
+
+		internal static string Update_AllowableQuantity(this Engine engine, string pValue)
+		{
+			return $"update tb_enviroment set value_s = '{pValue}' where code1 = 'ALLOWABLE' and code2 = 'QUANTITY' ";
+		}
+
+		internal static string Inseret_AllowableQuantity(this Engine engine, string pValue)
+		{
+			return $"insert into tb_enviroment(code1, code2, value_s, comment) values('ALLOWABLE', 'QUANTITY', '{pValue}', '') ";
+		}
+
+		internal static string ReadBasisInfo(this Engine engine)
+		{
+			return READ_BASIS_INFO;
+		}
+
+		internal static string SelectOldProduct(this Engine engine)
+		{
+			return SELECT_OLD_PRODUCT;
+		}
+
+		internal static string SelectFTPInfo(this Engine engine)
+		{
+			return "select code2, value_s, value_i from tb_enviroment where code1 = 'FTP'";
+		}
+
+		internal static string SelectFTPList(this FTPChecker engine)
+		{
+			return SELECT_FTP_LIST;
+		}
+
+		internal static string UpdateAuthority(this LINK msg, string hwid, string ip, string pc_name)
+		{
+			return $"update tb_authority_key set ip = '{ip}', pc_name='{pc_name}' where unique_key = '{hwid}' ";
+		}
+
+		internal static string UpdateUser(this LINK msg, string user_id)
+		{
+			return $"exec dbo.updatelive '{user_id}'";
+		}
+
+		internal static string UpdateReviewPC(this LINK msg, string review_pc_ip)
+		{
+			return " update tb_review_pc \r\n" + "             set state = 'Y', \r\n" + "                 update_time = SYSDATETIME() \r\n" + $"          where review_pc_ip = '{review_pc_ip}' \r\n";
+		}
+
+		internal static string SelectUserList(this LINK msg, string ip)
+		{
+			return " select top 12 a.user_id \r\n" + "     from tb_user a, \r\n" + "          ( select user_id, max(txn_time) txn_time \r\n" + "              from tb_user_hist \r\n" + "             where txn_time <= SYSDATETIME() \r\n" + $"               and ip = '{ip}' \r\n" + "               and state = 'Y' \r\n" + "             group by user_id ) b \r\n" + "     where a.user_id = b.user_id \r\n" + "       and a.[group] > 0 \r\n" + "    order by b.txn_time desc \r\n";
+		}
+
+		internal static string SelectEqpStatsNFtpAddr(this LINK msg, string user_ip)
+		{
+			return "  select b.eqp_id, b.ftp_path, b.state  \r\n" + "            from tb_dispatch_eqp a, \r\n" + "                 tb_eqp_list b \r\n" + "          where a.eqp_id != '' \r\n" + $"            and a.review_pc_ip = '{user_ip}' \r\n" + "            and a.eqp_id = b.eqp_id \r\n";
+		}
+
+		internal static string SelectEqpList(this DavinciManagement msg, string j_file_name)
+		{
+			return " select eqp_id \r\n  from tb_cur_product \r\n" + $"where j_file_name = '{j_file_name}' \r\n" + "  and img_create_time between dateadd(HOUR, -1, SYSDATETIME()) and SYSDATETIME() \r\n" + "  and cell_id is not null \r\n group by eqp_id ";
+		}
+
+		internal static string InsertInspEqpList(this DavinciManagement msg, string j_file_name, string insp_eqp_nm)
+		{
+			return "  insert into tb_insp_eqp_list(insp_eqp_id, vision_type, insp_eqp_nm, create_time, comment) \r\n" + $" select distinct insp_eqp_id, vision_type, '{insp_eqp_nm}', SYSDATETIME(), 'System Insert' \r\n" + $"    from tb_cur_product with(nolock) \r\n" + $"  where j_file_name = '{j_file_name}' \r\n" + $"     and insp_eqp_id not in (select insp_eqp_id from tb_insp_eqp_list) \r\n" + $"     and insp_state is null and flag is not null ";
+		}
+
+		internal static string UpdateInspEqpList(this DavinciManagement msg, string eqp_id, string insp_eqp_nm)
+		{
+			return $"  update tb_insp_eqp_list \r\n" + $"    set insp_eqp_nm = '{insp_eqp_nm}' \r\n" + $"  where insp_eqp_id = '{eqp_id}' \r\n" + $"     and vision_type is not null \r\n";
+		}
+
+		internal static string InsertDavinciHist(this DavinciManagement msg, string recv_time, string j_file_name, int rcv_img_cnt, int img_cnt, string result, string pException = null)
+		{
+			if (pException == null)
+			{
+				return " insert into tb_davinci_hist(recv_time, comp_time, j_file_name, rcv_img_cnt, img_cnt, result) \r\n" + $"values(convert(datetime, '{recv_time}'), SYSDATETIME(), '{j_file_name}', {rcv_img_cnt}, {img_cnt}, '{result}') ";
+			}
+
+			return (" insert into tb_davinci_hist(recv_time, comp_time, j_file_name, rcv_img_cnt, img_cnt, result, exception) \r\n" + $"values(convert(datetime, '{recv_time}'), SYSDATETIME(), '{j_file_name}', {rcv_img_cnt}, {img_cnt}, '{result}', ") + " '" + (pException.Length > 1000 ? pException.Substring(0, 999) : pException) + "') ";
+		}
+
+		internal static string InsertSPCHist(this SPCManagement msg, string type, string insp_eqp_id, int img_cnt, string file_name, string rtn_cd, string err_msg)
+		{
+			string text = " insert into tb_spc_hist(txn_time, type, insp_eqp_id, img_cnt, file_name, rtn_cd, err_msg) \r\n";
+
+			return text + $"values(SYSDATETIME(), {type}, '{insp_eqp_id}', {img_cnt}, '{file_name}', '{rtn_cd}', '{(err_msg.Length > 1000 ? err_msg.Substring(0, 999) : err_msg)}') ";
+		}
+
+		internal static string UpdateUser(this LOGF msg, string user_id)
+		{
+			return " update tb_user \r\n" + "             set state = 'N', \r\n" + "             logout_time = SYSDATETIME() \r\n" + $"      where user_id = '{user_id}' \r\n";
+		}
+
+		internal static string InsertUserHist(this LOGF msg, string user_ip, string user_id)
+		{
+			if (Engine.Instance.SystemType == 1)
+			{
+				return " insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'N', (select count(*) from tb_cur_product where review_pc_ip = '{user_ip}'), '{user_ip}' )";
+			}
+
+			return " insert into tb_user_hist(txn_time, user_id, state, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'N', '{user_ip}' )";
+		}
+
+		internal static string InsertHWID(this RGST msg, string hwid, string ip, string pc_name)
+		{
+			return $"insert into tb_authority_key(unique_key, ip, pc_name, cr_time) values('{hwid}', '{ip}', '{pc_name}', SYSDATETIME())";
+		}
+
+		internal static string RemoveHWID(this RGST msg, string hwid)
+		{
+			return $"delete from tb_authority_key where unique_key = '{hwid}'";
+		}
+
+		internal static string AddedCount(this RGST msg)
+		{
+			return "select count(*) from tb_authority_key ";
+		}
+
+		internal static string SelectReviewIP(this LOGN msg, string user_id)
+		{
+			return $"select review_pc_ip from tb_user where user_id = '{user_id}' ";
+		}
+
+		internal static string ExistID(this LOGN msg, string user_id)
+		{
+			return $"select 1 from tb_user where user_id = '{user_id}' ";
+		}
+
+		internal static string UpdateAuthority(this LOGN msg, string hwid, string ip, string pc_name)
+		{
+			return $"update tb_authority_key set ip = '{ip}', pc_name='{pc_name}' where unique_key = '{hwid}' ";
+		}
+
+		internal static string SelectLoginIP(this LOGN msg, string user_id)
+		{
+			return "select review_pc_ip \r\n" + "     from tb_user \r\n" + $"    where user_id = '{user_id}' \r\n" + "       and state != 'N' \r\n" + "       and live_time > dateadd(second, -50, SYSDATETIME()) ";
+		}
+
+		internal static string UpdateUserN(this LOGN msg, string user_ip)
+		{
+			return " update tb_user \r\n" + "             set state = 'N', \r\n" + "             logout_time = SYSDATETIME() \r\n" + $"      where review_pc_ip = '{user_ip}' \r\n" + "         and state != 'N' \r\n";
+		}
+
+		internal static string UpdateUser(this LOGN msg, string user_id, string user_ip)
+		{
+			return " update tb_user \r\n" + "             set state = 'Y', \r\n" + "                login_time = SYSDATETIME(), \r\n" + $"                review_pc_ip = '{user_ip}', \r\n" + "                 live_time = SYSDATETIME() \r\n" + $"      where user_id = '{user_id}' \r\n";
+		}
+
+		internal static string UpdateUser(this LOGN msg, string user_id, string user_ip, string eqp_id, string step)
+		{
+			return " update tb_user \r\n" + "             set state = 'Y', \r\n" + $"                eqp_id = '{eqp_id}', \r\n" + $"                step = {step}, \r\n" + "                login_time = SYSDATETIME(), \r\n" + $"                review_pc_ip = '{user_ip}', \r\n" + "                 live_time = SYSDATETIME() \r\n" + $"      where user_id = '{user_id}' \r\n";
+		}
+
+		internal static string DeleteUserDispatchRule(this LOGN msg, string user_id)
+		{
+			return " delete tb_dispatch_rule \r\n" + $"      where user_id = '{user_id}' \r\n";
+		}
+
+		internal static string InsertUserDispatchRule(this LOGN msg, string user_id, string eqp_list)
+		{
+			string text = " insert into tb_dispatch_rule(user_id, sort_idx, j_file_name, insp_eqp_id, flag) values\r\n";
+			string[] entries = eqp_list.Split(',');
+
+			int i = 0;
+			while (i < entries.Length)
+			{
+				string[] parts = entries[i].Split(':');
+				text += $"{((i > 0) ? "," : "")}('{user_id}', {i}, '{parts[0]}', '{parts[1]}', '{parts[2]}') ";
+				i++;
+			}
+			return text;
+		}
+
+		internal static string SelectUserDispatchRule(this LOGN msg, string user_id)
+		{
+			return " select j_file_name, insp_eqp_id, flag \r\n" + $"   from tb_dispatch_rule \r\n" + $" where user_id = '{user_id}' \r\n" + "  order by sort_idx";
+		}
+
+		internal static string InsertUserHist(this LOGN msg, string user_ip, string user_id)
+		{
+			if (Engine.Instance.SystemType == 1)
+			{
+				return " insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'Y', (select count(*) from tb_cur_product where review_pc_ip = '{user_ip}'), '{user_ip}' )";
+			}
+
+			return " insert into tb_user_hist(txn_time, user_id, state, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'Y', '{user_ip}' )";
+		}
+
+		internal static string SelectEqpStatsNFtpAddr(this LOGN msg, string user_ip)
+		{
+			return "  select b.eqp_id, b.ftp_path, b.state  \r\n" + "            from tb_dispatch_eqp a, \r\n" + "                 tb_eqp_list b \r\n" + "          where a.eqp_id != '' \r\n" + $"            and a.review_pc_ip = '{user_ip}' \r\n" + "            and a.eqp_id = b.eqp_id \r\n";
+		}
+
+		internal static string SelectEqp_Step_byUser(this LOGN msg, string user_id)
+		{
+			return "  select isnull(eqp_id, '') eqp_id, isnull(step, '') step \r\n" + "            from tb_user \r\n" + $"          where user_id = '{user_id}' \r\n";
+		}
+
+		internal static string UpdateUser(this LOGR msg, string user_id)
+		{
+			return " update tb_user \r\n" + "             set state = 'R' \r\n" + $"      where user_id = '{user_id}' \r\n";
+		}
+
+		internal static string InsertUserHist(this LOGR msg, string user_ip, string user_id)
+		{
+			if (Engine.Instance.SystemType == 1)
+			{
+				return " insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'R', (select count(*) from tb_cur_product where review_pc_ip = '{user_ip}'), '{user_ip}' )";
+			}
+
+			return " insert into tb_user_hist(txn_time, user_id, state,  ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'R', '{user_ip}' )";
+		}
+
+		internal static string ExistProduct(this RBGN msg, string lot_id, string tray_id, string product_id)
+		{
+			return $"select 1 from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' ";
+		}
+
+		internal static string UpdateProduct(this RBGN msg, string lot_id, string tray_id, string product_id)
+		{
+			return " update tb_cur_product \r\n" + "             set state = 'S', \r\n" + "                 insp_time = SYSDATETIME() \r\n" + $"          where lot_id = '{lot_id}' \r\n" + $"            and tray_id = '{tray_id}' \r\n" + $"            and product_id = '{product_id}' \r\n";
+		}
+
+		internal static string UpdateReviewLastInspTime(this RBGN msg, string review_pc_ip)
+		{
+			return " update tb_review_pc \r\n" + "             set last_insp_time = SYSDATETIME() \r\n" + $"          where review_pc_ip = '{review_pc_ip}' \r\n";
+		}
+
+		internal static string ExistID(this SKIP msg, string user_id)
+		{
+			return $"select 1 from tb_user where user_id = '{user_id}' ";
+		}
+
+		internal static string SelectCompleteWork(this SKIP msg, string j_file_name, string flag, string insp_eqp_id)
+		{
+			return " select trim(max(reason)) \r\n" + "   from ( select 'Y' reason \r\n" + "            from tb_del_reserve_cur_product dc with (nolock)  \r\n" + "          where dc.j_file_name = '" + j_file_name + "' \r\n" + "            and dc.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and dc.flag = '" + flag + "' \r\n" + "           union all \r\n" + "          select is_rpt_spc \r\n" + "            from tb_skip_data sk with(nolock) \r\n" + "          where sk.j_file_name = '" + j_file_name + "' \r\n" + "            and sk.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and sk.flag = '" + flag + "' \r\n" + "           union all \r\n" + "          select convert(char, count(*)) \r\n" + "            from tb_cur_product cur with(nolock) \r\n" + "          where cur.j_file_name = '" + j_file_name + "' \r\n" + "            and cur.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and cur.insp_state is not null  \r\n" + "             and cur.insp_state in ('E', 'K') \r\n" + "            and cur.flag = '" + flag + "' \r\n" + "             and not exists ( select 1 \r\n" + "                                from tb_cur_product c with(nolock) \r\n" + "                               where c.j_file_name = cur.j_file_name \r\n" + "                                 and c.insp_eqp_id = cur.insp_eqp_id \r\n" + "                                 and (c.insp_state is null or c.insp_state not in ('E', 'K')) \r\n" + "                                 and c.flag = cur.flag ) ) t \r\n";
+		}
+
+		internal static string InsertSkipProductHist(this SKIP msg, string user_id, string j_file_name, string flag, string insp_eqp_id, string insp_judge)
+		{
+			return "insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, insp_user, \r\n" + "insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + " select SYSDATETIME(), a.j_file_name, a.eqp_id, a.insp_eqp_id, a.lot_id, a.cell_id, a.img_create_time,         concat(b.value_s, ':', b.value_i), a.vision_type, a.defect_camera_location, a.defect_camara_number, \r\n" + "        a.defect_screen_number, a.image_judge, a.cell_final_judge, a.uuid, a.pathnname, a.folderpath, a.filename, a.score, a.rank, a.col1, a.col2, a.flag, " + $"        a.bbox, a.insp_start, '{user_id}', '{insp_judge}', 0, isnull(a.insp_ng_cd, ''), isnull(a.insp_ng_cause, '') \r\n" + "   from tb_cur_product a with(nolock), \r\n        tb_enviroment b with(nolock) \r\n where a.j_file_name = '" + j_file_name + "' \r\n   and a.insp_eqp_id = '" + insp_eqp_id + "' \r\n   and (a.insp_state is null or a.insp_state != ' ') \r\n   and a.flag = '" + flag + "'    and b.code1 = 'FTP' \r\n    and b.code2 like 'DFS_CLU%' \r\n    and a.pathnname like concat('%', b.code2, '%') ";
+		}
+
+		internal static string UpdateCurProduct(this SKIP msg, string user_id, string j_file_name, string flag, string insp_eqp_id, string state)
+		{
+			return "update tb_cur_product \r\n" + "  set insp_state = '" + state + "', \r\n" + "      insp_start = SYSDATETIME(), \r\n" + "      insp_user = '" + user_id + "', \r\n" + "      insp_time = SYSDATETIME(), \r\n" + "      insp_judge = 'K', \r\n" + "      update_time = SYSDATETIME() \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = '" + j_file_name + "' \r\n" + "  and insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "  and (insp_state is null or insp_state != ' ') \r\n" + "  and flag = '" + flag + "' \r\n";
+		}
+
+		internal static string SelectCount(this SKIP msg, string j_file_name, string insp_eqp_id, string flag)
+		{
+			return "  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name like '" + j_file_name + "%' \r\n" + "  and insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "  and (insp_state is null or insp_state is not null) \r\n" + "  and flag = '" + flag + "' \r\n";
+		}
+
+		internal static string InsertSkipData(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
+		{
+			string text = "  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = '" + j_file_name + "' \r\n" + "  and insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "  and flag = '" + flag + "' ";
+
+			return "insert into tb_skip_data(j_file_name, insp_eqp_id, flag, is_rpt_spc, tot_count, insp_user, cr_time) \r\n" + $" select '{j_file_name}', '{insp_eqp_id}', '{flag}', 'N', ({text}), '{user_id}', SYSDATETIME() \r\n" + "   where not exists ( select 1 \r\n" + "                        from tb_skip_data a with(nolock) \r\n" + "                      where a.j_file_name = '" + j_file_name + "' \r\n" + "                        and a.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "                        and a.flag = '" + flag + "' ) \r\n";
+		}
+
+		internal static string InsertSkipHist(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
+		{
+			return "insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, [filename], score, [rank], col1, col2, flag, bbox, insp_start, insp_user, insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + $"values(SYSDATETIME(), '{j_file_name}', '', '{insp_eqp_id}', '', '', '', '', '', '', " + "0, 0, '', '', '', '', '', '', 0, 0, '', '', " + $"'{flag}', '', SYSDATETIME(), '{user_id}', 'K', 0, '', '') ";
+		}
+
+		internal static string SelectCompleteWork(this HOLD msg, string j_file_name, string insp_eqp_id, string flag)
+		{
+			return " select trim(max(reason)) \r\n" + "   from ( select 'Y' reason \r\n" + "            from tb_del_reserve_cur_product dc with (nolock)  \r\n" + "          where dc.j_file_name = '" + j_file_name + "' \r\n" + "            and dc.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and dc.flag = '" + flag + "' \r\n" + "           union all \r\n" + "          select is_rpt_spc \r\n" + "            from tb_skip_data sk with(nolock) \r\n" + "          where sk.j_file_name = '" + j_file_name + "' \r\n" + "            and sk.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and sk.flag = '" + flag + "' \r\n" + "           union all \r\n" + "          select convert(char, count(*)) \r\n" + "            from tb_cur_product cur with(nolock) \r\n" + "          where cur.j_file_name = '" + j_file_name + "' \r\n" + "            and cur.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and cur.insp_state is not null  \r\n" + "             and cur.insp_state in ('E', 'K') \r\n" + "            and cur.flag = '" + flag + "' \r\n" + "             and not exists ( select 1 \r\n" + "                                from tb_cur_product c with(nolock) \r\n" + "                               where c.j_file_name = cur.j_file_name \r\n" + "                                 and c.insp_eqp_id = cur.insp_eqp_id \r\n" + "                                 and (c.insp_state is null or c.insp_state not in ('E', 'K')) \r\n" + "                                 and c.flag = cur.flag ) ) t \r\n";
+		}
+
+		internal static string SelectInspectionData(this HOLD msg, string insp_eqp_id, string user_id)
+		{
+			return " select count(*) cnt \r\n" + "   from tb_cur_product \r\n" + " where insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "   and insp_state in ('R', 'H', 'K') \r\n" + "   and insp_user != '" + user_id + "' \r\n";
+		}
+
+		internal static string UpdateCurProduct(this HOLD msg, string j_file_name, string img_create_time, string cell_id, string uuid, string state)
+		{
+			return "update tb_cur_product \r\n" + "  set insp_state = '" + state + "', \r\n" + "      update_time = SYSDATETIME() \r\n" + "where uuid = '" + uuid + "'";
+		}
+
+		internal static string InsertProductHist(this REND msg, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string user_id, string pMessage)
+		{
+			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + " select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, '" + product_judge + "', " + end_code + ", '" + user_id + "', '" + pMessage + "' \r\n" + "   from tb_cur_product with(nolock) \r\n" + " where lot_id = '" + lot_id + "' \r\n" + "   and tray_id = '" + tray_id + "' \r\n" + "   and product_id = '" + product_id + "' \r\n";
+		}
+
+		internal static string InsertProductHist(this REND msg, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string ftp_path, string insp_judge, string insp_ng_cd, string insp_cause, string end_cd)
+		{
+			return "insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, insp_user, \r\n" + "insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + $" select SYSDATETIME(), '{j_file_name}', eqp_id, insp_eqp_id, lot_id, '{cell_id}', '{img_create_time}', '{ftp_path}', vision_type, defect_camera_location, defect_camara_number, \r\n" + "        defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, " + "        " + ((user_id.Length > 0) ? ("'" + user_id + "'") : "insp_user") + $", '{insp_judge}', '{end_cd}', '{insp_ng_cd}', '{insp_cause}' \r\n" + "   from tb_cur_product with(nolock) \r\n" + " where uuid = '" + uuid + "'";
+		}
+
+		internal static string UpdateCurProduct(this REND msg, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string insp_judge, string insp_ng_cd, string insp_cause, string end_cd)
+		{
+			return "update tb_cur_product \r\n" + "  set insp_state = 'E', \r\n" + "      insp_user = " + ((user_id.Length > 0) ? ("'" + user_id + "'") : "insp_user") + ", \r\n" + "      insp_time = sysdatetime(), \r\n" + "      insp_judge = '" + insp_judge + "', \r\n" + "      insp_end_cd = " + end_cd + ", \r\n" + "      insp_ng_cd = '" + insp_ng_cd + "', \r\n" + "      insp_ng_cause = '" + insp_cause + "', \r\n" + "      update_time = SYSDATETIME() \r\n" + "where uuid = '" + uuid + "' \r\n";
+		}
+
+		internal static string DeleteProduct(this REND msg, string lot_id, string tray_id, string product_id)
+		{
+			return $" delete from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' ";
+		}
+
+		internal static string UpdateProduct(this RREQ_R msg, string lot_id, string tray_id, string product_id, string pMessage = "")
+		{
+			if (Engine.Instance.SystemType == 1)
+			{
+				return " update tb_cur_product \r\n" + "             set state = 'R', \r\n" + "                message = '" + pMessage + "' \r\n" + $"          where lot_id = '{lot_id}' \r\n" + $"            and tray_id = '{tray_id}' \r\n" + $"            and product_id = '{product_id}' \r\n";
+			}
+
+			return "exec dbo.working '" + pMessage + "'";
+		}
+
+		internal static string DeleteProduct(this RREQ_R msg, string lot_id, string tray_id, string product_id, string eqp_id)
+		{
+			return "delete from tb_cur_product \r\n" + $"where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+		}
+
+		internal static string InsertProductHist(this RREQ_R msg, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string user_id)
+		{
+			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, '{product_judge}', {end_code}, '{user_id}', message \r\n" + "   from tb_cur_product \r\n" + $" where lot_id = '{lot_id}' \r\n" + $"   and tray_id = '{tray_id}' \r\n" + $"   and product_id = '{product_id}' \r\n";
+		}
+
+		internal static string InsertUser(this USER msg, string pUserID, string pPassword, string pName, string pDepart, string pGroup, string pMemo, string pActUser)
+		{
+			return $"exec dbo.createuser '{pUserID}', '{pPassword}', '{pName}', '{pDepart}', {pGroup}, '{pMemo}', '{pActUser}'";
+		}
+
+		internal static string UpdateUser(this USER msg, string pUserID, string pPassword, string pName, string pDepart, string pGroup, string pMemo, string pActUser)
+		{
+			return $"exec dbo.updateuser '{pUserID}', '{pPassword}', '{pName}', '{pDepart}', {pGroup}, '{pMemo}', '{pActUser}'";
+		}
+
+		internal static string DeleteUser(this USER msg, string pUserID, string pActUser)
+		{
+			return $"exec dbo.deleteuser '{pUserID}', '{pActUser}'";
+		}
+
+		internal static string DeleteBasisInfo(this RVIF msg, string pIP, string pType1)
+		{
+			return $"delete from tb_review_info where review_pc_ip in ('{pIP}') and type1 in ({pType1}) ";
+		}
+
+		internal static string InsertBasisInfo(this RVIF msg, string pIP, string[] pLimitTimes, string[] pShortcutKeys)
+		{
+			string text = "insert into tb_review_info(review_pc_ip, type1, type2, value_i) \r\n" + "Values";
+			(string, string)[] keys;
+			int shortcutOffset;
+
+			if (Engine.Instance.SystemType == 1)
+			{
+				keys = new (string, string)[]
+				{
+					("LIMIT_TIME", "JUDGEMENT"),
+					("LIMIT_TIME", "CONFIRM"),
+					("SHORTCUT_KEY", "SIDE1"),
+					("SHORTCUT_KEY", "SIDE2"),
+					("SHORTCUT_KEY", "TOP"),
+					("SHORTCUT_KEY", "BOTTOM"),
+					("SHORTCUT_KEY", "INSP_END")
+				};
+				shortcutOffset = 2;
+			}
+			else
+			{
+				keys = new (string, string)[]
+				{
+					("LIMIT_TIME", "CONFIRM"),
+					("SHORTCUT_KEY", "OK"),
+					("SHORTCUT_KEY", "NG"),
+					("SHORTCUT_KEY", "POPUP")
+				};
+				shortcutOffset = 1;
+			}
+
+			int i = 0;
+			while (i < pLimitTimes.Length)
+			{
+				var key = keys[i];
+				text += $"{((i == 0) ? "" : ",\r\n")}('{pIP}', '{key.Item1}', '{key.Item2}', {pLimitTimes[i]})";
+				i++;
+			}
+			i = 0;
+			while (i < pShortcutKeys.Length)
+			{
+				var key = keys[i + shortcutOffset];
+				text += $",\r\n('{pIP}', '{key.Item1}', '{key.Item2}', {pShortcutKeys[i]}) ";
+				i++;
+			}
+			return text;
+		}
+
+		internal static string InsertBasisInfoSound(this RVIF msg, string pIP, string pFileName)
+		{
+			string text = "insert into tb_review_info(review_pc_ip, type1, type2, value_s, value_o) \r\n" + "Values";
+
+			return text + $"('{pIP}', 'SOUND', 'START', '{((pFileName.Length > 50) ? pFileName.Substring(0, 49) : pFileName)}', @file_data) \r\n";
+		}
+
+		internal static string Add(this EPIF msg, string pEqpID, string pFTPPath, string pCreateUser, string pCreatePCIP, string pMemo)
+		{
+			if (Engine.Instance.SystemType == 1)
+			{
+				return "insert into tb_eqp_list(eqp_id, ftp_path, state, create_time, create_user, create_pc_ip, comment) \r\n" + $"values('{pEqpID}', '{pFTPPath}', 'N', SYSDATETIME(), '{pCreateUser}', '{pCreatePCIP}', '{pMemo}') ";
+			}
+
+			return "insert into tb_eqp_list(eqp_id, create_time, create_user, create_pc_ip, comment) \r\n" + $"values('{pEqpID}', SYSDATETIME(), '{pCreateUser}', '{pCreatePCIP}', '{pMemo}') ";
+		}
+
+		internal static string Delete(this EPIF msg, string pEqpID)
+		{
+			return $"delete from tb_eqp_list where eqp_id = '{pEqpID}' ";
+		}
+
+		internal static string DeleteHist(this EPIF msg, string pEqpID, string pDelUser, string pDelPCIP)
+		{
+			string text = $"eqp_id = '{pEqpID}' \r\n";
+
+			if (Engine.Instance.SystemType == 1)
+			{
+				return $"insert into tb_eqp_del_hist(txn_time, eqp_id, loc_id, ftp_path, eqp_ip, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, loc_id, ftp_path, eqp_ip, create_time, create_user, create_pc_ip, " + $"        update_time, update_user, update_pc_ip, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_eqp_list \r\n" + "  where " + text;
+			}
+
+			return $"insert into tb_eqp_del_hist(txn_time, eqp_id, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, create_time, create_user, create_pc_ip, " + $"        update_time, update_user, update_pc_ip, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_eqp_list \r\n" + "  where " + text;
+		}
+
+		internal static string DeleteDispatchHist(this EPIF msg, string pEqpID, string pDelUser, string pDelPCIP)
+		{
+			return "insert into tb_dispatch_del_hist(txn_time, eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, '{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_dispatch_eqp \r\n" + $"  where eqp_id = '{pEqpID}' \r\n";
+		}
+
+		internal static string DeleteDispatch(this EPIF msg, string pEqpID)
+		{
+			return $"delete from tb_dispatch_eqp where eqp_id = '{pEqpID}' ";
+		}
+
+		internal static string ExistID(this EPIF msg, string pEqpID)
+		{
+			return $"select 1 from tb_eqp_list where eqp_id = '{pEqpID}' ";
+		}
+
+		internal static string Update(this EPIF msg, string pEqpID, string pFTPPath, string pUpdateUser, string pUpdatePCIP, string pMemo)
+		{
+			if (Engine.Instance.SystemType == 1)
+			{
+				return $"update tb_eqp_list \r\n" + $"      set ftp_path = '{pFTPPath}', \r\n" + $"          comment = '{pMemo}', \r\n" + "          update_time = SYSDATETIME(), \r\n" + $"          update_user = '{pUpdateUser}', \r\n" + $"          update_pc_ip = '{pUpdatePCIP}' \r\n" + $"    where eqp_id = '{pEqpID}' ";
+			}
+
+			return $"update tb_eqp_list \r\n" + $"      set comment = '{pMemo}', \r\n" + "          update_time = SYSDATETIME(), \r\n" + $"          update_user = '{pUpdateUser}', \r\n" + $"          update_pc_ip = '{pUpdatePCIP}' \r\n" + $"    where eqp_id = '{pEqpID}' ";
+		}
+
+		internal static string SelectReviewIP(this EPIF msg, string eqp_id)
+		{
+			return "select a.review_pc_ip \r\n           from tb_dispatch_eqp a, tb_eqp_list b \r\n         where a.eqp_id = '" + eqp_id + "' and a.eqp_id = b.eqp_id \r\n";
+		}
+
+		internal static string Add(this RPIF msg, string pRPCIP, string pRPCID, string pCreateUser, string pCreatePCIP, string pMemo)
+		{
+			return "insert into tb_review_pc(review_pc_ip, id, state, create_time, create_user, create_pc_ip, comment) \r\n" + $"values('{pRPCIP}', '{pRPCID}', 'N', SYSDATETIME(), '{pCreateUser}', '{pCreatePCIP}', '{pMemo}') ";
+		}
+
+		internal static string Delete(this RPIF msg, string pRPCIP)
+		{
+			return $"delete from tb_review_pc where review_pc_ip = '{pRPCIP}' ";
+		}
+
+		internal static string DeleteHist(this RPIF msg, string pRPCIP, string pDelUser, string pDelPCIP)
+		{
+			string text = $"review_pc_ip = '{pRPCIP}' \r\n";
+
+			return $"insert into tb_review_pc_del_hist(txn_time, review_pc_ip, id, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, state, last_insp_time, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), '{pRPCIP}', id, create_time, create_user, create_pc_ip, update_time, update_user, update_pc_ip, " + $"        state, last_insp_time, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + $"   from tb_review_pc \r\n" + $"  where " + $"{text}";
+		}
+
+		internal static string DeleteDispatchHist(this RPIF msg, string pRPCIP, string pDelUser, string pDelPCIP)
+		{
+			return "insert into tb_dispatch_del_hist(txn_time, eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, '{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_dispatch_eqp \r\n" + $"  where review_pc_ip = '{pRPCIP}' \r\n";
+		}
+
+		internal static string DeleteDispatch(this RPIF msg, string pRPCIP)
+		{
+			return $"delete from tb_dispatch_eqp where eqp_id != '' and review_pc_ip = '{pRPCIP}' ";
+		}
+
+		internal static string ExistIP(this RPIF msg, string pRPCIP)
+		{
+			return $"select 1 from tb_review_pc where review_pc_ip = '{pRPCIP}' ";
+		}
+
+		internal static string ExistID(this RPIF msg, string pRPCID)
+		{
+			return $"select 1 from tb_review_pc where id = '{pRPCID}' ";
+		}
+
+		internal static string Update(this RPIF msg, string pRPCIP, string pRPCID, string pUpdateUser, string pUpdatePCIP, string pMemo)
+		{
+			return $"update tb_review_pc \r\n" + $"      set id = '{pRPCID}', \r\n" + $"          comment = '{pMemo}', \r\n" + "          update_time = SYSDATETIME(), \r\n" + $"          update_user = '{pUpdateUser}', \r\n" + $"          update_pc_ip = '{pUpdatePCIP}' \r\n" + $"    where review_pc_ip = '{pRPCIP}' ";
+		}
+
+		internal static string Add(this DSIF msg, string pEqpID, string[] pAddRPCList, string pCreateUser, string pCreatePCIP)
+		{
+			string text = string.Join(",", Enumerable.Select(pAddRPCList, (string _rpc) => $"('{pEqpID}', '{_rpc}', SYSDATETIME(), '{pCreateUser}', '{pCreatePCIP}')"));
+
+			return "insert into tb_dispatch_eqp(eqp_id, review_pc_ip, create_time, create_user, create_pc_ip) \r\n" + "values" + text;
+		}
+
+		internal static string Delete(this DSIF msg, string pEqpID, string pRPCIPList)
+		{
+			return $"delete from tb_dispatch_eqp where eqp_id = '{pEqpID}' and review_pc_ip in ({pRPCIPList}) ";
+		}
+
+		internal static string DeleteHist(this DSIF msg, string pEqpID, string pRPCIPList, string pDelUser, string pDelPCIP)
+		{
+			return "insert into tb_dispatch_del_hist(txn_time, eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, '{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_dispatch_eqp \r\n" + $"  where eqp_id = '{pEqpID}' \r\n" + $"    and review_pc_ip in ({pRPCIPList}) \r\n";
+		}
+
+		internal static string CheckAdmin(this CADM msg, string pUserID, string pPassword)
+		{
+			return $"exec dbo.checkadmin '{pUserID}', '{pPassword}'";
+		}
+
+		internal static string UpdateTime(this S1F1 msg, string eqp_id, string pLocID)
+		{
+			return " update tb_eqp_list \r\n" + "            set loc_id = '" + pLocID + "', \r\n" + "                update_time = SYSDATETIME() \r\n" + "      where eqp_id = '" + eqp_id + "' \r\n";
+		}
+
+		internal static string SelectReviewIP(this S1F1 msg, string eqp_id)
+		{
+			return "select a.review_pc_ip \r\n" + "           from tb_dispatch_eqp a, tb_eqp_list b \r\n" + "         where a.eqp_id = '" + eqp_id + "' and a.eqp_id = b.eqp_id \r\n";
+		}
+
+		internal static string ExistEqp(this S1F5 msg, string eqp_id)
+		{
+			return $"select 1 from tb_eqp_list where eqp_id = '{eqp_id}' ";
+		}
+
+		internal static string SelectReviewIP(this S1F5 msg, string eqp_id)
+		{
+			return "select a.review_pc_ip \r\n" + "           from tb_dispatch_eqp a, tb_eqp_list b \r\n" + "         where a.eqp_id = '" + eqp_id + "' and a.eqp_id = b.eqp_id \r\n";
+		}
+
+		internal static string UpdateEqpInfo(this S1F5 msg, string eqp_id, string eqp_ip, string ros_mode)
+		{
+			return " update tb_eqp_list \r\n" + "            set eqp_ip = '" + eqp_ip + "', \r\n" + "            state = '" + ros_mode + "', \r\n" + "             update_time = SYSDATETIME() \r\n" + "      where eqp_id = '" + eqp_id + "' \r\n";
+		}
+
+		internal static string InsertProductHist(this S6F21 msg, string model, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string eqp_id, string message)
+		{
+			return $"insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" values(SYSDATETIME(), '{eqp_id}', null, SYSDATETIME(), '{model}', '{lot_id}', '{tray_id}', '{product_id}', '', '{product_judge}', {end_code}, '', '{message}')";
+		}
+
+		internal static string InsertProductCur(this S6F21 msg, string model, string lot_id, string tray_id, string product_id, string eqp_id, string user_ip)
+		{
+			return " insert into tb_cur_product(lot_id, tray_id, product_id, model, eqp_id, req_time, review_pc_ip, state) \r\n" + $" values('{lot_id}', '{tray_id}', '{product_id}', '{model}', '{eqp_id}', SYSDATETIME(), '{user_ip}', 'W' ) \r\n";
+		}
+
+		internal static string DeleteProduct(this S6F21 msg, string lot_id, string tray_id, string product_id, string eqp_id)
+		{
+			return "delete from tb_cur_product \r\n" + $"where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+		}
+
+		internal static string IsInspect(this S6F21 msg, string lot_id, string tray_id, string product_id)
+		{
+			return $"select eqp_id from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' ";
+		}
+
+		internal static string SelectFtpAddr(this S6F21 msg, string eqp_id)
+		{
+			return " select ftp_path from tb_eqp_list where eqp_id = '" + eqp_id + "' ";
+		}
+
+		internal static string SelectDispatching(this S6F21 msg, string eqp_id)
+		{
+			return "select a.review_pc_ip, c.user_id, c.state,  CONVERT(CHAR(19), isnull(c.live_time, dateadd(day, -60, SYSDATETIME()) ), 120) live_time \r\n" + "  from tb_dispatch_eqp a, \r\n" + "       ( select rpc.review_pc_ip,  \r\n" + "                isnull(min(rpc.last_insp_time), dateadd(day, -60, SYSDATETIME())) last_insp_time,  \r\n" + "                isnull(min(cp.insp_time), dateadd(day, -60, SYSDATETIME())) insp_time,  \r\n" + "                count(*) cnt \r\n" + "           from tb_review_pc rpc \r\n" + "                left outer join tb_cur_product cp \r\n" + "                 on rpc.review_pc_ip = cp.review_pc_ip \r\n" + "           group by rpc.review_pc_ip ) b, \r\n" + "       tb_user c \r\n" + "where a.eqp_id = '" + eqp_id + "' \r\n" + "   and a.review_pc_ip = b.review_pc_ip \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n" + " order by b.cnt, last_insp_time, b.insp_time";
+		}
+
+		internal static string InsertProductCur(this Dispatcher dispatcher, string model, string lot_id, string tray_id, string product_id, string eqp_id, string user_ip)
+		{
+			return " insert into tb_cur_product(lot_id, tray_id, product_id, model, eqp_id, req_time, review_pc_ip, state) \r\n" + $" values('{lot_id}', '{tray_id}', '{product_id}', '{model}', '{eqp_id}', SYSDATETIME(), '{user_ip}', 'W' ) \r\n";
+		}
+
+		internal static string InsertProductHist(this Dispatcher dispatcher, string model, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string eqp_id, string message)
+		{
+			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" values(SYSDATETIME(), '{eqp_id}', null, SYSDATETIME(), '{model}', '{lot_id}', '{tray_id}', '{product_id}', '', '{product_judge}', {end_code}, '', '{message}')";
+		}
+
+		internal static string UpdateCurProduct(this Dispatcher dispatcher, string j_file_name, string img_create_time, string cell_id, string uuid, string ftp_path, string state, string user_id)
+		{
+			return $"update tb_cur_product \r\n" + $"            set ftp_path = '{ftp_path}', \r\n" + $"                insp_state = '{state}', \r\n" + "                insp_start = SYSDATETIME(), \r\n" + $"                insp_user = '{user_id}', \r\n" + "                update_time = SYSDATETIME() \r\n" + $"          where uuid = '{uuid}' \r\n";
+		}
+
+		internal static Queries.QueryStruct UpdateCurProduct(this Dispatcher dispatcher, string uuid, string ftp_path, string state, string user_id)
+		{
+			Queries.QueryStruct result = new Queries.QueryStruct();
+			result.Query = "update tb_cur_product \r\n            set ftp_path = @ftp_path, \r\n                insp_state = @state, \r\n                insp_start = SYSDATETIME(), \r\n                insp_user = @user_id, \r\n                update_time = SYSDATETIME() \r\n          where uuid = @uuid \r\n";
+
+			result.Paramenters = new System.Data.SqlClient.SqlParameter[4]
+			{
+				new System.Data.SqlClient.SqlParameter
+				{
+					ParameterName = "@ftp_path",
+					SqlDbType = SqlDbType.VarChar,
+					Value = ftp_path
+				},
+				new System.Data.SqlClient.SqlParameter
+				{
+					ParameterName = "@state",
+					SqlDbType = SqlDbType.VarChar,
+					Value = state
+				},
+				new System.Data.SqlClient.SqlParameter
+				{
+					ParameterName = "@user_id",
+					SqlDbType = SqlDbType.VarChar,
+					Value = user_id
+				},
+				new System.Data.SqlClient.SqlParameter
+				{
+					ParameterName = "@uuid",
+					SqlDbType = SqlDbType.VarChar,
+					Value = uuid
+				}
+			};
+
+			return result;
+		}
+
+		internal static string UpdateCurProduct(this Dispatcher dispatcher, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string insp_judge, string insp_cause, string end_cd)
+		{
+			return "update tb_cur_product \r\n" + $"  set insp_state = 'E', \r\n" + $"      insp_user = '{user_id}', \r\n" + "      insp_time = sysdatetime(), \r\n" + $"      insp_judge = '{insp_judge}', \r\n" + $"      insp_end_cd = {end_cd}, \r\n" + $"      insp_ng_cause = '{insp_cause}', \r\n" + "      update_time = SYSDATETIME() \r\n" + $"where uuid = '{uuid}' \r\n";
+		}
+
+		internal static string UpdateCurProductStateNull(this Dispatcher dispatcher, string j_file_name, string img_create_time, string cell_id, string uuid)
+		{
+			return $"update tb_cur_product \r\n" + $"            set insp_state = null, \r\n" + $"                insp_start = null, \r\n" + $"                insp_user = null, \r\n" + $"                update_time = SYSDATETIME() \r\n" + $"          where uuid = '{uuid}' \r\n";
+		}
+
+		internal static string SelectOldWaitJudgeData(this Dispatcher dispatcher, string user_id)
+		{
+			return $" select * from getOldWaitCell('{user_id}')";
+		}
+
+		internal static string SelectDispatching(this Dispatcher dispatcher, string eqp_id)
+		{
+			string result = string.Empty;
+
+			if (Engine.Instance.SystemType == 1)
+			{
+				result = "select a.review_pc_ip, c.user_id, c.state,  CONVERT(CHAR(19), isnull(c.live_time, dateadd(day, -60, SYSDATETIME()) ), 120) live_time \r\n" + "  from tb_dispatch_eqp a, \r\n" + "       ( select rpc.review_pc_ip,  \r\n" + "                isnull(min(rpc.last_insp_time), dateadd(day, -60, SYSDATETIME())) last_insp_time,  \r\n" + "                isnull(min(cp.insp_time), dateadd(day, -60, SYSDATETIME())) insp_time,  \r\n" + "                count(*) cnt \r\n" + "           from tb_review_pc rpc \r\n" + "                left outer join tb_cur_product cp \r\n" + "                 on rpc.review_pc_ip = cp.review_pc_ip \r\n" + "           group by rpc.review_pc_ip ) b, \r\n" + "       tb_user c \r\n" + "where a.eqp_id = '" + eqp_id + "' \r\n" + "   and a.review_pc_ip = b.review_pc_ip \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n" + " order by b.cnt, last_insp_time, b.insp_time";
+			}
+			else
+			{
+				result = $" select * from getWorkCell2('{eqp_id}')";
+			}
+			return result;
+		}
+
+		internal static string SelectHoldProduct(this Dispatcher dispatcher, string user_id, string j_file_name, string eqp_id, string flag)
+		{
+			string text = "  select b.j_file_name, b.insp_eqp_id, b.flag, count(*) cnt \r\n" + "    from tb_user a with(nolock), tb_cur_product b with(nolock) \r\n" + "  where a.user_id = '" + user_id + "' \r\n" + "     and a.state = 'Y' \r\n";
+
+			if (j_file_name.Length > 0)
+			{
+				text = text + "    and b.j_file_name = '" + j_file_name + "' \r\n";
+			}
+			else
+			{
+				text += "    and b.j_file_name is not null \r\n";
+			}
+
+			if (eqp_id.Length > 0)
+			{
+				text = text + "    and b.insp_eqp_id = '" + eqp_id + "' \r\n";
+			}
+			else
+			{
+				text += "    and b.insp_eqp_id is not null \r\n";
+			}
+
+			text += "    and b.insp_state = 'H' \r\n";
+
+			if (flag.Length > 0)
+			{
+				text = text + "    and b.flag = '" + flag + "' \r\n";
+			}
+			else
+			{
+				text += "    and b.flag is not null \r\n";
+			}
+
+			text += "    and b.insp_user = a.user_id \r\n  group by b.j_file_name, b.insp_eqp_id, b.flag";
+
+			return text;
+		}
+
+		internal static string InsertProductHist(this Dispatcher dispatcher, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string ftp_path, string insp_judge, string insp_cause, string end_cd)
+		{
+			return "insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, insp_user, \r\n" + "insp_judge, insp_end_cd, insp_ng_cause) \r\n" + $" select SYSDATETIME(), '{j_file_name}', eqp_id, insp_eqp_id, lot_id, '{cell_id}', '{img_create_time}', '{ftp_path}', vision_type, defect_camera_location, defect_camara_number, \r\n" + "        defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, '" + user_id + "', \r\n" + $"        '{insp_judge}', '{end_cd}', '{insp_cause}' \r\n" + "   from tb_cur_product with(nolock) \r\n" + " where uuid = '" + uuid + "' \r\n";
+		}
+
+		internal static string DeleteProduct(this Dispatcher dispatcher, string j_file_name, string img_create_time, string cell_id)
+		{
+			return $" delete from tb_cur_product where j_file_name = '{j_file_name}' and img_create_time = '{img_create_time}' and cell_id = '{cell_id}' ";
+		}
+
+		internal static string SelectConnectedUser(this RESN msg, string user_ip)
+		{
+			return " select user_id, review_pc_ip \r\n" + "  from tb_user \r\n" + " where review_pc_ip != '" + user_ip + "' ";
+		}
+
+		internal static string SelectReasonSortIdx(string eqp_id)
+		{
+			return " select max(sort_idx) sort_idx \r\n" + "   from tb_reason \r\n" + " where insp_eqp_id = '" + eqp_id + "' ";
+		}
+
+		internal static string InsertReason(string r_type, string reason)
+		{
+			return " insert into tb_reason(r_type, reason) \r\n" + $" values('{r_type}', '{reason}') ";
+		}
+
+		internal static string UpdateReason(string r_type, string reason)
+		{
+			return " update tb_reason \r\n" + "   set reason = '" + reason + "' \r\n" + " where r_type = '" + r_type + "' ";
+		}
+
+		internal static string DeleteReason(string r_type)
+		{
+			return " delete from tb_reason \r\n" + " where r_type = '" + r_type + "' \r\n";
+		}
+
+		internal static string InsertReasonByVisionType(string vision_type, string[] reason_list)
+		{
+			string text = " insert into tb_reason_bridge(vision_type, r_type) \r\n" + " values";
+
+			int i = 0;
+			while (i < reason_list.Length)
+			{
+				text += $"{((i > 0) ? "," : "")}('{vision_type}', '{reason_list[i]}') ";
+				i++;
+			}
+			return text;
+		}
+
+		internal static string DeleteReasonByVisionType(string vision_type)
+		{
+			return " delete from tb_reason_bridge \r\n" + " where vision_type = '" + vision_type + "' \r\n";
+		}
+
+		internal record QueryStruct : IDisposable
+		{
+			internal string Query { get; set; } = string.Empty;
+
+			internal System.Data.SqlClient.SqlParameter[] Paramenters { get; set; }
+
+			internal QueryStruct()
+			{
+			}
+
+			public void Dispose()
+			{
+				Paramenters = null;
+			}
+		}
+	}
+}
