@@ -248,5 +248,20 @@ namespace PELRIMEX
             }
             return pSrc.Substring(pos, end - pos);
         }
+
+        /// <summary>
+        /// 취소 요청이 없었으면 true. 취소된 원본은 새로 만들어야 합니다.
+        /// </summary>
+        public static bool TryReset(this System.Threading.CancellationTokenSource pSource)
+        {
+            return !pSource.IsCancellationRequested;
+        }
+        /// <summary>
+        /// Base64 (UTF-8) 로 전달된 값을 원래 문자열로 되돌립니다. (USER_PW)
+        /// </summary>
+        public static string Decrypt(string pValue)
+        {
+            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(pValue));
+        }
     }
 }

@@ -1,8 +1,6 @@
 using DOBS.Framework;
 using PELRIMEX.Comunication.Wrap;
 using PELRIMEX.Information;
-using PELRIMEX.Model;
-using PELRIMEX.MyData;
 using PELRIMEX.Processor;
 using PELRIMEX.UI;
 using Newtonsoft.Json;

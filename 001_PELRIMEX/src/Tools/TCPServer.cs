@@ -1,4 +1,3 @@
-using DOBS.Framework.Logger;
 using PELRIMEX.Comunication.Wrap;
 using PELRIMEX.Information;
 using PELRIMEX.Processor;

@@ -1,6 +1,4 @@
 using PELRIMEX.Comunication.Wrap;
-using PELRIMEX.Logic.DAC.MSSQL;
-using DOBS.Framework.DB.MSSQL.DataAccess;
 
 namespace PELRIMEX.Logic.Processor.Message.NFF
 {

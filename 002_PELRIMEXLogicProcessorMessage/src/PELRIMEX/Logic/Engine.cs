@@ -1,5 +1,5 @@
-using WELVOBEX.Framework;
-using WELVOBEX.Framework.DB.MSSQL;
+using DOBS.Framework;
+using DOBS.Framework.DB.MSSQL;
 using PELRIMEX.Comunication.Wrap;
 using PELRIMEX.Logic.Processor.Message;
 using PELRIMEX.Logic.Processor.Message.SPC;
@@ -38,7 +38,7 @@ namespace PELRIMEX.Logic
         internal ConcurrentDictionary<string, Common> Requestors { get; set; }
         internal WebSocketClient Davinci { get; set; }
         internal ConcurrentDictionary<string, Common> JPCUsers { get; set; }
-        internal WELVOBEX.Framework.DB.MSSQL.Engine DBManagement { get; set; }
+        internal DOBS.Framework.DB.MSSQL.Engine DBManagement { get; set; }
         internal TextLogger Logger { get; set; }
 
         internal ConcurrentDictionary<string, Logic.Processor.Message.ICommon> MsgProcessor;
@@ -56,7 +56,7 @@ namespace PELRIMEX.Logic
         /// <param name="pLogger"></param>
         public Engine(ref ConcurrentDictionary<string, Common> pEQPUsers,
                       ref ConcurrentDictionary<string, Common> pJPCUsers,
-                      ref WELVOBEX.Framework.DB.MSSQL.Engine pDB,
+                      ref DOBS.Framework.DB.MSSQL.Engine pDB,
                       ref TextLogger pLogger)
         {
             Instance = this;
@@ -76,7 +76,7 @@ namespace PELRIMEX.Logic
         /// <param name="pDB"></param>
         /// <param name="pLogger"></param>
         public Engine(ref ConcurrentDictionary<string, Common> pJPCUsers,
-              ref WELVOBEX.Framework.DB.MSSQL.Engine pDB,
+              ref DOBS.Framework.DB.MSSQL.Engine pDB,
               ref TextLogger pLogger,
               int pSystemType)
         {

@@ -1,4 +1,4 @@
-using WELVOBEX.Framework;
+using DOBS.Framework;
 using System.Collections.Concurrent;
 using System.Data.SqlClient;
 using System.Xml.Serialization;

@@ -1,0 +1,39 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace PELRIMEX.Processor
+{
+    /// <summary>
+    /// 1초마다 WatchdogAgent 프로세스가 실행 중인지 확인하여 화면에 표시합니다.
+    /// </summary>
+    internal class WatchdogManagement
+    {
+        internal static WatchdogManagement Instance { get; } = new WatchdogManagement();
+
+        private CancellationTokenSource mCancel;
+
+        internal void Start()
+        {
+            mCancel = new CancellationTokenSource();
+            CancellationToken token = mCancel.Token;
+            Task.Run(() =>
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    try
+                    {
+                        bool running = Process.GetProcessesByName("WatchdogAgent").Length > 0;
+                        if (Manager.Instance?.MainForm is UI.FrmMain form && form.IsHandleCreated)
+                            form.UpdateWatchdogState(running);
+                    }
+                    catch (Exception) { }
+                    token.WaitHandle.WaitOne(1000);
+                }
+            });
+        }
+
+        internal void Stop() => mCancel?.Cancel();
+    }
+}

@@ -1,0 +1,73 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace PELRIMEX.Tests
+{
+    /// <summary>
+    /// A TCP peer (equipment or review PC): ETX-ended UTF-8 messages, as the wire protocol has them.
+    /// </summary>
+    internal sealed class Client : IDisposable
+    {
+        private readonly TcpClient mTcp;
+        private readonly BlockingCollection<string> mReceived = new BlockingCollection<string>();
+        private int mTrnxID;
+
+        internal Client(int pPort, string pLocalIP = "127.0.0.1")
+        {
+            mTcp = new TcpClient(new IPEndPoint(IPAddress.Parse(pLocalIP), 0));
+            mTcp.Connect(IPAddress.Loopback, pPort);
+            new Thread(Read) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Sends "name TRNX_ID=n body TIME=..." and returns the TRNX_ID.</summary>
+        internal string Send(string pName, string pBody = "")
+        {
+            string trnxID = Interlocked.Increment(ref mTrnxID).ToString().PadLeft(10, '0');
+            SendRaw($"{pName} TRNX_ID={trnxID} {pBody} TIME={DateTime.Now:HH:mm:ss.fff}");
+            return trnxID;
+        }
+
+        internal void SendRaw(string pText)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(pText + "\u0003");
+            mTcp.GetStream().Write(data, 0, data.Length);
+        }
+
+        /// <summary>The next received message that starts with pStart; others are skipped.</summary>
+        internal string Receive(string pStart, int pTimeout = 10000)
+        {
+            DateTime limit = DateTime.Now.AddMilliseconds(pTimeout);
+            while (mReceived.TryTake(out string message, Math.Max(0, (int)(limit - DateTime.Now).TotalMilliseconds)))
+            {
+                if (message.StartsWith(pStart))
+                    return message;
+            }
+            throw new TimeoutException($"no message starting with '{pStart}'");
+        }
+
+        private void Read()
+        {
+            var buffer = new byte[65536];
+            var pending = new List<byte>();
+            try
+            {
+                int read;
+                while ((read = mTcp.GetStream().Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    pending.AddRange(buffer.Take(read));
+                    int end;
+                    while ((end = pending.IndexOf(0x03)) >= 0)
+                    {
+                        mReceived.Add(Encoding.UTF8.GetString(pending.GetRange(0, end).ToArray()));
+                        pending.RemoveRange(0, end + 1);
+                    }
+                }
+            }
+            catch (Exception) { }
+        }
+
+        public void Dispose() => mTcp.Close();
+    }
+}

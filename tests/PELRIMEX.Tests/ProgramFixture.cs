@@ -1,0 +1,49 @@
+using PELRIMEX.Processor;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PELRIMEX.Tests
+{
+    /// <summary>
+    /// Starts the program once, as Program.Main does (Manager on its own UI thread), with the
+    /// Config.xml beside the test assembly (system type 1, the private PostgreSQL).
+    /// </summary>
+    public sealed class ProgramFixture : IDisposable
+    {
+        internal Manager Manager { get; private set; }
+        internal UI.FrmMain Form => (UI.FrmMain)Manager.MainForm;
+
+        public ProgramFixture()
+        {
+            using var shown = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                ApplicationConfiguration.Initialize();
+                Manager = new Manager();
+                Manager.MainForm.Shown += (s, e) => shown.Set();
+                Application.Run(Manager);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            Assert.True(shown.Wait(60000), "the main window did not show");
+            Assert.True(SpinWait.SpinUntil(() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
+                .Count(_l => _l.Port == 4700 || _l.Port == 4750) == 2, 10000), "the listeners did not start");
+        }
+
+        internal T OnForm<T>(Func<T> pFunc) => (T)Form.Invoke(pFunc);
+
+        internal T Control<T>(string pName) where T : Control => OnForm(() => (T)Form.Controls.Find(pName, true)[0]);
+
+        public void Dispose()
+        {
+            if (!Form.IsDisposed)
+                OnForm(() => { CmdManagement.Instance.Process("exit"); return 0; });
+        }
+    }
+
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture> { }
+}
