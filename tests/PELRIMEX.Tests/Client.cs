@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -11,7 +10,7 @@ namespace PELRIMEX.Tests
     internal sealed class Client : IDisposable
     {
         private readonly TcpClient mTcp;
-        private readonly BlockingCollection<string> mReceived = new BlockingCollection<string>();
+        private readonly List<string> mReceived = new List<string>();
         private int mTrnxID;
 
         internal Client(int pPort, string pLocalIP = "127.0.0.1")
@@ -35,16 +34,13 @@ namespace PELRIMEX.Tests
             mTcp.GetStream().Write(data, 0, data.Length);
         }
 
-        /// <summary>The next received message that starts with pStart; others are skipped.</summary>
+        /// <summary>Takes the first received message that starts with pStart, waiting for it.</summary>
         internal string Receive(string pStart, int pTimeout = 10000)
         {
-            DateTime limit = DateTime.Now.AddMilliseconds(pTimeout);
-            while (mReceived.TryTake(out string message, Math.Max(0, (int)(limit - DateTime.Now).TotalMilliseconds)))
-            {
-                if (message.StartsWith(pStart))
-                    return message;
-            }
-            throw new TimeoutException($"no message starting with '{pStart}'");
+            string message = null;
+            if (!SpinWait.SpinUntil(() => { lock (mReceived) { message = mReceived.FirstOrDefault(_m => _m.StartsWith(pStart)); return mReceived.Remove(message); } }, pTimeout))
+                throw new TimeoutException($"no message starting with '{pStart}'");
+            return message;
         }
 
         private void Read()
@@ -60,7 +56,8 @@ namespace PELRIMEX.Tests
                     int end;
                     while ((end = pending.IndexOf(0x03)) >= 0)
                     {
-                        mReceived.Add(Encoding.UTF8.GetString(pending.GetRange(0, end).ToArray()));
+                        lock (mReceived)
+                            mReceived.Add(Encoding.UTF8.GetString(pending.GetRange(0, end).ToArray()));
                         pending.RemoveRange(0, end + 1);
                     }
                 }

@@ -17,6 +17,9 @@ namespace PELRIMEX.Tests
 
         public ProgramFixture()
         {
+            // Mono lists TIME_WAIT sockets as listeners, and the program refuses a port so listed:
+            // wait out the sockets that a run just before this one left.
+            Assert.True(SpinWait.SpinUntil(() => !Listening(4700) && !Listening(4750), 90000), "ports 4700/4750 stay taken");
             using var shown = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
@@ -29,9 +32,10 @@ namespace PELRIMEX.Tests
             thread.IsBackground = true;
             thread.Start();
             Assert.True(shown.Wait(60000), "the main window did not show");
-            Assert.True(SpinWait.SpinUntil(() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
-                .Count(_l => _l.Port == 4700 || _l.Port == 4750) == 2, 10000), "the listeners did not start");
+            Assert.True(SpinWait.SpinUntil(() => Listening(4700) && Listening(4750), 10000), "the listeners did not start");
         }
+
+        private static bool Listening(int pPort) => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(_l => _l.Port == pPort);
 
         internal T OnForm<T>(Func<T> pFunc) => (T)Form.Invoke(pFunc);
 
