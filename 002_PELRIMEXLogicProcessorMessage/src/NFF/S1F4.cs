@@ -30,7 +30,6 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
             try
             {
                 pUser?.Alive();
-                pUser.CustomerValues = true;
                 pUser.CustomerValues = (int)(pUser.CustomerValues ?? 0) | 0x1;
             }
             catch (System.Data.SqlClient.SqlException lSqlExp)
