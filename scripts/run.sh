@@ -41,7 +41,9 @@ case "${1:-}" in
     database fresh
     cd "$top"
     dotnet build tests/PELRIMEX.Tests
-    xvfb-run -a dotnet test tests/PELRIMEX.Tests --no-build
+    # system type 1 and system type 2 each start the program once, so they run apart
+    xvfb-run -a dotnet test tests/PELRIMEX.Tests --no-build --filter "FullyQualifiedName!~.Type2."
+    xvfb-run -a dotnet test tests/PELRIMEX.Tests --no-build --filter "FullyQualifiedName~.Type2."
     ;;
   start)
     install

@@ -48,7 +48,7 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
 
                 if (Directory.Exists(UpdatePath))
                 {
-                    var FileList = from _f in Directory.GetFiles(UpdatePath, string.Empty, SearchOption.AllDirectories)
+                    var FileList = from _f in Directory.GetFiles(UpdatePath, "*", SearchOption.AllDirectories)
                                    select $"<File Length=\"{new FileInfo(_f).Length}\" Date=\"{File.GetLastWriteTime(_f)}\">" +
                                    $"{_f.Replace(UpdatePath, string.Empty)[1..]}</File>";
 

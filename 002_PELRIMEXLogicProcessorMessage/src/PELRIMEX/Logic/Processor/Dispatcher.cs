@@ -2,6 +2,7 @@ using PELRIMEX.Comunication.Wrap;
 using System;
 using System.Collections.Concurrent;
 using System.Data;
+using System.Linq;
 
 namespace PELRIMEX.Logic.Processor
 {
@@ -19,7 +20,8 @@ namespace PELRIMEX.Logic.Processor
 
         internal void Init()
         {
-            // filled by issue "Dispatcher mode (system type 2): cell dispatch and its messages"
+            // 사용자 전용 DB 연결은 로그인 (DBOpen) 때 엽니다.
+            mUserDB.Clear();
         }
 
         /// <summary>
@@ -72,10 +74,67 @@ namespace PELRIMEX.Logic.Processor
             return items;
         }
 
+        /// <summary>
+        /// 로그인한 사용자에게 검사할 셀 하나를 배정하여 RREQ 를 송신합니다. (System Type 2)
+        /// 사용자를 기다리는 이전 셀이 먼저이고, 없으면 사용자의 배정 규칙에 맞는 다음 셀입니다.
+        /// 배정하면 0, 배정할 셀이 없으면 ErrorCodes.NotFoundRule 을 돌려줍니다.
+        /// </summary>
         internal int DispatChingLock(Common pUser, string pMessage)
-            => throw new NotImplementedException(); // filled by issue "Dispatcher mode (system type 2): cell dispatch and its messages"
+        {
+            DOBS.Framework.DB.MSSQL.Engine db = mUserDB.TryGetValue(pUser, out var own) ? own : Engine.Instance.DBManagement;
+            lock (mLock)
+            {
+                DataTable dt = db.GetData(Queries.SelectOldWaitJudgeData(this, pUser.ID));
+                if (dt.Rows.Count <= 0)
+                {
+                    dt.Dispose();
+                    dt = db.GetData(Queries.SelectDispatching(this, pUser.ID));
+                }
+                using (dt)
+                {
+                    if (dt.Rows.Count <= 0)
+                        return ErrorCodes.NotFoundRule;
 
-        internal void DBOpen(Common pUser) => throw new NotImplementedException(); // filled by issue "Dispatcher mode (system type 2): cell dispatch and its messages"
+                    DataRow cell = dt.Rows[0];
+                    string path = cell["pathnname"].ToString();
+                    var cluster = Engine.Instance.DFS_FTP_Info?.FirstOrDefault(_c => path.Contains(_c.Key)).Value;
+                    string ftpPath = cluster?.Path == null ? string.Empty : $"{cluster.Value.Path}:{cluster.Value.Count}";
+                    using (var query = Queries.UpdateCurProduct(this, cell["uuid"].ToString(), ftpPath, "W", pUser.ID))
+                        db.Execute(query.Query, 3, query.Paramenters);
+
+                    pUser.isWorking = true;
+                    pUser.Request("RREQ", string.Join(" ", new[] { "J_FILE_NAME", "IMG_CREATE_TIME", "CELL_ID", "UUID", "EQP_ID", "INSP_EQP_ID", "INSP_EQP_NM", "LOT_ID", "VISION_TYPE", "FLAG" }
+                        .Select(_c => $"{_c}={Value(cell[_c.ToLower()].ToString())}")) + $" IMG_FILE={Value(ftpPath + path)}", Engine.Instance.S9F9_TimeoutInterval);
+                    return 0;
+                }
+            }
+        }
+
+        /// <summary>빈칸이 있는 값은 [ ] 로 감쌉니다.</summary>
+        private static string Value(string pValue) => pValue.Contains(" ") ? $"[{pValue}]" : pValue;
+
+        /// <summary>
+        /// 로그인한 사용자 전용 DB 연결을 엽니다. (SKIP.Processing2 와 같은 방법)
+        /// </summary>
+        internal void DBOpen(Common pUser)
+        {
+            var main = Engine.Instance.DBManagement;
+            var db = new DOBS.Framework.DB.MSSQL.Engine { Address = main.Address, Address1 = main.Address1, Address2 = main.Address2, UserID = main.UserID, Password = main.Password, DBName = main.DBName };
+            for (int count = 3; !db.IsOpen && count > 0; count--)
+            {
+                try
+                {
+                    db.Open(3000);
+                }
+                catch (Exception ex)
+                {
+                    Engine.Instance.Logger.ERROR(ex);
+                    db.Address = db.Address == main.Address1 ? main.Address2 : main.Address1;
+                }
+            }
+            if (db.IsOpen)
+                mUserDB.AddOrUpdate(pUser, db, (_u, _old) => { _old.Close(); return db; });
+        }
 
         /// <summary>
         /// 사용자 전용 DB 연결을 닫습니다. 연결이 없으면 아무 것도 하지 않습니다.
@@ -86,7 +145,14 @@ namespace PELRIMEX.Logic.Processor
                 db.Close();
         }
 
+        /// <summary>
+        /// 배정을 취소하여 셀을 다시 배정 대기 상태로 돌립니다. 사용자가 주어지면 사용자도 작업 없음이 됩니다.
+        /// </summary>
         internal int RestoreState(Common pUser, string pFileName, string pCreateTime, string pCellID, string pUUID)
-            => throw new NotImplementedException(); // filled by issue "Dispatcher mode (system type 2): cell dispatch and its messages"
+        {
+            if (pUser != null)
+                pUser.isWorking = false;
+            return Engine.Instance.DBManagement.Execute(Queries.UpdateCurProductStateNull(this, pFileName, pCreateTime, pCellID, pUUID), 3);
+        }
     }
 }
