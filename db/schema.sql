@@ -335,7 +335,8 @@ create table tb_hist_product (
 create table tb_del_reserve_cur_product (
     j_file_name     varchar,
     insp_eqp_id     varchar,
-    flag            varchar
+    flag            varchar,
+    cr_time         timestamp                   -- reported to SPC+; its current rows go DEL_CUR_PRODUCT_INFO minutes later
 );
 
 -- Groups skipped by a user (SKIP); is_rpt_spc 'N' until reported to SPC+.
@@ -393,7 +394,9 @@ create table tb_reason_bridge (
 -- Seed rows
 -- ---------------------------------------------------------------------------------------------
 insert into tb_enviroment(code1, code2, value_i, value_s, comment)
-values ('SERVER', 'LOG_LEVEL', 1, '', 'server log level');
+values ('SERVER', 'LOG_LEVEL', 1, '', 'server log level'),
+       ('WEB_SOCKET', 'SPC', 3, 'ws://127.0.0.1:8084/ROS_send', 'SPC+ server (stubs/SpcServer) and tries'),
+       ('DEL_CUR_PRODUCT_INFO', 'MINUTE', 10, '', 'minutes from the SPC+ report to the removal of the current rows');
 
 -- ---------------------------------------------------------------------------------------------
 -- Helpers for the rewritten T-SQL

@@ -10,7 +10,7 @@ export MONO_IOMAP=all
 
 install() {
   local missing=""
-  for p in mono-complete xvfb xauth fonts-nanum postgresql-15 python3-pyftpdlib; do
+  for p in mono-complete xvfb xauth fonts-nanum postgresql-15 python3-pyftpdlib python3-websockets; do
     dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
   done
   if [ -n "$missing" ]; then
@@ -52,6 +52,9 @@ case "${1:-}" in
     dotnet build 001_PELRIMEX
     bin="$top/001_PELRIMEX/bin/Debug/net48"
     sed -i "s#<SystemType>.*</SystemType>#<SystemType>${2:-1}</SystemType>#" "$bin/Config.xml"
+    if [ "${2:-1}" = 2 ] && ! ss -ltn | grep -q ':8084 '; then
+      setsid /usr/bin/python3 "$top/stubs/SpcServer/spc_server.py" 8084 /tmp/pelrimex-spc >/tmp/pelrimex-spc.log 2>&1 &
+    fi
     cd "$bin"
     if [ -n "${DISPLAY:-}" ]; then exec mono PELRIMEX.exe; else exec xvfb-run -a mono PELRIMEX.exe; fi
     ;;

@@ -257,6 +257,20 @@ namespace PELRIMEX
             return !pSource.IsCancellationRequested;
         }
         /// <summary>
+        /// pFolder 안의 날짜 (yyyyMMdd) 이름 폴더 중 pDays 일보다 오래된 것을 지웁니다. (백업 보관)
+        /// </summary>
+        public static void DeleteOldFolders(string pFolder, long pDays)
+        {
+            if (!System.IO.Directory.Exists(pFolder))
+                return;
+            foreach (string folder in System.IO.Directory.GetDirectories(pFolder))
+            {
+                if (DateTime.TryParseExact(System.IO.Path.GetFileName(folder), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime day)
+                    && day < DateTime.Today.AddDays(-pDays))
+                    System.IO.Directory.Delete(folder, true);
+            }
+        }
+        /// <summary>
         /// Base64 (UTF-8) 로 전달된 값을 원래 문자열로 되돌립니다. (USER_PW)
         /// </summary>
         public static string Decrypt(string pValue)

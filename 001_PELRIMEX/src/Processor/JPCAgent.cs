@@ -24,7 +24,7 @@ namespace PELRIMEX.Processor
             pUser.Type = Type;
             Users.TryAdd(pUser.IP, pUser);
             pUser.Name = DBManagement.Instance.GetValue(Queries.ReviewPCName, 0, pUser.IP);
-            (Manager.Instance?.MainForm as UI.FrmMain)?.UpdateJPCState(Config.SystemType == 1 ? pUser.Name : pUser.EqpList, pUser.IP, pUser.ID, false);
+            LogicManagement.Form?.UpdateJPCState(Config.SystemType == 1 ? pUser.Name : pUser.EqpList, pUser.IP, pUser.ID, false);
             LogManagement.Instance.INFO($"[{Type}][{pUser.IP}:{pUser.Port}] {pUser.Name} 연결");
             return true;
         }
@@ -41,7 +41,7 @@ namespace PELRIMEX.Processor
         {
             base.User_OnDisConnected(pUser);
             if (((ICollection<KeyValuePair<string, Common>>)Users).Remove(new KeyValuePair<string, Common>(pUser.IP, pUser)))
-                (Manager.Instance?.MainForm as UI.FrmMain)?.RemoveJPC(pUser.IP);
+                LogicManagement.Form?.RemoveJPC(pUser.IP);
             Logic.Engine.Instance?.DisConnected(pUser);
             LogManagement.Instance.INFO($"[{Type}][{pUser.IP}:{pUser.Port}] {pUser.Name} 연결 해제 {pUser.Cause}");
         }

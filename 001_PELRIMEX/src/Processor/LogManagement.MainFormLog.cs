@@ -12,8 +12,7 @@ namespace PELRIMEX.Processor
         {
             try
             {
-                if (Manager.Instance?.MainForm is UI.FrmMain form && !form.IsDisposed)
-                    form.AddLog(pLog, pLevel == DOBS.Framework.Loggers.eLevel.ERROR ? Color.Red : (Color?)null);
+                LogicManagement.Form?.AddLog(pLog, pLevel == DOBS.Framework.Loggers.eLevel.ERROR ? Color.Red : (Color?)null);
             }
             catch (Exception) { }
         }

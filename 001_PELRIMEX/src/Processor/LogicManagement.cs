@@ -55,6 +55,9 @@ namespace PELRIMEX.Processor
             mEngine = null;
         }
 
-        private static UI.FrmMain Form => Manager.Instance?.MainForm as UI.FrmMain;
+        /// <summary>
+        /// 메인 화면. 종료 중에는 null: 종료 처리 (UI 쓰레드) 가 기다리는 작업이 화면을 Invoke 하면 서로 기다리게 됩니다.
+        /// </summary>
+        internal static UI.FrmMain Form => Manager.Instance?.IsExit == false ? Manager.Instance.MainForm as UI.FrmMain : null;
     }
 }

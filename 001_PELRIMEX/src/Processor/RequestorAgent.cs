@@ -38,7 +38,7 @@ namespace PELRIMEX.Processor
             base.User_OnDisConnected(pUser);
             ((ICollection<KeyValuePair<string, Common>>)Users).Remove(new KeyValuePair<string, Common>(pUser.ID, pUser));
             Logic.Engine.Instance?.DisConnected(pUser);
-            (Manager.Instance?.MainForm as UI.FrmMain)?.RemoveEQP(pUser.IP, pUser.ID);
+            LogicManagement.Form?.RemoveEQP(pUser.IP, pUser.ID);
             LogManagement.Instance.INFO($"[{Type}][{pUser.IP}:{pUser.Port}] {pUser.ID} 연결 해제 {pUser.Cause}");
         }
     }

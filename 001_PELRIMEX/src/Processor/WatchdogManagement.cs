@@ -25,8 +25,8 @@ namespace PELRIMEX.Processor
                     try
                     {
                         bool running = Process.GetProcessesByName("WatchdogAgent").Length > 0;
-                        if (Manager.Instance?.MainForm is UI.FrmMain form && form.IsHandleCreated)
-                            form.UpdateWatchdogState(running);
+                        if (LogicManagement.Form?.IsHandleCreated == true)
+                            LogicManagement.Form.UpdateWatchdogState(running);
                     }
                     catch (Exception) { }
                     token.WaitHandle.WaitOne(1000);

@@ -93,13 +93,13 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
                     {
                         if (CultureInfo.CurrentCulture.Name.ToLower() == "ko-kr")
                         {
-                            pUser.Response($"SKIP_R " +
+                            pUser.Response($"HOLD_R " +
                                            $"{pMessage[5..TIME]} " +
-                                           $"RTN_CD=1 ERR_DESC=[SPC+로 보고 완료하여 SKIP 설정을 할 수 없습니다.]");
+                                           $"RTN_CD=1 ERR_DESC=[SPC+로 보고 완료하여 보류 설정을 할 수 없습니다.]");
                         }
                         else
                         {
-                            pUser.Response($"SKIP_R " +
+                            pUser.Response($"HOLD_R " +
                                            $"{pMessage[5..TIME]} " +
                                            $"RTN_CD=1 ERR_DESC=[Report completed at SPC+. HOLD cannot be set.]");
                         }

@@ -48,7 +48,8 @@ namespace PELRIMEX.Tests.Type2
             Logic.Engine.Instance.SetDavinciCycle("MS", 200);
             Logic.Engine.Instance.SetBackupDay("DAVINCI", 30);
 
-            Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select count(*) from tb_davinci_hist") == "3", 10000));
+            Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select count(*) from tb_davinci_hist") == "3" && Directory.GetFiles(mShare).Length == 1
+                && !Directory.Exists(Path.Combine(mShare, "Backup", "20000101")), 10000));
             Assert.Equal("3", DB.GetValue($"select count(*) from tb_cur_product where j_file_name = '{three}'"));
             Assert.Equal("5", DB.GetValue($"select count(*) from tb_cur_product where j_file_name = '{five}' and \"order\" = 2 and score < 0 and insert_time is not null"));
             Assert.Equal("5 5 OK", DB.GetValue($"select concat_ws(' ', rcv_img_cnt, img_cnt, result) from tb_davinci_hist where j_file_name = '{five}'"));
@@ -58,7 +59,6 @@ namespace PELRIMEX.Tests.Type2
             string backup = Path.Combine(mShare, "Backup", DateTime.Now.ToString("yyyyMMdd"));
             Assert.True(File.Exists(Path.Combine(backup, three)) && File.Exists(Path.Combine(backup, broken)) && File.Exists(Path.Combine(backup, "success_" + Path.ChangeExtension(five, ".txt"))));
             Assert.Equal(new[] { "20230315_A1AFOL027_INSP-W_1_1_1.json" }, Directory.GetFiles(mShare).Select(Path.GetFileName));
-            Assert.False(Directory.Exists(Path.Combine(mShare, "Backup", "20000101")));
 
             using var client = new Client(4750, "127.0.0.79");
             client.Send("LOGN", $"USER_ID=V1 EQP_LIST={five}:INSP-5:DLNG");

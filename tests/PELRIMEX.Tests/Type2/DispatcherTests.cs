@@ -23,6 +23,7 @@ namespace PELRIMEX.Tests.Type2
             Cell("0000", "DLNG");
             Cell("0002", "OTHER");
             Logic.Engine.Instance.ReloadInfo();
+            Logic.Processor.SPCManagement.Instance.Address = "ws://127.0.0.1:1/";   // no report completes a group here
         }
 
         private static DBManagement DB => DBManagement.Instance;

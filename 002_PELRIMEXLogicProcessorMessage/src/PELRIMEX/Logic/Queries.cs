@@ -121,6 +121,31 @@ namespace PELRIMEX.Logic
 			return text + $"values(SYSDATETIME(), {type}, '{insp_eqp_id}', {img_cnt}, '{file_name}', '{rtn_cd}', '{(err_msg.Length > 1000 ? err_msg.Substring(0, 999) : err_msg)}') ";
 		}
 
+		internal static string SelectCompleteGroup(this SPCManagement msg)
+		{
+			return " select c.j_file_name, c.insp_eqp_id, c.flag, count(*) cnt \r\n" + "   from tb_cur_product c \r\n" + "  where c.j_file_name is not null and c.insp_eqp_id is not null and c.flag is not null \r\n" + "    and not exists ( select 1 from tb_del_reserve_cur_product d \r\n" + "                      where d.j_file_name = c.j_file_name and d.insp_eqp_id = c.insp_eqp_id and d.flag = c.flag ) \r\n" + "  group by c.j_file_name, c.insp_eqp_id, c.flag \r\n" + " having sum(case when c.insp_state in ('E', 'K') then 0 else 1 end) = 0 \r\n" + "     or exists ( select 1 from tb_skip_data s \r\n" + "                  where s.j_file_name = c.j_file_name and s.insp_eqp_id = c.insp_eqp_id and s.flag = c.flag and s.is_rpt_spc = 'N' ) ";
+		}
+
+		internal static string SelectGroupCells(this SPCManagement msg)
+		{
+			return "select * from tb_cur_product where j_file_name = @j_file_name and insp_eqp_id = @insp_eqp_id and flag = @flag order by img_create_time";
+		}
+
+		internal static string InsertDelReserve(this SPCManagement msg)
+		{
+			return "insert into tb_del_reserve_cur_product(j_file_name, insp_eqp_id, flag, cr_time) values(@j_file_name, @insp_eqp_id, @flag, SYSDATETIME())";
+		}
+
+		internal static string UpdateSkipReported(this SPCManagement msg)
+		{
+			return "update tb_skip_data set is_rpt_spc = 'Y' where j_file_name = @j_file_name and insp_eqp_id = @insp_eqp_id and flag = @flag";
+		}
+
+		internal static string DeleteReservedCurProduct(this SPCManagement msg)
+		{
+			return " delete from tb_cur_product \r\n" + "  where exists ( select 1 from tb_del_reserve_cur_product d \r\n" + "                  where d.j_file_name = tb_cur_product.j_file_name and d.insp_eqp_id = tb_cur_product.insp_eqp_id \r\n" + "                    and d.flag = tb_cur_product.flag and d.cr_time <= dateadd(minute, @minutes, SYSDATETIME()) ) ";
+		}
+
 		internal static string UpdateUser(this LOGF msg, string user_id)
 		{
 			return " update tb_user \r\n" + "             set state = 'N', \r\n" + "             logout_time = SYSDATETIME() \r\n" + $"      where user_id = '{user_id}' \r\n";

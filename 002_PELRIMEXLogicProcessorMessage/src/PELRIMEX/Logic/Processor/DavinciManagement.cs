@@ -39,7 +39,7 @@ namespace PELRIMEX.Logic.Processor
                         {
                             foreach (string marker in Directory.GetFiles(ShareFolder, "success_*.txt"))
                                 Import(marker);
-                            DeleteBackup();
+                            ExternalMethods.DeleteOldFolders(Path.Combine(ShareFolder, "Backup"), BackupDay);
                         }
                     }
                     catch (Exception ex)
@@ -110,20 +110,6 @@ namespace PELRIMEX.Logic.Processor
                 if (File.Exists(target))
                     File.Delete(target);
                 File.Move(moving, target);
-            }
-        }
-
-        /// <summary>BackupDay 일보다 오래된 날짜별 백업 폴더를 지웁니다.</summary>
-        private void DeleteBackup()
-        {
-            string backup = Path.Combine(ShareFolder, "Backup");
-            if (!Directory.Exists(backup))
-                return;
-            foreach (string folder in Directory.GetDirectories(backup))
-            {
-                if (DateTime.TryParseExact(Path.GetFileName(folder), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day)
-                    && day < DateTime.Today.AddDays(-BackupDay))
-                    Directory.Delete(folder, true);
             }
         }
     }
