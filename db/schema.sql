@@ -654,48 +654,13 @@ $$;
 -- tb_dispatch_rule rows (in a rule, a null, '' or '*' part matches anything), taking the rules
 -- in sort_idx order and, within a rule, the oldest cell first (img_create_time, rank, seq, uuid).
 -- Groups reserved for deletion (tb_del_reserve_cur_product) are not handed out. At most one row;
--- changes nothing (the caller marks the cell, under its own lock).
+-- changes nothing (the caller marks the cell, under its own lock). Both return whole cell rows.
 create function getworkcell2(p_user_id varchar)
-returns table (
-    j_file_name             varchar,
-    img_create_time         varchar,
-    cell_id                 varchar,
-    uuid                    varchar,
-    eqp_id                  varchar,
-    insp_eqp_id             varchar,
-    insp_eqp_nm             varchar,
-    lot_id                  varchar,
-    vision_type             varchar,
-    pathnname               varchar,
-    folderpath              varchar,
-    filename                varchar,
-    flag                    varchar,
-    score                   double precision,
-    rank                    integer,
-    seq                     integer,
-    defect_camera_location  varchar,
-    defect_camara_number    integer,
-    defect_screen_number    integer,
-    image_judge             varchar,
-    cell_final_judge        varchar,
-    bbox                    varchar,
-    ftp_path                varchar,
-    insp_state              varchar,
-    insp_user               varchar,
-    insp_start              timestamp
-)
+returns setof tb_cur_product
 language sql
 stable
 as $$
-    select c.j_file_name, c.img_create_time, c.cell_id, c.uuid, c.eqp_id, c.insp_eqp_id,
-           coalesce((select e.insp_eqp_nm
-                       from tb_insp_eqp_list e
-                      where e.insp_eqp_id = c.insp_eqp_id
-                        and e.insp_eqp_nm is not null
-                      limit 1), c.insp_eqp_nm),
-           c.lot_id, c.vision_type, c.pathnname, c.folderpath, c.filename, c.flag, c.score, c.rank, c.seq,
-           c.defect_camera_location, c.defect_camara_number, c.defect_screen_number, c.image_judge,
-           c.cell_final_judge, c.bbox, c.ftp_path, c.insp_state, c.insp_user, c.insp_start
+    select c.*
       from tb_dispatch_rule r
       join tb_cur_product c
         on (coalesce(r.j_file_name, '') in ('', '*') or c.j_file_name = r.j_file_name)
@@ -714,48 +679,13 @@ as $$
 $$;
 
 -- getOldWaitCell(user_id): cells still assigned to this user and not finished (insp_state 'W'
--- or 'R' with insp_user = user_id), same columns as getWorkCell2, oldest first.
+-- or 'R' with insp_user = user_id), oldest first.
 create function getoldwaitcell(p_user_id varchar)
-returns table (
-    j_file_name             varchar,
-    img_create_time         varchar,
-    cell_id                 varchar,
-    uuid                    varchar,
-    eqp_id                  varchar,
-    insp_eqp_id             varchar,
-    insp_eqp_nm             varchar,
-    lot_id                  varchar,
-    vision_type             varchar,
-    pathnname               varchar,
-    folderpath              varchar,
-    filename                varchar,
-    flag                    varchar,
-    score                   double precision,
-    rank                    integer,
-    seq                     integer,
-    defect_camera_location  varchar,
-    defect_camara_number    integer,
-    defect_screen_number    integer,
-    image_judge             varchar,
-    cell_final_judge        varchar,
-    bbox                    varchar,
-    ftp_path                varchar,
-    insp_state              varchar,
-    insp_user               varchar,
-    insp_start              timestamp
-)
+returns setof tb_cur_product
 language sql
 stable
 as $$
-    select c.j_file_name, c.img_create_time, c.cell_id, c.uuid, c.eqp_id, c.insp_eqp_id,
-           coalesce((select e.insp_eqp_nm
-                       from tb_insp_eqp_list e
-                      where e.insp_eqp_id = c.insp_eqp_id
-                        and e.insp_eqp_nm is not null
-                      limit 1), c.insp_eqp_nm),
-           c.lot_id, c.vision_type, c.pathnname, c.folderpath, c.filename, c.flag, c.score, c.rank, c.seq,
-           c.defect_camera_location, c.defect_camara_number, c.defect_screen_number, c.image_judge,
-           c.cell_final_judge, c.bbox, c.ftp_path, c.insp_state, c.insp_user, c.insp_start
+    select c.*
       from tb_cur_product c
      where c.insp_user = p_user_id
        and c.insp_state in ('W', 'R')

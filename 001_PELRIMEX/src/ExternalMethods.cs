@@ -257,6 +257,23 @@ namespace PELRIMEX
             return !pSource.IsCancellationRequested;
         }
         /// <summary>
+        /// pWork 를 끝날 때마다 pCycle() ms 쉬며 반복하는 백그라운드 작업을 시작합니다. 돌려준 원본을 취소하면 멈춥니다.
+        /// </summary>
+        public static System.Threading.CancellationTokenSource Repeat(Action<System.Threading.CancellationToken> pWork, Func<long> pCycle)
+        {
+            var cancel = new System.Threading.CancellationTokenSource();
+            var token = cancel.Token;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    pWork(token);
+                    token.WaitHandle.WaitOne((int)Math.Max(1, pCycle()));
+                }
+            });
+            return cancel;
+        }
+        /// <summary>
         /// pFolder 안의 날짜 (yyyyMMdd) 이름 폴더 중 pDays 일보다 오래된 것을 지웁니다. (백업 보관)
         /// </summary>
         public static void DeleteOldFolders(string pFolder, long pDays)

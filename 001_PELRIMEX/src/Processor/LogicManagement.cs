@@ -49,8 +49,12 @@ namespace PELRIMEX.Processor
             if (mEngine == null)
                 return;
             mEngine.Stop();
+            // 종료 처리는 UI 쓰레드에서 실행되므로, 기다리는 동안 작업이 화면을 Invoke 할 수 있게 메세지를 처리합니다.
             while (!mEngine.IsComplete)
+            {
+                System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(10);
+            }
             mEngine.Dispose();
             mEngine = null;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace PELRIMEX.Processor
 {
@@ -14,25 +13,16 @@ namespace PELRIMEX.Processor
 
         private CancellationTokenSource mCancel;
 
-        internal void Start()
+        internal void Start() => mCancel = ExternalMethods.Repeat(_token =>
         {
-            mCancel = new CancellationTokenSource();
-            CancellationToken token = mCancel.Token;
-            Task.Run(() =>
+            try
             {
-                while (!token.IsCancellationRequested)
-                {
-                    try
-                    {
-                        bool running = Process.GetProcessesByName("WatchdogAgent").Length > 0;
-                        if (LogicManagement.Form?.IsHandleCreated == true)
-                            LogicManagement.Form.UpdateWatchdogState(running);
-                    }
-                    catch (Exception) { }
-                    token.WaitHandle.WaitOne(1000);
-                }
-            });
-        }
+                bool running = Process.GetProcessesByName("WatchdogAgent").Length > 0;
+                if (LogicManagement.Form?.IsHandleCreated == true)
+                    LogicManagement.Form.UpdateWatchdogState(running);
+            }
+            catch (Exception) { }
+        }, () => 1000);
 
         internal void Stop() => mCancel?.Cancel();
     }

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Data;
 using System.Net;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace PELRIMEX.Logic
 {
@@ -27,12 +26,7 @@ namespace PELRIMEX.Logic
         private CancellationTokenSource mCancel;
         private int mLoading = 1;
 
-        internal void Start()
-        {
-            mCancel = new CancellationTokenSource();
-            CancellationToken token = mCancel.Token;
-            Task.Run(() => Work(token));
-        }
+        internal void Start() => mCancel = ExternalMethods.Repeat(Work, () => 1000);
 
         internal void Stop() => mCancel?.Cancel();
 
@@ -49,26 +43,22 @@ namespace PELRIMEX.Logic
 
         private void Work(CancellationToken pToken)
         {
-            while (!pToken.IsCancellationRequested)
+            try
             {
-                try
+                if (Interlocked.Exchange(ref mLoading, 0) == 1)
+                    Load();
+                foreach (var item in mStates)
                 {
-                    if (Interlocked.Exchange(ref mLoading, 0) == 1)
-                        Load();
-                    foreach (var item in mStates)
-                    {
-                        if (pToken.IsCancellationRequested)
-                            break;
-                        bool state = Check(item.Value.Path);
-                        if (mStates.TryUpdate(item.Key, (item.Value.Path, state), item.Value) && item.Value.State != state)
-                            OnChangeFTPState?.Invoke(item.Key, item.Value.Path, state);
-                    }
+                    if (pToken.IsCancellationRequested)
+                        break;
+                    bool state = Check(item.Value.Path);
+                    if (mStates.TryUpdate(item.Key, (item.Value.Path, state), item.Value) && item.Value.State != state)
+                        OnChangeFTPState?.Invoke(item.Key, item.Value.Path, state);
                 }
-                catch (Exception ex)
-                {
-                    Engine.Instance?.Logger?.ERROR($"FTP 확인 실패 - {ex.Message}");
-                }
-                pToken.WaitHandle.WaitOne(1000);
+            }
+            catch (Exception ex)
+            {
+                Engine.Instance?.Logger?.ERROR($"FTP 확인 실패 - {ex.Message}");
             }
         }
 

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace PELRIMEX.Logic.Processor
 {
@@ -25,31 +24,22 @@ namespace PELRIMEX.Logic.Processor
 
         private CancellationTokenSource mCancel;
 
-        internal void Start()
+        internal void Start() => mCancel = ExternalMethods.Repeat(_token =>
         {
-            mCancel = new CancellationTokenSource();
-            CancellationToken token = mCancel.Token;
-            Task.Run(() =>
+            try
             {
-                while (!token.IsCancellationRequested)
+                if (Directory.Exists(ShareFolder))
                 {
-                    try
-                    {
-                        if (Directory.Exists(ShareFolder))
-                        {
-                            foreach (string marker in Directory.GetFiles(ShareFolder, "success_*.txt"))
-                                Import(marker);
-                            ExternalMethods.DeleteOldFolders(Path.Combine(ShareFolder, "Backup"), BackupDay);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Engine.Instance?.Logger?.ERROR($"Davinci 파일 확인 실패 - {ex.Message}");
-                    }
-                    token.WaitHandle.WaitOne((int)Math.Max(CheckCycle, 1));
+                    foreach (string marker in Directory.GetFiles(ShareFolder, "success_*.txt"))
+                        Import(marker);
+                    ExternalMethods.DeleteOldFolders(Path.Combine(ShareFolder, "Backup"), BackupDay);
                 }
-            });
-        }
+            }
+            catch (Exception ex)
+            {
+                Engine.Instance?.Logger?.ERROR($"Davinci 파일 확인 실패 - {ex.Message}");
+            }
+        }, () => CheckCycle);
 
         internal void Stop() => mCancel?.Cancel();
 

@@ -8,7 +8,6 @@ using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace PELRIMEX.Logic.Processor
 {
@@ -31,28 +30,19 @@ namespace PELRIMEX.Logic.Processor
         private readonly string mBackupFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SPC");
         private CancellationTokenSource mCancel;
 
-        internal void Start()
+        internal void Start() => mCancel = ExternalMethods.Repeat(_token =>
         {
-            mCancel = new CancellationTokenSource();
-            CancellationToken token = mCancel.Token;
-            Task.Run(() =>
+            try
             {
-                while (!token.IsCancellationRequested)
-                {
-                    try
-                    {
-                        ReportCompleteGroups();
-                        Engine.Instance.DBManagement.Execute(Queries.DeleteReservedCurProduct(this), 3, -DelCurProductTime);
-                        ExternalMethods.DeleteOldFolders(mBackupFolder, BackupDay);
-                    }
-                    catch (Exception ex)
-                    {
-                        Engine.Instance?.Logger?.ERROR($"SPC+ 보고 확인 실패 - {ex.Message}");
-                    }
-                    token.WaitHandle.WaitOne(1000);
-                }
-            });
-        }
+                ReportCompleteGroups();
+                Engine.Instance.DBManagement.Execute(Queries.DeleteReservedCurProduct(this), 3, -DelCurProductTime);
+                ExternalMethods.DeleteOldFolders(mBackupFolder, BackupDay);
+            }
+            catch (Exception ex)
+            {
+                Engine.Instance?.Logger?.ERROR($"SPC+ 보고 확인 실패 - {ex.Message}");
+            }
+        }, () => 1000);
 
         internal void Stop() => mCancel?.Cancel();
 
