@@ -19,7 +19,8 @@ namespace PELRIMEX.Tests.Type2
                 Directory.Delete(mReceived, true);
             string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/SpcServer/spc_server.py");
             mServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{script} 8094 {mReceived}") { UseShellExecute = false });
-            Assert.True(SpinWait.SpinUntil(() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(_l => _l.Port == 8094), 10000));
+            // Mono also lists TIME_WAIT sockets as listeners: wait until the server takes a connection.
+            Assert.True(SpinWait.SpinUntil(() => Accepts(8094), 10000));
             SPCManagement.Instance.Address = "ws://127.0.0.1:8094/ROS_send";
             SPCManagement.Instance.RetryCount = 2;
             SPCManagement.Instance.DelCurProductTime = 60;
@@ -27,7 +28,24 @@ namespace PELRIMEX.Tests.Type2
             DB.Execute("insert into tb_user(user_id, password, \"group\") values('S1', 'pw', 1)");
         }
 
-        public void Dispose() => mServer.Kill();
+        public void Dispose()
+        {
+            mServer.Kill();
+            mServer.WaitForExit();
+        }
+
+        private static bool Accepts(int pPort)
+        {
+            try
+            {
+                using var probe = new System.Net.Sockets.TcpClient("127.0.0.1", pPort);
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return false;
+            }
+        }
 
         private static DBManagement DB => DBManagement.Instance;
 
