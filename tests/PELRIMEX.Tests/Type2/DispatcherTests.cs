@@ -59,13 +59,13 @@ namespace PELRIMEX.Tests.Type2
             client.SendRaw($"RREQ_R TRNX_ID={rreq.Parsing("TRNX_ID")} ACCEPT=Y {Body(rreq)} TIME=12:00:00.000");
             Assert.True(SpinWait.SpinUntil(() => State("U0000") == "R", 3000));
             client.Receive($"REND_R RTN_CD=0 TRNX_ID={client.Send("REND", Body(rreq) + " PRODUCT_JDG=OK NG_CD=N1 INSP_CAUSE=[a cause]")}");
-            Assert.Equal("E", State("U0000"));
+            Assert.True(SpinWait.SpinUntil(() => State("U0000") == "E", 3000));
             Assert.Equal("OK D1 127.0.0.1:2121 a cause", DB.GetValue("select concat_ws(' ', insp_judge, insp_user, ftp_path, insp_ng_cause) from tb_hist_product where uuid = 'U0000'"));
 
             string next = client.Receive("RREQ");
             Assert.Contains("UUID=U0001", next);
             client.Receive($"REND_R RTN_CD=0 TRNX_ID={client.Send("REND", Body(next) + " PRODUCT_JDG=NG IS_HOLD=1")}");
-            Assert.Equal("E", State("U0001"));
+            Assert.True(SpinWait.SpinUntil(() => State("U0001") == "E", 3000));
             Assert.Equal("null", State("U0002"));
             Assert.Throws<TimeoutException>(() => client.Receive("RREQ", 1000));
         }
