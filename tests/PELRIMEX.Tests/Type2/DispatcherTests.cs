@@ -15,6 +15,8 @@ namespace PELRIMEX.Tests.Type2
         public DispatcherTests(DispatcherFixture pProgram)
         {
             mProgram = pProgram;
+            // The program drops a closed review PC a moment later, and refuses a log-on of its user until then.
+            Assert.True(SpinWait.SpinUntil(() => Logic.Engine.Instance.JPCUsers.IsEmpty, 5000));
             DB.Execute("delete from tb_user; delete from tb_cur_product; delete from tb_hist_product; delete from tb_dispatch_rule; delete from tb_skip_data; delete from tb_authority_key; delete from tb_reason; delete from tb_reason_bridge");
             DB.Execute("delete from tb_enviroment where code1 in ('FTP', 'UPDATE')");
             DB.Execute("insert into tb_enviroment(code1, code2, value_s, value_i) values('FTP', 'DFS_CLU01', '127.0.0.1', 2121)");

@@ -22,6 +22,8 @@ namespace PELRIMEX.Tests.Type2
             // Mono also lists TIME_WAIT sockets as listeners: wait until the server takes a connection.
             Assert.True(SpinWait.SpinUntil(() => Accepts(8094), 10000));
             SPCManagement.Instance.Address = "ws://127.0.0.1:8094/ROS_send";
+            // The program drops a closed review PC a moment later, and refuses a log-on of its user until then.
+            Assert.True(SpinWait.SpinUntil(() => Logic.Engine.Instance.JPCUsers.IsEmpty, 5000));
             SPCManagement.Instance.RetryCount = 2;
             SPCManagement.Instance.DelCurProductTime = 60;
             DB.Execute("delete from tb_user; delete from tb_cur_product; delete from tb_spc_hist; delete from tb_skip_data; delete from tb_del_reserve_cur_product; delete from tb_dispatch_rule");
