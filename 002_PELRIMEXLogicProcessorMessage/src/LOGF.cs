@@ -45,12 +45,12 @@ namespace PELRIMEX.Logic.Processor.Message
             catch (System.Data.SqlClient.SqlException e)
             {
                 Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] SqlException - {e.Message}");
-                pUser.Response("LOGF_R " + pMessage.Substring(5, timeIndex - 5) + $" RTN_CD=0 ERR_DESC=[{e.Message}]");
+                pUser.Response("LOGF_R " + pMessage.Substring(5, timeIndex - 5) + $" RTN_CD=2 ERR_DESC=[{e.Message}]");
             }
             catch (Exception e)
             {
                 Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] {e.Message}");
-                pUser.Response("LOGF_R " + pMessage.Substring(5, timeIndex - 5) + $" RTN_CD=0 ERR_DESC=[{e.Message}]");
+                pUser.Response("LOGF_R " + pMessage.Substring(5, timeIndex - 5) + $" RTN_CD=3 ERR_DESC=[{e.Message}]");
             }
         }
     }

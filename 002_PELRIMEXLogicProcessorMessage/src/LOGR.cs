@@ -49,12 +49,12 @@ namespace PELRIMEX.Logic.Processor.Message
             catch (System.Data.SqlClient.SqlException ex)
             {
                 Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] SqlException - {ex.Message}");
-                pUser.Response($"LOGR_R {pMessage.Substring(5, index - 5)} RTN_CD=0 ERR_DESC=[{ex.Message}]");
+                pUser.Response($"LOGR_R {pMessage.Substring(5, index - 5)} RTN_CD=2 ERR_DESC=[{ex.Message}]");
             }
             catch (Exception ex)
             {
                 Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] {ex.Message}");
-                pUser.Response($"LOGR_R {pMessage.Substring(5, index - 5)} RTN_CD=0 ERR_DESC=[{ex.Message}]");
+                pUser.Response($"LOGR_R {pMessage.Substring(5, index - 5)} RTN_CD=3 ERR_DESC=[{ex.Message}]");
             }
         }
     }

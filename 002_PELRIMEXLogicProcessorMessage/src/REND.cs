@@ -91,10 +91,12 @@ namespace PELRIMEX.Logic.Processor.Message
                 catch (System.Data.SqlClient.SqlException ex)
                 {
                     Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] '{productID}' SqlException - {ex.Message}");
+                    pUser.Response("REND_R RTN_CD=2 " + pMessage.Substring(5, pMessage.IndexOf(" TIME=") - 5) + $" ERR_DESC=[{ex.Message}]");
                 }
                 catch (Exception ex)
                 {
                     Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] '{productID}' - {ex.Message}");
+                    pUser.Response("REND_R RTN_CD=3 " + pMessage.Substring(5, pMessage.IndexOf(" TIME=") - 5) + $" ERR_DESC=[{ex.Message}]");
                 }
             }
             else

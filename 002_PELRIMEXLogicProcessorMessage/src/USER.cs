@@ -48,7 +48,7 @@ namespace PELRIMEX.Logic.Processor.Message
                 // 생존 시간 갱신
                 pUser.Alive();
 
-                string lQry = string.Empty;
+                Queries.QueryStruct lQry = null;
 
                 string lTy = ExternalMethods.Parsing(pMessage, "USER_ID");
                 string lPw = ExternalMethods.Parsing(pMessage, "USER_PW");

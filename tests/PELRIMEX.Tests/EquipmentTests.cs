@@ -75,26 +75,30 @@ namespace PELRIMEX.Tests
         {
             using var reviewPC = ReviewPC("127.0.0.51", "Q1");
             using var equipment = Equipment();
-            equipment.Send("MSG=S6F21 LOC_ID=L5", "EQP_ID=EQ5 " + string.Format(Product, "P1"));
+            equipment.Send("MSG=S6F21 LOC_ID=L5", "EQP_ID=EQ5 " + string.Format(Product, "P'1"));
             Assert.Equal("0", equipment.Receive("MSG=S6F22").Parsing("ACK_CD"));
             string rreq = reviewPC.Receive("RREQ");
             Assert.EndsWith("IMG[1]=[CAT_NAME:TOP,FILE:a b.jpg] IMG[2]=CAT_NAME:SIDE1,FILE:c.jpg FTP_ADDR=ftp://127.0.0.1:2139/", Echo(rreq));
-            Assert.Equal("W", DB.GetValue("select state from tb_cur_product where product_id = 'P1' and review_pc_ip = '127.0.0.51'"));
+            Assert.Equal("W", DB.GetValue("select state from tb_cur_product where product_id = 'P''1' and review_pc_ip = '127.0.0.51'"));
 
             reviewPC.SendRaw($"RREQ_R TRNX_ID={rreq.Parsing("TRNX_ID")} ACCEPT=Y {Echo(rreq)} TIME=12:00:00.000");
-            Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select state from tb_cur_product where product_id = 'P1'") == "R", 3000));
+            Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select state from tb_cur_product where product_id = 'P''1'") == "R", 3000));
+            // a database error is answered as a failure
+            DB.Execute("alter table tb_review_pc add constraint no_start check (last_insp_time is null) not valid");
+            try { Assert.Equal("3", reviewPC.Receive($"RBGN_R TRNX_ID={reviewPC.Send("RBGN", Echo(rreq))}").Parsing("RTN_CD")); }
+            finally { DB.Execute("alter table tb_review_pc drop constraint no_start"); }
             reviewPC.Receive($"RBGN_R TRNX_ID={reviewPC.Send("RBGN", Echo(rreq))}");
-            Assert.Equal("S", DB.GetValue("select state from tb_cur_product where product_id = 'P1'"));
+            Assert.Equal("S", DB.GetValue("select state from tb_cur_product where product_id = 'P''1'"));
             reviewPC.Receive($"REND_R RTN_CD=0 TRNX_ID={reviewPC.Send("REND", Echo(rreq).Replace(" FTP_ADDR=", " PRODUCT_JDG=OK FTP_ADDR="))}");
 
             string s6f25 = equipment.Receive("MSG=S6F25");
-            Assert.Contains("PRODUCT_ID=P1", s6f25);
+            Assert.Contains("PRODUCT_ID=P'1", s6f25);
             Assert.Contains("PRODUCT_JDG=OK REVIEWPC_NAME=RPC51 REVIEWPC_IP=127.0.0.51 REVIEWER_ID=Q1", s6f25);
-            Assert.Equal("OK Q1", DB.GetValue("select judge || ' ' || user_id from tb_hist_product where product_id = 'P1'"));
+            Assert.Equal("OK Q1", DB.GetValue("select judge || ' ' || user_id from tb_hist_product where product_id = 'P''1'"));
             Assert.Equal("0", DB.GetValue("select count(*) from tb_cur_product"));
 
-            equipment.SendRaw($"MSG=S6F26 LOC_ID=L5 TRNX_ID={s6f25.Parsing("TRNX_ID")} EQP_ID=EQ5 PRODUCT_ID=P1 REVIEWPC_IP=127.0.0.51 ACK_CD=2 TIME=12:00:00.000");
-            Assert.Contains("RENG EQP_ID=EQ5 PRODUCT_ID=P1 RTN_CD=2", reviewPC.Receive("RENG"));
+            equipment.SendRaw($"MSG=S6F26 LOC_ID=L5 TRNX_ID={s6f25.Parsing("TRNX_ID")} EQP_ID=EQ5 PRODUCT_ID=P'1 REVIEWPC_IP=127.0.0.51 ACK_CD=2 TIME=12:00:00.000");
+            Assert.Contains("RENG EQP_ID=EQ5 PRODUCT_ID=P'1 RTN_CD=2", reviewPC.Receive("RENG"));
         }
 
         [Fact]

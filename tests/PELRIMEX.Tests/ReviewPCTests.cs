@@ -57,13 +57,13 @@ namespace PELRIMEX.Tests
         public void USER_adds_edits_and_deletes_users_and_CADM_checks_them()
         {
             using var client = new Client(4750, "127.0.0.32");
-            Assert.Equal("0", AskCode(client, "USER", $"TYPE=1 USER_ID=A1 USER_PW={B64("pw")} USER_NAME=[Kim A] DEPART=QA GROUP=1 MEMO=[m] ACT_USER=admin"));
+            Assert.Equal("0", AskCode(client, "USER", $"TYPE=1 USER_ID=A1 USER_PW={B64("p'w")} USER_NAME=[Kim O'A] DEPART=QA GROUP=1 MEMO=[m] ACT_USER=admin"));
             Assert.Equal("0", AskCode(client, "USER", $"TYPE=1 USER_ID=A2 USER_PW={B64("pw2")} USER_NAME=Lee DEPART=QA GROUP=1 MEMO=[m] ACT_USER=admin"));
             Assert.Equal("0", AskCode(client, "USER", "TYPE=2 USER_ID=A2 USER_NAME=Lee DEPART=QA GROUP=2 MEMO=[n] ACT_USER=admin"));
             Assert.Equal("1", AskCode(client, "USER", "TYPE=7 USER_ID=A2"));
-            Assert.Equal("Kim A", DB.GetValue("select name from tb_user where user_id = 'A1'"));
+            Assert.Equal("Kim O'A", DB.GetValue("select name from tb_user where user_id = 'A1'"));
 
-            Assert.Equal("0", AskCode(client, "CADM", $"USER_ID=A1 USER_PW={B64("pw")}"));
+            Assert.Equal("0", AskCode(client, "CADM", $"USER_ID=A1 USER_PW={B64("p'w")}"));
             Assert.Contains("Password is incorrect", Ask(client, "CADM", $"USER_ID=A1 USER_PW={B64("no")}"));
             Assert.Contains("has no authority", Ask(client, "CADM", $"USER_ID=A2 USER_PW={B64("pw2")}"));
             Assert.Equal("1", AskCode(client, "CADM", $"USER_ID=A9 USER_PW={B64("pw")}"));
@@ -76,7 +76,7 @@ namespace PELRIMEX.Tests
         public void LINK_LOGN_LOGR_and_LOGF_follow_the_log_on()
         {
             DB.Execute("insert into tb_review_pc(review_pc_ip, id) values('127.0.0.33', 'RPC33')");
-            DB.Execute("insert into tb_user(user_id, password, \"group\") values('L1', 'pw', 1)");
+            DB.Execute("insert into tb_user(user_id, password, \"group\") values('L1', 'pw', 1), ('L''2', 'pw', 1)");
             DB.Execute("insert into tb_eqp_list(eqp_id, ftp_path, state) values('EQL', '127.0.0.1:2139', 'Y')");
             DB.Execute("insert into tb_dispatch_eqp(eqp_id, review_pc_ip) values('EQL', '127.0.0.33')");
             using var first = new Client(4750, "127.0.0.33");
@@ -91,6 +91,7 @@ namespace PELRIMEX.Tests
             Assert.Equal("Y", DB.GetValue("select state from tb_user where user_id = 'L1'"));
             Assert.Equal("9", Ask(second, "LOGN", "USER_ID=L1").Parsing("RTN_CD"));
             Assert.Equal("1", Ask(second, "LOGN", "USER_ID=L9").Parsing("RTN_CD"));
+            Assert.Equal("0", Ask(second, "LOGN", "USER_ID=L'2").Parsing("RTN_CD"));
             using (var again = new Client(4750, "127.0.0.33"))
                 Assert.Contains("USER_LIST=L1", Ask(again, "LINK", ""));
 

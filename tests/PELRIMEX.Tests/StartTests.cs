@@ -1,3 +1,4 @@
+using PELRIMEX.Logic;
 using PELRIMEX.Logic.Processor.Message;
 using PELRIMEX.Logic.Processor.Message.NFF;
 using PELRIMEX.Logic.Processor.Message.SPC;

@@ -70,7 +70,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 }
                 if (pUser.ID.Length > 0)
                 {
-                    Engine.Instance.DBManagement.Execute(Queries.UpdateTime(this, pUser.ID, lLocID), 3, "", "", "");
+                    Engine.Instance.DBManagement.Execute(Queries.UpdateTime(this, pUser.ID, lLocID), 3);
                 }
             }catch (System.Data.SqlClient.SqlException lSqlExp)
             {

@@ -57,7 +57,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 lReadyOn = lReadyOn == "ON" ? "Y" : "N";
                 pUser?.Response(pMessage: "MSG=S1F6 " + pMessage.Substring(9, lEndIndex - 9));
                 Engine.Instance.RaiseEvendUserState(pUser, pUser.ROS_MODE);
-                Engine.Instance.DBManagement.Execute(Queries.UpdateEqpInfo(this, lEqpID, pUser.IP, lReadyOn), 3, "", "", "");
+                Engine.Instance.DBManagement.Execute(Queries.UpdateEqpInfo(this, lEqpID, pUser.IP, lReadyOn), 3);
                 try
                 {
                     using DataTable? lDT = Engine.Instance?.DBManagement?.GetData(Queries.SelectReviewIP(this, lEqpID), 1);

@@ -127,7 +127,7 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
                     db.DBName = Engine.Instance.DBManagement.DBName;
                     // OPEN
                     int cnt = 3;
-                    while (!db.IsOpen)
+                    while (!db.IsOpen && cnt > -3)
                     {
                         try
                         {

@@ -111,10 +111,10 @@ namespace PELRIMEX.Logic
                                 for (int i = 0; i < dt.Rows.Count; i++)
                                 {
                                     if (Engine.Instance.DBManagement.Execute(Queries.InsertProductHist(this, dt.Rows[i]["lot_id"].ToString(), dt.Rows[i]["tray_id"].ToString(),
-                                        dt.Rows[i]["product_id"].ToString(), "N", ErrorCodes.AbnormalOldProduct), 3, "", "", "") > 0)
+                                        dt.Rows[i]["product_id"].ToString(), "N", ErrorCodes.AbnormalOldProduct), 3) > 0)
                                     {
                                         if (Engine.Instance.DBManagement.Execute(Queries.DeleteProduct(this, dt.Rows[i]["lot_id"].ToString(), dt.Rows[i]["tray_id"].ToString(),
-                                            dt.Rows[i]["product_id"].ToString(), dt.Rows[i]["eqp_id"].ToString()), 3, "", "", "") > 0)
+                                            dt.Rows[i]["product_id"].ToString(), dt.Rows[i]["eqp_id"].ToString()), 3) > 0)
                                         {
                                             Logger.WARN($"Current 테이블에 설비 {dt.Rows[i]["eqp_id"]}의 오래된 {dt.Rows[i]["product_id"]} 데이터 삭제");
 
@@ -581,7 +581,7 @@ namespace PELRIMEX.Logic
                 System.Threading.Interlocked.Increment(ref this.TaskCount);
                 if (srcMessage.StartsWith("RREQ") == true)
                 {
-                    string query = string.Empty;
+                    Queries.QueryStruct query = null;
 
                     if (Engine.Instance.SystemType == 1)
                     {
@@ -592,16 +592,16 @@ namespace PELRIMEX.Logic
                         string product_id = ExternalMethods.Parsing(srcMessage, "PRODUCT_ID");
 
                         query = Queries.InsertHistProduct(this, ErrorCodes.ROSTimeout, lot_id, tray_id, product_id, eqp_id);
-                        if (Engine.Instance.DBManagement.Execute(query, 3, "", "", "") <= 0)
+                        if (Engine.Instance.DBManagement.Execute(query, 3) <= 0)
                         {
-                            Instance.Logger.ERROR("DB Inert result 0. " + query);
+                            Instance.Logger.ERROR("DB Inert result 0. " + query.Query);
                         }
 
                         query = Queries.DeleteCurProduct(this, lot_id, tray_id, product_id, eqp_id);
 
-                        if (Engine.Instance.DBManagement.Execute(query, 3, "", "", "") <= 0)
+                        if (Engine.Instance.DBManagement.Execute(query, 3) <= 0)
                         {
-                            Instance.Logger.ERROR("DB Inert result 0. " + query);
+                            Instance.Logger.ERROR("DB Inert result 0. " + query.Query);
                         }
 
                         if (Requestors.TryGetValue(eqp_id, out Common eqp_user) && eqp_user != null)

@@ -14,24 +14,24 @@ namespace PELRIMEX.Logic
 		private const string SELECT_OLD_PRODUCT = "select b.loc_id, \r\n" + "       c.id, \r\n" + "       a.eqp_id, \r\n" + "       a.lot_id, \r\n" + "       a.tray_id, \r\n" + "       a.product_id, \r\n" + "       a.review_pc_ip \r\n" + "  from tb_cur_product a, tb_eqp_list b, tb_review_pc c \r\n" + " where a.req_time < dateadd(second, -120, SYSDATETIME()) \r\n" + "   and a.eqp_id = b.eqp_id \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n";
 		private const string SELECT_FTP_LIST = "select eqp_id, ftp_path from tb_eqp_list where ftp_path is not null and ftp_path != '' ";
 
-		internal static string DeleteCurProduct(this Engine engine, string lot_id, string tray_id, string product_id, string eqp_id)
+		internal static Queries.QueryStruct DeleteCurProduct(this Engine engine, string lot_id, string tray_id, string product_id, string eqp_id)
 		{
-			return $"delete from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+			return new Queries.QueryStruct($"delete from tb_cur_product where lot_id = @lot_id and tray_id = @tray_id and product_id = @product_id and eqp_id = @eqp_id \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@eqp_id", eqp_id));
 		}
 
-		internal static string DeleteProduct(this Engine engine, string lot_id, string tray_id, string product_id, string eqp_id)
+		internal static Queries.QueryStruct DeleteProduct(this Engine engine, string lot_id, string tray_id, string product_id, string eqp_id)
 		{
-			return $"delete from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+			return new Queries.QueryStruct($"delete from tb_cur_product where lot_id = @lot_id and tray_id = @tray_id and product_id = @product_id and eqp_id = @eqp_id \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@eqp_id", eqp_id));
 		}
 
-		internal static string InsertHistProduct(this Engine engine, int endCode, string lot_id, string tray_id, string product_id, string eqp_id)
+		internal static Queries.QueryStruct InsertHistProduct(this Engine engine, int endCode, string lot_id, string tray_id, string product_id, string eqp_id)
 		{
-			return " insert into tb_hist_product(req_time, eqp_id, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $"         select a.req_time, a.eqp_id, SYSDATETIME(), a.model, a.lot_id, a.tray_id, a.product_id, a.review_pc_ip, '', {endCode}, b.user_id, message \r\n" + "           from tb_cur_product a, tb_user b \r\n" + $"         where a.lot_id = '{lot_id}' \r\n" + $"           and a.tray_id = '{tray_id}' \r\n" + $"            and a.product_id = '{product_id}' \r\n" + "           and a.review_pc_ip = b.review_pc_ip \r\n" + "            and b.state = 'Y' \r\n";
+			return new Queries.QueryStruct(" insert into tb_hist_product(req_time, eqp_id, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $"         select a.req_time, a.eqp_id, SYSDATETIME(), a.model, a.lot_id, a.tray_id, a.product_id, a.review_pc_ip, '', {endCode}, b.user_id, message \r\n" + "           from tb_cur_product a, tb_user b \r\n" + $"         where a.lot_id = @lot_id \r\n" + $"           and a.tray_id = @tray_id \r\n" + $"            and a.product_id = @product_id \r\n" + "           and a.review_pc_ip = b.review_pc_ip \r\n" + "            and b.state = 'Y' \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
-		internal static string InsertProductHist(this Engine engine, string lot_id, string tray_id, string product_id, string product_judge, int end_code)
+		internal static Queries.QueryStruct InsertProductHist(this Engine engine, string lot_id, string tray_id, string product_id, string product_judge, int end_code)
 		{
-			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $"select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, '{product_judge}', {end_code}, '', message \r\n" + $"  from tb_cur_product \r\n" + $"where lot_id = '{lot_id}' \r\n" + $"  and tray_id = '{tray_id}' \r\n" + $"  and product_id = '{product_id}' \r\n";
+			return new Queries.QueryStruct("insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $"select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, '{product_judge}', {end_code}, '', message \r\n" + $"  from tb_cur_product \r\n" + $"where lot_id = @lot_id \r\n" + $"  and tray_id = @tray_id \r\n" + $"  and product_id = @product_id \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
 		internal static string Update_AllowableQuantity(this Engine engine, string pValue)
@@ -69,9 +69,9 @@ namespace PELRIMEX.Logic
 			return $"update tb_authority_key set ip = '{ip}', pc_name='{pc_name}' where unique_key = '{hwid}' ";
 		}
 
-		internal static string UpdateUser(this LINK msg, string user_id)
+		internal static Queries.QueryStruct UpdateUser(this LINK msg, string user_id)
 		{
-			return $"exec dbo.updatelive '{user_id}'";
+			return new Queries.QueryStruct($"exec dbo.updatelive @user_id", ("@user_id", user_id));
 		}
 
 		internal static string UpdateReviewPC(this LINK msg, string review_pc_ip)
@@ -104,21 +104,21 @@ namespace PELRIMEX.Logic
 			return $"  update tb_insp_eqp_list \r\n" + $"    set insp_eqp_nm = '{insp_eqp_nm}' \r\n" + $"  where insp_eqp_id = '{eqp_id}' \r\n" + $"     and vision_type is not null \r\n";
 		}
 
-		internal static string InsertDavinciHist(this DavinciManagement msg, string recv_time, string j_file_name, int rcv_img_cnt, int img_cnt, string result, string pException = null)
+		internal static Queries.QueryStruct InsertDavinciHist(this DavinciManagement msg, string recv_time, string j_file_name, int rcv_img_cnt, int img_cnt, string result, string pException = null)
 		{
 			if (pException == null)
 			{
-				return " insert into tb_davinci_hist(recv_time, comp_time, j_file_name, rcv_img_cnt, img_cnt, result) \r\n" + $"values(convert(datetime, '{recv_time}'), SYSDATETIME(), '{j_file_name}', {rcv_img_cnt}, {img_cnt}, '{result}') ";
+				return new Queries.QueryStruct(" insert into tb_davinci_hist(recv_time, comp_time, j_file_name, rcv_img_cnt, img_cnt, result) \r\n" + $"values(convert(datetime, @recv_time), SYSDATETIME(), @j_file_name, @rcv_img_cnt, @img_cnt, @result) ", ("@recv_time", recv_time), ("@j_file_name", j_file_name), ("@rcv_img_cnt", rcv_img_cnt), ("@img_cnt", img_cnt), ("@result", result));
 			}
 
-			return (" insert into tb_davinci_hist(recv_time, comp_time, j_file_name, rcv_img_cnt, img_cnt, result, exception) \r\n" + $"values(convert(datetime, '{recv_time}'), SYSDATETIME(), '{j_file_name}', {rcv_img_cnt}, {img_cnt}, '{result}', ") + " '" + (pException.Length > 1000 ? pException.Substring(0, 999) : pException) + "') ";
+			return new Queries.QueryStruct((" insert into tb_davinci_hist(recv_time, comp_time, j_file_name, rcv_img_cnt, img_cnt, result, exception) \r\n" + $"values(convert(datetime, @recv_time), SYSDATETIME(), @j_file_name, @rcv_img_cnt, @img_cnt, @result, @exception) "), ("@recv_time", recv_time), ("@j_file_name", j_file_name), ("@rcv_img_cnt", rcv_img_cnt), ("@img_cnt", img_cnt), ("@result", result), ("@exception", pException.Length > 1000 ? pException.Substring(0, 999) : pException));
 		}
 
-		internal static string InsertSPCHist(this SPCManagement msg, string type, string insp_eqp_id, int img_cnt, string file_name, string rtn_cd, string err_msg)
+		internal static Queries.QueryStruct InsertSPCHist(this SPCManagement msg, string type, string insp_eqp_id, int img_cnt, string file_name, string rtn_cd, string err_msg)
 		{
 			string text = " insert into tb_spc_hist(txn_time, type, insp_eqp_id, img_cnt, file_name, rtn_cd, err_msg) \r\n";
 
-			return text + $"values(SYSDATETIME(), {type}, '{insp_eqp_id}', {img_cnt}, '{file_name}', '{rtn_cd}', '{(err_msg.Length > 1000 ? err_msg.Substring(0, 999) : err_msg)}') ";
+			return new Queries.QueryStruct(text + $"values(SYSDATETIME(), @type, @insp_eqp_id, @img_cnt, @file_name, @rtn_cd, @err_msg) ", ("@type", type), ("@insp_eqp_id", insp_eqp_id), ("@img_cnt", img_cnt), ("@file_name", file_name), ("@rtn_cd", rtn_cd), ("@err_msg", err_msg.Length > 1000 ? err_msg.Substring(0, 999) : err_msg));
 		}
 
 		internal static string SelectCompleteGroup(this SPCManagement msg)
@@ -146,19 +146,19 @@ namespace PELRIMEX.Logic
 			return " delete from tb_cur_product \r\n" + "  where exists ( select 1 from tb_del_reserve_cur_product d \r\n" + "                  where d.j_file_name = tb_cur_product.j_file_name and d.insp_eqp_id = tb_cur_product.insp_eqp_id \r\n" + "                    and d.flag = tb_cur_product.flag and d.cr_time <= dateadd(minute, @minutes, SYSDATETIME()) ) ";
 		}
 
-		internal static string UpdateUser(this LOGF msg, string user_id)
+		internal static Queries.QueryStruct UpdateUser(this LOGF msg, string user_id)
 		{
-			return " update tb_user \r\n" + "             set state = 'N', \r\n" + "             logout_time = SYSDATETIME() \r\n" + $"      where user_id = '{user_id}' \r\n";
+			return new Queries.QueryStruct(" update tb_user \r\n" + "             set state = 'N', \r\n" + "             logout_time = SYSDATETIME() \r\n" + $"      where user_id = @user_id \r\n", ("@user_id", user_id));
 		}
 
-		internal static string InsertUserHist(this LOGF msg, string user_ip, string user_id)
+		internal static Queries.QueryStruct InsertUserHist(this LOGF msg, string user_ip, string user_id)
 		{
 			if (Engine.Instance.SystemType == 1)
 			{
-				return " insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'N', (select count(*) from tb_cur_product where review_pc_ip = '{user_ip}'), '{user_ip}' )";
+				return new Queries.QueryStruct(" insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), @user_id, 'N', (select count(*) from tb_cur_product where review_pc_ip = @user_ip), @user_ip )", ("@user_id", user_id), ("@user_ip", user_ip));
 			}
 
-			return " insert into tb_user_hist(txn_time, user_id, state, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'N', '{user_ip}' )";
+			return new Queries.QueryStruct(" insert into tb_user_hist(txn_time, user_id, state, ip) \r\n" + $" values(SYSDATETIME(), @user_id, 'N', @user_ip )", ("@user_id", user_id), ("@user_ip", user_ip));
 		}
 
 		internal static string InsertHWID(this RGST msg, string hwid, string ip, string pc_name)
@@ -176,24 +176,24 @@ namespace PELRIMEX.Logic
 			return "select count(*) from tb_authority_key ";
 		}
 
-		internal static string SelectReviewIP(this LOGN msg, string user_id)
+		internal static Queries.QueryStruct SelectReviewIP(this LOGN msg, string user_id)
 		{
-			return $"select review_pc_ip from tb_user where user_id = '{user_id}' ";
+			return new Queries.QueryStruct($"select review_pc_ip from tb_user where user_id = @user_id ", ("@user_id", user_id));
 		}
 
-		internal static string ExistID(this LOGN msg, string user_id)
+		internal static Queries.QueryStruct ExistID(this LOGN msg, string user_id)
 		{
-			return $"select 1 from tb_user where user_id = '{user_id}' ";
+			return new Queries.QueryStruct($"select 1 from tb_user where user_id = @user_id ", ("@user_id", user_id));
 		}
 
-		internal static string UpdateAuthority(this LOGN msg, string hwid, string ip, string pc_name)
+		internal static Queries.QueryStruct UpdateAuthority(this LOGN msg, string hwid, string ip, string pc_name)
 		{
-			return $"update tb_authority_key set ip = '{ip}', pc_name='{pc_name}' where unique_key = '{hwid}' ";
+			return new Queries.QueryStruct($"update tb_authority_key set ip = @ip, pc_name=@pc_name where unique_key = @unique_key ", ("@ip", ip), ("@pc_name", pc_name), ("@unique_key", hwid));
 		}
 
-		internal static string SelectLoginIP(this LOGN msg, string user_id)
+		internal static Queries.QueryStruct SelectLoginIP(this LOGN msg, string user_id)
 		{
-			return "select review_pc_ip \r\n" + "     from tb_user \r\n" + $"    where user_id = '{user_id}' \r\n" + "       and state != 'N' \r\n" + "       and live_time > dateadd(second, -50, SYSDATETIME()) ";
+			return new Queries.QueryStruct("select review_pc_ip \r\n" + "     from tb_user \r\n" + $"    where user_id = @user_id \r\n" + "       and state != 'N' \r\n" + "       and live_time > dateadd(second, -50, SYSDATETIME()) ", ("@user_id", user_id));
 		}
 
 		internal static string UpdateUserN(this LOGN msg, string user_ip)
@@ -201,49 +201,51 @@ namespace PELRIMEX.Logic
 			return " update tb_user \r\n" + "             set state = 'N', \r\n" + "             logout_time = SYSDATETIME() \r\n" + $"      where review_pc_ip = '{user_ip}' \r\n" + "         and state != 'N' \r\n";
 		}
 
-		internal static string UpdateUser(this LOGN msg, string user_id, string user_ip)
+		internal static Queries.QueryStruct UpdateUser(this LOGN msg, string user_id, string user_ip)
 		{
-			return " update tb_user \r\n" + "             set state = 'Y', \r\n" + "                login_time = SYSDATETIME(), \r\n" + $"                review_pc_ip = '{user_ip}', \r\n" + "                 live_time = SYSDATETIME() \r\n" + $"      where user_id = '{user_id}' \r\n";
+			return new Queries.QueryStruct(" update tb_user \r\n" + "             set state = 'Y', \r\n" + "                login_time = SYSDATETIME(), \r\n" + $"                review_pc_ip = @user_ip, \r\n" + "                 live_time = SYSDATETIME() \r\n" + $"      where user_id = @user_id \r\n", ("@user_ip", user_ip), ("@user_id", user_id));
 		}
 
-		internal static string UpdateUser(this LOGN msg, string user_id, string user_ip, string eqp_id, string step)
+		internal static Queries.QueryStruct UpdateUser(this LOGN msg, string user_id, string user_ip, string eqp_id, string step)
 		{
-			return " update tb_user \r\n" + "             set state = 'Y', \r\n" + $"                eqp_id = '{eqp_id}', \r\n" + $"                step = {step}, \r\n" + "                login_time = SYSDATETIME(), \r\n" + $"                review_pc_ip = '{user_ip}', \r\n" + "                 live_time = SYSDATETIME() \r\n" + $"      where user_id = '{user_id}' \r\n";
+			return new Queries.QueryStruct(" update tb_user \r\n" + "             set state = 'Y', \r\n" + $"                eqp_id = @eqp_id, \r\n" + $"                step = @step, \r\n" + "                login_time = SYSDATETIME(), \r\n" + $"                review_pc_ip = @user_ip, \r\n" + "                 live_time = SYSDATETIME() \r\n" + $"      where user_id = @user_id \r\n", ("@eqp_id", eqp_id), ("@step", step), ("@user_ip", user_ip), ("@user_id", user_id));
 		}
 
-		internal static string DeleteUserDispatchRule(this LOGN msg, string user_id)
+		internal static Queries.QueryStruct DeleteUserDispatchRule(this LOGN msg, string user_id)
 		{
-			return " delete tb_dispatch_rule \r\n" + $"      where user_id = '{user_id}' \r\n";
+			return new Queries.QueryStruct(" delete tb_dispatch_rule \r\n" + $"      where user_id = @user_id \r\n", ("@user_id", user_id));
 		}
 
-		internal static string InsertUserDispatchRule(this LOGN msg, string user_id, string eqp_list)
+		internal static Queries.QueryStruct InsertUserDispatchRule(this LOGN msg, string user_id, string eqp_list)
 		{
 			string text = " insert into tb_dispatch_rule(user_id, sort_idx, j_file_name, insp_eqp_id, flag) values\r\n";
 			string[] entries = eqp_list.Split(',');
+			var parameters = new List<(string, object)> { ("@user_id", user_id) };
 
 			int i = 0;
 			while (i < entries.Length)
 			{
 				string[] parts = entries[i].Split(':');
-				text += $"{((i > 0) ? "," : "")}('{user_id}', {i}, '{parts[0]}', '{parts[1]}', '{parts[2]}') ";
+				text += $"{((i > 0) ? "," : "")}(@user_id, {i}, @j_file_name{i}, @insp_eqp_id{i}, @flag{i}) ";
+				parameters.AddRange(new (string, object)[] { ($"@j_file_name{i}", parts[0]), ($"@insp_eqp_id{i}", parts[1]), ($"@flag{i}", parts[2]) });
 				i++;
 			}
-			return text;
+			return new Queries.QueryStruct(text, parameters.ToArray());
 		}
 
-		internal static string SelectUserDispatchRule(this LOGN msg, string user_id)
+		internal static Queries.QueryStruct SelectUserDispatchRule(this LOGN msg, string user_id)
 		{
-			return " select j_file_name, insp_eqp_id, flag \r\n" + $"   from tb_dispatch_rule \r\n" + $" where user_id = '{user_id}' \r\n" + "  order by sort_idx";
+			return new Queries.QueryStruct(" select j_file_name, insp_eqp_id, flag \r\n" + $"   from tb_dispatch_rule \r\n" + $" where user_id = @user_id \r\n" + "  order by sort_idx", ("@user_id", user_id));
 		}
 
-		internal static string InsertUserHist(this LOGN msg, string user_ip, string user_id)
+		internal static Queries.QueryStruct InsertUserHist(this LOGN msg, string user_ip, string user_id)
 		{
 			if (Engine.Instance.SystemType == 1)
 			{
-				return " insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'Y', (select count(*) from tb_cur_product where review_pc_ip = '{user_ip}'), '{user_ip}' )";
+				return new Queries.QueryStruct(" insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), @user_id, 'Y', (select count(*) from tb_cur_product where review_pc_ip = @user_ip), @user_ip )", ("@user_id", user_id), ("@user_ip", user_ip));
 			}
 
-			return " insert into tb_user_hist(txn_time, user_id, state, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'Y', '{user_ip}' )";
+			return new Queries.QueryStruct(" insert into tb_user_hist(txn_time, user_id, state, ip) \r\n" + $" values(SYSDATETIME(), @user_id, 'Y', @user_ip )", ("@user_id", user_id), ("@user_ip", user_ip));
 		}
 
 		internal static string SelectEqpStatsNFtpAddr(this LOGN msg, string user_ip)
@@ -256,29 +258,29 @@ namespace PELRIMEX.Logic
 			return "  select isnull(eqp_id, '') eqp_id, isnull(step, '') step \r\n" + "            from tb_user \r\n" + $"          where user_id = '{user_id}' \r\n";
 		}
 
-		internal static string UpdateUser(this LOGR msg, string user_id)
+		internal static Queries.QueryStruct UpdateUser(this LOGR msg, string user_id)
 		{
-			return " update tb_user \r\n" + "             set state = 'R' \r\n" + $"      where user_id = '{user_id}' \r\n";
+			return new Queries.QueryStruct(" update tb_user \r\n" + "             set state = 'R' \r\n" + $"      where user_id = @user_id \r\n", ("@user_id", user_id));
 		}
 
-		internal static string InsertUserHist(this LOGR msg, string user_ip, string user_id)
+		internal static Queries.QueryStruct InsertUserHist(this LOGR msg, string user_ip, string user_id)
 		{
 			if (Engine.Instance.SystemType == 1)
 			{
-				return " insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'R', (select count(*) from tb_cur_product where review_pc_ip = '{user_ip}'), '{user_ip}' )";
+				return new Queries.QueryStruct(" insert into tb_user_hist(txn_time, user_id, state, remain_job_cnt, ip) \r\n" + $" values(SYSDATETIME(), @user_id, 'R', (select count(*) from tb_cur_product where review_pc_ip = @user_ip), @user_ip )", ("@user_id", user_id), ("@user_ip", user_ip));
 			}
 
-			return " insert into tb_user_hist(txn_time, user_id, state,  ip) \r\n" + $" values(SYSDATETIME(), '{user_id}', 'R', '{user_ip}' )";
+			return new Queries.QueryStruct(" insert into tb_user_hist(txn_time, user_id, state,  ip) \r\n" + $" values(SYSDATETIME(), @user_id, 'R', @user_ip )", ("@user_id", user_id), ("@user_ip", user_ip));
 		}
 
-		internal static string ExistProduct(this RBGN msg, string lot_id, string tray_id, string product_id)
+		internal static Queries.QueryStruct ExistProduct(this RBGN msg, string lot_id, string tray_id, string product_id)
 		{
-			return $"select 1 from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' ";
+			return new Queries.QueryStruct($"select 1 from tb_cur_product where lot_id = @lot_id and tray_id = @tray_id and product_id = @product_id ", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
-		internal static string UpdateProduct(this RBGN msg, string lot_id, string tray_id, string product_id)
+		internal static Queries.QueryStruct UpdateProduct(this RBGN msg, string lot_id, string tray_id, string product_id)
 		{
-			return " update tb_cur_product \r\n" + "             set state = 'S', \r\n" + "                 insp_time = SYSDATETIME() \r\n" + $"          where lot_id = '{lot_id}' \r\n" + $"            and tray_id = '{tray_id}' \r\n" + $"            and product_id = '{product_id}' \r\n";
+			return new Queries.QueryStruct(" update tb_cur_product \r\n" + "             set state = 'S', \r\n" + "                 insp_time = SYSDATETIME() \r\n" + $"          where lot_id = @lot_id \r\n" + $"            and tray_id = @tray_id \r\n" + $"            and product_id = @product_id \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
 		internal static string UpdateReviewLastInspTime(this RBGN msg, string review_pc_ip)
@@ -286,41 +288,41 @@ namespace PELRIMEX.Logic
 			return " update tb_review_pc \r\n" + "             set last_insp_time = SYSDATETIME() \r\n" + $"          where review_pc_ip = '{review_pc_ip}' \r\n";
 		}
 
-		internal static string ExistID(this SKIP msg, string user_id)
+		internal static Queries.QueryStruct ExistID(this SKIP msg, string user_id)
 		{
-			return $"select 1 from tb_user where user_id = '{user_id}' ";
+			return new Queries.QueryStruct($"select 1 from tb_user where user_id = @user_id ", ("@user_id", user_id));
 		}
 
-		internal static string SelectCompleteWork(this SKIP msg, string j_file_name, string flag, string insp_eqp_id)
+		internal static Queries.QueryStruct SelectCompleteWork(this SKIP msg, string j_file_name, string flag, string insp_eqp_id)
 		{
-			return " select trim(max(reason)) \r\n" + "   from ( select 'Y' reason \r\n" + "            from tb_del_reserve_cur_product dc with (nolock)  \r\n" + "          where dc.j_file_name = '" + j_file_name + "' \r\n" + "            and dc.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and dc.flag = '" + flag + "' \r\n" + "           union all \r\n" + "          select is_rpt_spc \r\n" + "            from tb_skip_data sk with(nolock) \r\n" + "          where sk.j_file_name = '" + j_file_name + "' \r\n" + "            and sk.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and sk.flag = '" + flag + "' \r\n" + "           union all \r\n" + "          select convert(char, count(*)) \r\n" + "            from tb_cur_product cur with(nolock) \r\n" + "          where cur.j_file_name = '" + j_file_name + "' \r\n" + "            and cur.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "            and cur.insp_state is not null  \r\n" + "             and cur.insp_state in ('E', 'K') \r\n" + "            and cur.flag = '" + flag + "' \r\n" + "             and not exists ( select 1 \r\n" + "                                from tb_cur_product c with(nolock) \r\n" + "                               where c.j_file_name = cur.j_file_name \r\n" + "                                 and c.insp_eqp_id = cur.insp_eqp_id \r\n" + "                                 and (c.insp_state is null or c.insp_state not in ('E', 'K')) \r\n" + "                                 and c.flag = cur.flag ) ) t \r\n";
+			return new Queries.QueryStruct(" select trim(max(reason)) \r\n" + "   from ( select 'Y' reason \r\n" + "            from tb_del_reserve_cur_product dc with (nolock)  \r\n" + "          where dc.j_file_name = @j_file_name \r\n" + "            and dc.insp_eqp_id = @insp_eqp_id \r\n" + "            and dc.flag = @flag \r\n" + "           union all \r\n" + "          select is_rpt_spc \r\n" + "            from tb_skip_data sk with(nolock) \r\n" + "          where sk.j_file_name = @j_file_name \r\n" + "            and sk.insp_eqp_id = @insp_eqp_id \r\n" + "            and sk.flag = @flag \r\n" + "           union all \r\n" + "          select convert(char, count(*)) \r\n" + "            from tb_cur_product cur with(nolock) \r\n" + "          where cur.j_file_name = @j_file_name \r\n" + "            and cur.insp_eqp_id = @insp_eqp_id \r\n" + "            and cur.insp_state is not null  \r\n" + "             and cur.insp_state in ('E', 'K') \r\n" + "            and cur.flag = @flag \r\n" + "             and not exists ( select 1 \r\n" + "                                from tb_cur_product c with(nolock) \r\n" + "                               where c.j_file_name = cur.j_file_name \r\n" + "                                 and c.insp_eqp_id = cur.insp_eqp_id \r\n" + "                                 and (c.insp_state is null or c.insp_state not in ('E', 'K')) \r\n" + "                                 and c.flag = cur.flag ) ) t \r\n", ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag));
 		}
 
-		internal static string InsertSkipProductHist(this SKIP msg, string user_id, string j_file_name, string flag, string insp_eqp_id, string insp_judge)
+		internal static Queries.QueryStruct InsertSkipProductHist(this SKIP msg, string user_id, string j_file_name, string flag, string insp_eqp_id, string insp_judge)
 		{
-			return "insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, insp_user, \r\n" + "insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + " select SYSDATETIME(), a.j_file_name, a.eqp_id, a.insp_eqp_id, a.lot_id, a.cell_id, a.img_create_time,         concat(b.value_s, ':', b.value_i), a.vision_type, a.defect_camera_location, a.defect_camara_number, \r\n" + "        a.defect_screen_number, a.image_judge, a.cell_final_judge, a.uuid, a.pathnname, a.folderpath, a.filename, a.score, a.rank, a.col1, a.col2, a.flag, " + $"        a.bbox, a.insp_start, '{user_id}', '{insp_judge}', 0, isnull(a.insp_ng_cd, ''), isnull(a.insp_ng_cause, '') \r\n" + "   from tb_cur_product a with(nolock), \r\n        tb_enviroment b with(nolock) \r\n where a.j_file_name = '" + j_file_name + "' \r\n   and a.insp_eqp_id = '" + insp_eqp_id + "' \r\n   and (a.insp_state is null or a.insp_state != ' ') \r\n   and a.flag = '" + flag + "'    and b.code1 = 'FTP' \r\n    and b.code2 like 'DFS_CLU%' \r\n    and a.pathnname like concat('%', b.code2, '%') ";
+			return new Queries.QueryStruct("insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, insp_user, \r\n" + "insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + " select SYSDATETIME(), a.j_file_name, a.eqp_id, a.insp_eqp_id, a.lot_id, a.cell_id, a.img_create_time,         concat(b.value_s, ':', b.value_i), a.vision_type, a.defect_camera_location, a.defect_camara_number, \r\n" + "        a.defect_screen_number, a.image_judge, a.cell_final_judge, a.uuid, a.pathnname, a.folderpath, a.filename, a.score, a.rank, a.col1, a.col2, a.flag, " + $"        a.bbox, a.insp_start, @user_id, @insp_judge, 0, isnull(a.insp_ng_cd, ''), isnull(a.insp_ng_cause, '') \r\n" + "   from tb_cur_product a with(nolock), \r\n        tb_enviroment b with(nolock) \r\n where a.j_file_name = @j_file_name \r\n   and a.insp_eqp_id = @insp_eqp_id \r\n   and (a.insp_state is null or a.insp_state != ' ') \r\n   and a.flag = @flag    and b.code1 = 'FTP' \r\n    and b.code2 like 'DFS_CLU%' \r\n    and a.pathnname like concat('%', b.code2, '%') ", ("@user_id", user_id), ("@insp_judge", insp_judge), ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag));
 		}
 
-		internal static string UpdateCurProduct(this SKIP msg, string user_id, string j_file_name, string flag, string insp_eqp_id, string state)
+		internal static Queries.QueryStruct UpdateCurProduct(this SKIP msg, string user_id, string j_file_name, string flag, string insp_eqp_id, string state)
 		{
-			return "update tb_cur_product \r\n" + "  set insp_state = '" + state + "', \r\n" + "      insp_start = SYSDATETIME(), \r\n" + "      insp_user = '" + user_id + "', \r\n" + "      insp_time = SYSDATETIME(), \r\n" + "      insp_judge = 'K', \r\n" + "      update_time = SYSDATETIME() \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = '" + j_file_name + "' \r\n" + "  and insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "  and (insp_state is null or insp_state != ' ') \r\n" + "  and flag = '" + flag + "' \r\n";
+			return new Queries.QueryStruct("update tb_cur_product \r\n" + "  set insp_state = @state, \r\n" + "      insp_start = SYSDATETIME(), \r\n" + "      insp_user = @user_id, \r\n" + "      insp_time = SYSDATETIME(), \r\n" + "      insp_judge = 'K', \r\n" + "      update_time = SYSDATETIME() \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = @j_file_name \r\n" + "  and insp_eqp_id = @insp_eqp_id \r\n" + "  and (insp_state is null or insp_state != ' ') \r\n" + "  and flag = @flag \r\n", ("@state", state), ("@user_id", user_id), ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag));
 		}
 
-		internal static string SelectCount(this SKIP msg, string j_file_name, string insp_eqp_id, string flag)
+		internal static Queries.QueryStruct SelectCount(this SKIP msg, string j_file_name, string insp_eqp_id, string flag)
 		{
-			return "  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name like '" + j_file_name + "%' \r\n" + "  and insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "  and (insp_state is null or insp_state is not null) \r\n" + "  and flag = '" + flag + "' \r\n";
+			return new Queries.QueryStruct("  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name like concat(@j_file_name, '%') \r\n" + "  and insp_eqp_id = @insp_eqp_id \r\n" + "  and (insp_state is null or insp_state is not null) \r\n" + "  and flag = @flag \r\n", ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag));
 		}
 
-		internal static string InsertSkipData(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
+		internal static Queries.QueryStruct InsertSkipData(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
 		{
-			string text = "  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = '" + j_file_name + "' \r\n" + "  and insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "  and flag = '" + flag + "' ";
+			string text = "  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = @j_file_name \r\n" + "  and insp_eqp_id = @insp_eqp_id \r\n" + "  and flag = @flag ";
 
-			return "insert into tb_skip_data(j_file_name, insp_eqp_id, flag, is_rpt_spc, tot_count, insp_user, cr_time) \r\n" + $" select '{j_file_name}', '{insp_eqp_id}', '{flag}', 'N', ({text}), '{user_id}', SYSDATETIME() \r\n" + "   where not exists ( select 1 \r\n" + "                        from tb_skip_data a with(nolock) \r\n" + "                      where a.j_file_name = '" + j_file_name + "' \r\n" + "                        and a.insp_eqp_id = '" + insp_eqp_id + "' \r\n" + "                        and a.flag = '" + flag + "' ) \r\n";
+			return new Queries.QueryStruct("insert into tb_skip_data(j_file_name, insp_eqp_id, flag, is_rpt_spc, tot_count, insp_user, cr_time) \r\n" + $" select @new_j_file_name, @new_insp_eqp_id, @new_flag, 'N', ({text}), @user_id, SYSDATETIME() \r\n" + "   where not exists ( select 1 \r\n" + "                        from tb_skip_data a with(nolock) \r\n" + "                      where a.j_file_name = @j_file_name \r\n" + "                        and a.insp_eqp_id = @insp_eqp_id \r\n" + "                        and a.flag = @flag ) \r\n", ("@new_j_file_name", j_file_name), ("@new_insp_eqp_id", insp_eqp_id), ("@new_flag", flag), ("@user_id", user_id), ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag));
 		}
 
-		internal static string InsertSkipHist(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
+		internal static Queries.QueryStruct InsertSkipHist(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
 		{
-			return "insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, [filename], score, [rank], col1, col2, flag, bbox, insp_start, insp_user, insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + $"values(SYSDATETIME(), '{j_file_name}', '', '{insp_eqp_id}', '', '', '', '', '', '', " + "0, 0, '', '', '', '', '', '', 0, 0, '', '', " + $"'{flag}', '', SYSDATETIME(), '{user_id}', 'K', 0, '', '') ";
+			return new Queries.QueryStruct("insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, [filename], score, [rank], col1, col2, flag, bbox, insp_start, insp_user, insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + $"values(SYSDATETIME(), @j_file_name, '', @insp_eqp_id, '', '', '', '', '', '', " + "0, 0, '', '', '', '', '', '', 0, 0, '', '', " + $"@flag, '', SYSDATETIME(), @user_id, 'K', 0, '', '') ", ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag), ("@user_id", user_id));
 		}
 
 		internal static string SelectCompleteWork(this HOLD msg, string j_file_name, string insp_eqp_id, string flag)
@@ -338,59 +340,59 @@ namespace PELRIMEX.Logic
 			return "update tb_cur_product \r\n" + "  set insp_state = '" + state + "', \r\n" + "      update_time = SYSDATETIME() \r\n" + "where uuid = '" + uuid + "'";
 		}
 
-		internal static string InsertProductHist(this REND msg, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string user_id, string pMessage)
+		internal static Queries.QueryStruct InsertProductHist(this REND msg, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string user_id, string pMessage)
 		{
-			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + " select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, '" + product_judge + "', " + end_code + ", '" + user_id + "', '" + pMessage + "' \r\n" + "   from tb_cur_product with(nolock) \r\n" + " where lot_id = '" + lot_id + "' \r\n" + "   and tray_id = '" + tray_id + "' \r\n" + "   and product_id = '" + product_id + "' \r\n";
+			return new Queries.QueryStruct("insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + " select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, @product_judge, " + end_code + ", @user_id, @message \r\n" + "   from tb_cur_product with(nolock) \r\n" + " where lot_id = @lot_id \r\n" + "   and tray_id = @tray_id \r\n" + "   and product_id = @product_id \r\n", ("@product_judge", product_judge), ("@user_id", user_id), ("@message", pMessage), ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
-		internal static string InsertProductHist(this REND msg, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string ftp_path, string insp_judge, string insp_ng_cd, string insp_cause, string end_cd)
+		internal static Queries.QueryStruct InsertProductHist(this REND msg, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string ftp_path, string insp_judge, string insp_ng_cd, string insp_cause, string end_cd)
 		{
-			return "insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, insp_user, \r\n" + "insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + $" select SYSDATETIME(), '{j_file_name}', eqp_id, insp_eqp_id, lot_id, '{cell_id}', '{img_create_time}', '{ftp_path}', vision_type, defect_camera_location, defect_camara_number, \r\n" + "        defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, " + "        " + ((user_id.Length > 0) ? ("'" + user_id + "'") : "insp_user") + $", '{insp_judge}', '{end_cd}', '{insp_ng_cd}', '{insp_cause}' \r\n" + "   from tb_cur_product with(nolock) \r\n" + " where uuid = '" + uuid + "'";
+			return new Queries.QueryStruct("insert into tb_hist_product(insp_time, j_file_name, eqp_id, insp_eqp_id, lot_id, cell_id, img_create_time, ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, insp_user, \r\n" + "insp_judge, insp_end_cd, insp_ng_cd, insp_ng_cause) \r\n" + $" select SYSDATETIME(), @j_file_name, eqp_id, insp_eqp_id, lot_id, @cell_id, @img_create_time, @ftp_path, vision_type, defect_camera_location, defect_camara_number, \r\n" + "        defect_screen_number, image_judge, cell_final_judge, uuid, pathnname, folderpath, filename, score, rank, col1, col2, flag, bbox, insp_start, " + "        " + ((user_id.Length > 0) ? "@user_id" : "insp_user") + $", @insp_judge, @end_cd, @insp_ng_cd, @insp_cause \r\n" + "   from tb_cur_product with(nolock) \r\n" + " where uuid = @uuid", ("@user_id", user_id), ("@j_file_name", j_file_name), ("@cell_id", cell_id), ("@img_create_time", img_create_time), ("@ftp_path", ftp_path), ("@insp_judge", insp_judge), ("@end_cd", end_cd), ("@insp_ng_cd", insp_ng_cd), ("@insp_cause", insp_cause), ("@uuid", uuid));
 		}
 
-		internal static string UpdateCurProduct(this REND msg, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string insp_judge, string insp_ng_cd, string insp_cause, string end_cd)
+		internal static Queries.QueryStruct UpdateCurProduct(this REND msg, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string insp_judge, string insp_ng_cd, string insp_cause, string end_cd)
 		{
-			return "update tb_cur_product \r\n" + "  set insp_state = 'E', \r\n" + "      insp_user = " + ((user_id.Length > 0) ? ("'" + user_id + "'") : "insp_user") + ", \r\n" + "      insp_time = sysdatetime(), \r\n" + "      insp_judge = '" + insp_judge + "', \r\n" + "      insp_end_cd = " + end_cd + ", \r\n" + "      insp_ng_cd = '" + insp_ng_cd + "', \r\n" + "      insp_ng_cause = '" + insp_cause + "', \r\n" + "      update_time = SYSDATETIME() \r\n" + "where uuid = '" + uuid + "' \r\n";
+			return new Queries.QueryStruct("update tb_cur_product \r\n" + "  set insp_state = 'E', \r\n" + "      insp_user = " + ((user_id.Length > 0) ? "@user_id" : "insp_user") + ", \r\n" + "      insp_time = sysdatetime(), \r\n" + "      insp_judge = @insp_judge, \r\n" + "      insp_end_cd = @end_cd, \r\n" + "      insp_ng_cd = @insp_ng_cd, \r\n" + "      insp_ng_cause = @insp_cause, \r\n" + "      update_time = SYSDATETIME() \r\n" + "where uuid = @uuid \r\n", ("@user_id", user_id), ("@insp_judge", insp_judge), ("@end_cd", end_cd), ("@insp_ng_cd", insp_ng_cd), ("@insp_cause", insp_cause), ("@uuid", uuid));
 		}
 
-		internal static string DeleteProduct(this REND msg, string lot_id, string tray_id, string product_id)
+		internal static Queries.QueryStruct DeleteProduct(this REND msg, string lot_id, string tray_id, string product_id)
 		{
-			return $" delete from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' ";
+			return new Queries.QueryStruct($" delete from tb_cur_product where lot_id = @lot_id and tray_id = @tray_id and product_id = @product_id ", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
-		internal static string UpdateProduct(this RREQ_R msg, string lot_id, string tray_id, string product_id, string pMessage = "")
+		internal static Queries.QueryStruct UpdateProduct(this RREQ_R msg, string lot_id, string tray_id, string product_id, string pMessage = "")
 		{
 			if (Engine.Instance.SystemType == 1)
 			{
-				return " update tb_cur_product \r\n" + "             set state = 'R', \r\n" + "                message = '" + pMessage + "' \r\n" + $"          where lot_id = '{lot_id}' \r\n" + $"            and tray_id = '{tray_id}' \r\n" + $"            and product_id = '{product_id}' \r\n";
+				return new Queries.QueryStruct(" update tb_cur_product \r\n" + "             set state = 'R', \r\n" + "                message = @message \r\n" + $"          where lot_id = @lot_id \r\n" + $"            and tray_id = @tray_id \r\n" + $"            and product_id = @product_id \r\n", ("@message", pMessage), ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 			}
 
-			return "exec dbo.working '" + pMessage + "'";
+			return new Queries.QueryStruct("exec dbo.working @message", ("@message", pMessage));
 		}
 
-		internal static string DeleteProduct(this RREQ_R msg, string lot_id, string tray_id, string product_id, string eqp_id)
+		internal static Queries.QueryStruct DeleteProduct(this RREQ_R msg, string lot_id, string tray_id, string product_id, string eqp_id)
 		{
-			return "delete from tb_cur_product \r\n" + $"where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+			return new Queries.QueryStruct("delete from tb_cur_product \r\n" + $"where lot_id = @lot_id and tray_id = @tray_id and product_id = @product_id and eqp_id = @eqp_id \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@eqp_id", eqp_id));
 		}
 
-		internal static string InsertProductHist(this RREQ_R msg, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string user_id)
+		internal static Queries.QueryStruct InsertProductHist(this RREQ_R msg, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string user_id)
 		{
-			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, '{product_judge}', {end_code}, '{user_id}', message \r\n" + "   from tb_cur_product \r\n" + $" where lot_id = '{lot_id}' \r\n" + $"   and tray_id = '{tray_id}' \r\n" + $"   and product_id = '{product_id}' \r\n";
+			return new Queries.QueryStruct("insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" select req_time, eqp_id, insp_time, SYSDATETIME(), model, lot_id, tray_id, product_id, review_pc_ip, @product_judge, {end_code}, @user_id, message \r\n" + "   from tb_cur_product \r\n" + $" where lot_id = @lot_id \r\n" + $"   and tray_id = @tray_id \r\n" + $"   and product_id = @product_id \r\n", ("@product_judge", product_judge), ("@user_id", user_id), ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
-		internal static string InsertUser(this USER msg, string pUserID, string pPassword, string pName, string pDepart, string pGroup, string pMemo, string pActUser)
+		internal static Queries.QueryStruct InsertUser(this USER msg, string pUserID, string pPassword, string pName, string pDepart, string pGroup, string pMemo, string pActUser)
 		{
-			return $"exec dbo.createuser '{pUserID}', '{pPassword}', '{pName}', '{pDepart}', {pGroup}, '{pMemo}', '{pActUser}'";
+			return new Queries.QueryStruct($"exec dbo.createuser @user_id, @password, @name, @depart, @group, @memo, @act_user", ("@user_id", pUserID), ("@password", pPassword), ("@name", pName), ("@depart", pDepart), ("@group", pGroup), ("@memo", pMemo), ("@act_user", pActUser));
 		}
 
-		internal static string UpdateUser(this USER msg, string pUserID, string pPassword, string pName, string pDepart, string pGroup, string pMemo, string pActUser)
+		internal static Queries.QueryStruct UpdateUser(this USER msg, string pUserID, string pPassword, string pName, string pDepart, string pGroup, string pMemo, string pActUser)
 		{
-			return $"exec dbo.updateuser '{pUserID}', '{pPassword}', '{pName}', '{pDepart}', {pGroup}, '{pMemo}', '{pActUser}'";
+			return new Queries.QueryStruct($"exec dbo.updateuser @user_id, @password, @name, @depart, @group, @memo, @act_user", ("@user_id", pUserID), ("@password", pPassword), ("@name", pName), ("@depart", pDepart), ("@group", pGroup), ("@memo", pMemo), ("@act_user", pActUser));
 		}
 
-		internal static string DeleteUser(this USER msg, string pUserID, string pActUser)
+		internal static Queries.QueryStruct DeleteUser(this USER msg, string pUserID, string pActUser)
 		{
-			return $"exec dbo.deleteuser '{pUserID}', '{pActUser}'";
+			return new Queries.QueryStruct($"exec dbo.deleteuser @user_id, @act_user", ("@user_id", pUserID), ("@act_user", pActUser));
 		}
 
 		internal static string DeleteBasisInfo(this RVIF msg, string pIP, string pType1)
@@ -553,91 +555,99 @@ namespace PELRIMEX.Logic
 			return $"update tb_review_pc \r\n" + $"      set id = '{pRPCID}', \r\n" + $"          comment = '{pMemo}', \r\n" + "          update_time = SYSDATETIME(), \r\n" + $"          update_user = '{pUpdateUser}', \r\n" + $"          update_pc_ip = '{pUpdatePCIP}' \r\n" + $"    where review_pc_ip = '{pRPCIP}' ";
 		}
 
-		internal static string Add(this DSIF msg, string pEqpID, string[] pAddRPCList, string pCreateUser, string pCreatePCIP)
+		internal static Queries.QueryStruct Add(this DSIF msg, string pEqpID, string[] pAddRPCList, string pCreateUser, string pCreatePCIP)
 		{
-			string text = string.Join(",", Enumerable.Select(pAddRPCList, (string _rpc) => $"('{pEqpID}', '{_rpc}', SYSDATETIME(), '{pCreateUser}', '{pCreatePCIP}')"));
+			string text = string.Join(",", Enumerable.Select(pAddRPCList, (string _rpc, int _i) => $"(@eqp_id, @rpc{_i}, SYSDATETIME(), @create_user, @create_pc_ip)"));
 
-			return "insert into tb_dispatch_eqp(eqp_id, review_pc_ip, create_time, create_user, create_pc_ip) \r\n" + "values" + text;
+			return new Queries.QueryStruct("insert into tb_dispatch_eqp(eqp_id, review_pc_ip, create_time, create_user, create_pc_ip) \r\n" + "values" + text, new (string, object)[] { ("@eqp_id", pEqpID), ("@create_user", pCreateUser), ("@create_pc_ip", pCreatePCIP) }.Concat(RPCParameters(pAddRPCList)).ToArray());
 		}
 
-		internal static string Delete(this DSIF msg, string pEqpID, string pRPCIPList)
+		internal static Queries.QueryStruct Delete(this DSIF msg, string pEqpID, string pRPCIPList)
 		{
-			return $"delete from tb_dispatch_eqp where eqp_id = '{pEqpID}' and review_pc_ip in ({pRPCIPList}) ";
+			string[] list = pRPCIPList.Replace("'", "").Split(',');
+			return new Queries.QueryStruct($"delete from tb_dispatch_eqp where eqp_id = @eqp_id and review_pc_ip in ({string.Join(", ", RPCParameters(list).Select(_p => _p.Item1))}) ", new (string, object)[] { ("@eqp_id", pEqpID) }.Concat(RPCParameters(list)).ToArray());
 		}
 
-		internal static string DeleteHist(this DSIF msg, string pEqpID, string pRPCIPList, string pDelUser, string pDelPCIP)
+		internal static Queries.QueryStruct DeleteHist(this DSIF msg, string pEqpID, string pRPCIPList, string pDelUser, string pDelPCIP)
 		{
-			return "insert into tb_dispatch_del_hist(txn_time, eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, '{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_dispatch_eqp \r\n" + $"  where eqp_id = '{pEqpID}' \r\n" + $"    and review_pc_ip in ({pRPCIPList}) \r\n";
+			string[] list = pRPCIPList.Replace("'", "").Split(',');
+			return new Queries.QueryStruct("insert into tb_dispatch_del_hist(txn_time, eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, @del_user, @del_pc_ip \r\n" + "   from tb_dispatch_eqp \r\n" + $"  where eqp_id = @eqp_id \r\n" + $"    and review_pc_ip in ({string.Join(", ", RPCParameters(list).Select(_p => _p.Item1))}) \r\n", new (string, object)[] { ("@del_user", pDelUser), ("@del_pc_ip", pDelPCIP), ("@eqp_id", pEqpID) }.Concat(RPCParameters(list)).ToArray());
 		}
 
-		internal static string CheckAdmin(this CADM msg, string pUserID, string pPassword)
+		/// <summary>리뷰PC 주소 목록의 파라미터 (@rpc0, @rpc1, ...)</summary>
+		private static (string, object)[] RPCParameters(string[] pRPCList)
 		{
-			return $"exec dbo.checkadmin '{pUserID}', '{pPassword}'";
+			return pRPCList.Select((_rpc, _i) => ($"@rpc{_i}", (object)_rpc.Trim())).ToArray();
 		}
 
-		internal static string UpdateTime(this S1F1 msg, string eqp_id, string pLocID)
+		internal static Queries.QueryStruct CheckAdmin(this CADM msg, string pUserID, string pPassword)
 		{
-			return " update tb_eqp_list \r\n" + "            set loc_id = '" + pLocID + "', \r\n" + "                update_time = SYSDATETIME() \r\n" + "      where eqp_id = '" + eqp_id + "' \r\n";
+			return new Queries.QueryStruct($"exec dbo.checkadmin @user_id, @password", ("@user_id", pUserID), ("@password", pPassword));
 		}
 
-		internal static string SelectReviewIP(this S1F1 msg, string eqp_id)
+		internal static Queries.QueryStruct UpdateTime(this S1F1 msg, string eqp_id, string pLocID)
 		{
-			return "select a.review_pc_ip \r\n" + "           from tb_dispatch_eqp a, tb_eqp_list b \r\n" + "         where a.eqp_id = '" + eqp_id + "' and a.eqp_id = b.eqp_id \r\n";
+			return new Queries.QueryStruct(" update tb_eqp_list \r\n" + "            set loc_id = @loc_id, \r\n" + "                update_time = SYSDATETIME() \r\n" + "      where eqp_id = @eqp_id \r\n", ("@loc_id", pLocID), ("@eqp_id", eqp_id));
 		}
 
-		internal static string ExistEqp(this S1F5 msg, string eqp_id)
+		internal static Queries.QueryStruct SelectReviewIP(this S1F1 msg, string eqp_id)
 		{
-			return $"select 1 from tb_eqp_list where eqp_id = '{eqp_id}' ";
+			return new Queries.QueryStruct("select a.review_pc_ip \r\n" + "           from tb_dispatch_eqp a, tb_eqp_list b \r\n" + "         where a.eqp_id = @eqp_id and a.eqp_id = b.eqp_id \r\n", ("@eqp_id", eqp_id));
 		}
 
-		internal static string SelectReviewIP(this S1F5 msg, string eqp_id)
+		internal static Queries.QueryStruct ExistEqp(this S1F5 msg, string eqp_id)
 		{
-			return "select a.review_pc_ip \r\n" + "           from tb_dispatch_eqp a, tb_eqp_list b \r\n" + "         where a.eqp_id = '" + eqp_id + "' and a.eqp_id = b.eqp_id \r\n";
+			return new Queries.QueryStruct($"select 1 from tb_eqp_list where eqp_id = @eqp_id ", ("@eqp_id", eqp_id));
 		}
 
-		internal static string UpdateEqpInfo(this S1F5 msg, string eqp_id, string eqp_ip, string ros_mode)
+		internal static Queries.QueryStruct SelectReviewIP(this S1F5 msg, string eqp_id)
 		{
-			return " update tb_eqp_list \r\n" + "            set eqp_ip = '" + eqp_ip + "', \r\n" + "            state = '" + ros_mode + "', \r\n" + "             update_time = SYSDATETIME() \r\n" + "      where eqp_id = '" + eqp_id + "' \r\n";
+			return new Queries.QueryStruct("select a.review_pc_ip \r\n" + "           from tb_dispatch_eqp a, tb_eqp_list b \r\n" + "         where a.eqp_id = @eqp_id and a.eqp_id = b.eqp_id \r\n", ("@eqp_id", eqp_id));
 		}
 
-		internal static string InsertProductHist(this S6F21 msg, string model, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string eqp_id, string message)
+		internal static Queries.QueryStruct UpdateEqpInfo(this S1F5 msg, string eqp_id, string eqp_ip, string ros_mode)
 		{
-			return $"insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" values(SYSDATETIME(), '{eqp_id}', null, SYSDATETIME(), '{model}', '{lot_id}', '{tray_id}', '{product_id}', '', '{product_judge}', {end_code}, '', '{message}')";
+			return new Queries.QueryStruct(" update tb_eqp_list \r\n" + "            set eqp_ip = @eqp_ip, \r\n" + "            state = @ros_mode, \r\n" + "             update_time = SYSDATETIME() \r\n" + "      where eqp_id = @eqp_id \r\n", ("@eqp_ip", eqp_ip), ("@ros_mode", ros_mode), ("@eqp_id", eqp_id));
 		}
 
-		internal static string InsertProductCur(this S6F21 msg, string model, string lot_id, string tray_id, string product_id, string eqp_id, string user_ip)
+		internal static Queries.QueryStruct InsertProductHist(this S6F21 msg, string model, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string eqp_id, string message)
 		{
-			return " insert into tb_cur_product(lot_id, tray_id, product_id, model, eqp_id, req_time, review_pc_ip, state) \r\n" + $" values('{lot_id}', '{tray_id}', '{product_id}', '{model}', '{eqp_id}', SYSDATETIME(), '{user_ip}', 'W' ) \r\n";
+			return new Queries.QueryStruct($"insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" values(SYSDATETIME(), @eqp_id, null, SYSDATETIME(), @model, @lot_id, @tray_id, @product_id, '', @product_judge, @end_code, '', @message)", ("@eqp_id", eqp_id), ("@model", model), ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@product_judge", product_judge), ("@end_code", end_code), ("@message", message));
 		}
 
-		internal static string DeleteProduct(this S6F21 msg, string lot_id, string tray_id, string product_id, string eqp_id)
+		internal static Queries.QueryStruct InsertProductCur(this S6F21 msg, string model, string lot_id, string tray_id, string product_id, string eqp_id, string user_ip)
 		{
-			return "delete from tb_cur_product \r\n" + $"where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' and eqp_id = '{eqp_id}' \r\n";
+			return new Queries.QueryStruct(" insert into tb_cur_product(lot_id, tray_id, product_id, model, eqp_id, req_time, review_pc_ip, state) \r\n" + $" values(@lot_id, @tray_id, @product_id, @model, @eqp_id, SYSDATETIME(), @user_ip, 'W' ) \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@model", model), ("@eqp_id", eqp_id), ("@user_ip", user_ip));
 		}
 
-		internal static string IsInspect(this S6F21 msg, string lot_id, string tray_id, string product_id)
+		internal static Queries.QueryStruct DeleteProduct(this S6F21 msg, string lot_id, string tray_id, string product_id, string eqp_id)
 		{
-			return $"select eqp_id from tb_cur_product where lot_id = '{lot_id}' and tray_id = '{tray_id}' and product_id = '{product_id}' ";
+			return new Queries.QueryStruct("delete from tb_cur_product \r\n" + $"where lot_id = @lot_id and tray_id = @tray_id and product_id = @product_id and eqp_id = @eqp_id \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@eqp_id", eqp_id));
 		}
 
-		internal static string SelectFtpAddr(this S6F21 msg, string eqp_id)
+		internal static Queries.QueryStruct IsInspect(this S6F21 msg, string lot_id, string tray_id, string product_id)
 		{
-			return " select ftp_path from tb_eqp_list where eqp_id = '" + eqp_id + "' ";
+			return new Queries.QueryStruct($"select eqp_id from tb_cur_product where lot_id = @lot_id and tray_id = @tray_id and product_id = @product_id ", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id));
 		}
 
-		internal static string SelectDispatching(this S6F21 msg, string eqp_id)
+		internal static Queries.QueryStruct SelectFtpAddr(this S6F21 msg, string eqp_id)
 		{
-			return "select a.review_pc_ip, c.user_id, c.state,  CONVERT(CHAR(19), isnull(c.live_time, dateadd(day, -60, SYSDATETIME()) ), 120) live_time \r\n" + "  from tb_dispatch_eqp a, \r\n" + "       ( select rpc.review_pc_ip,  \r\n" + "                isnull(min(rpc.last_insp_time), dateadd(day, -60, SYSDATETIME())) last_insp_time,  \r\n" + "                isnull(min(cp.insp_time), dateadd(day, -60, SYSDATETIME())) insp_time,  \r\n" + "                count(*) cnt \r\n" + "           from tb_review_pc rpc \r\n" + "                left outer join tb_cur_product cp \r\n" + "                 on rpc.review_pc_ip = cp.review_pc_ip \r\n" + "           group by rpc.review_pc_ip ) b, \r\n" + "       tb_user c \r\n" + "where a.eqp_id = '" + eqp_id + "' \r\n" + "   and a.review_pc_ip = b.review_pc_ip \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n" + " order by b.cnt, last_insp_time, b.insp_time";
+			return new Queries.QueryStruct(" select ftp_path from tb_eqp_list where eqp_id = @eqp_id ", ("@eqp_id", eqp_id));
 		}
 
-		internal static string InsertProductCur(this Dispatcher dispatcher, string model, string lot_id, string tray_id, string product_id, string eqp_id, string user_ip)
+		internal static Queries.QueryStruct SelectDispatching(this S6F21 msg, string eqp_id)
 		{
-			return " insert into tb_cur_product(lot_id, tray_id, product_id, model, eqp_id, req_time, review_pc_ip, state) \r\n" + $" values('{lot_id}', '{tray_id}', '{product_id}', '{model}', '{eqp_id}', SYSDATETIME(), '{user_ip}', 'W' ) \r\n";
+			return new Queries.QueryStruct("select a.review_pc_ip, c.user_id, c.state,  CONVERT(CHAR(19), isnull(c.live_time, dateadd(day, -60, SYSDATETIME()) ), 120) live_time \r\n" + "  from tb_dispatch_eqp a, \r\n" + "       ( select rpc.review_pc_ip,  \r\n" + "                isnull(min(rpc.last_insp_time), dateadd(day, -60, SYSDATETIME())) last_insp_time,  \r\n" + "                isnull(min(cp.insp_time), dateadd(day, -60, SYSDATETIME())) insp_time,  \r\n" + "                count(*) cnt \r\n" + "           from tb_review_pc rpc \r\n" + "                left outer join tb_cur_product cp \r\n" + "                 on rpc.review_pc_ip = cp.review_pc_ip \r\n" + "           group by rpc.review_pc_ip ) b, \r\n" + "       tb_user c \r\n" + "where a.eqp_id = @eqp_id \r\n" + "   and a.review_pc_ip = b.review_pc_ip \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n" + " order by b.cnt, last_insp_time, b.insp_time", ("@eqp_id", eqp_id));
 		}
 
-		internal static string InsertProductHist(this Dispatcher dispatcher, string model, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string eqp_id, string message)
+		internal static Queries.QueryStruct InsertProductCur(this Dispatcher dispatcher, string model, string lot_id, string tray_id, string product_id, string eqp_id, string user_ip)
 		{
-			return "insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" values(SYSDATETIME(), '{eqp_id}', null, SYSDATETIME(), '{model}', '{lot_id}', '{tray_id}', '{product_id}', '', '{product_judge}', {end_code}, '', '{message}')";
+			return new Queries.QueryStruct(" insert into tb_cur_product(lot_id, tray_id, product_id, model, eqp_id, req_time, review_pc_ip, state) \r\n" + $" values(@lot_id, @tray_id, @product_id, @model, @eqp_id, SYSDATETIME(), @user_ip, 'W' ) \r\n", ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@model", model), ("@eqp_id", eqp_id), ("@user_ip", user_ip));
+		}
+
+		internal static Queries.QueryStruct InsertProductHist(this Dispatcher dispatcher, string model, string lot_id, string tray_id, string product_id, string product_judge, int end_code, string eqp_id, string message)
+		{
+			return new Queries.QueryStruct("insert into tb_hist_product(req_time, eqp_id, insp_time, comp_time, model, lot_id, tray_id, product_id, review_pc_ip, judge, end_code, user_id, message) \r\n" + $" values(SYSDATETIME(), @eqp_id, null, SYSDATETIME(), @model, @lot_id, @tray_id, @product_id, '', @product_judge, @end_code, '', @message)", ("@eqp_id", eqp_id), ("@model", model), ("@lot_id", lot_id), ("@tray_id", tray_id), ("@product_id", product_id), ("@product_judge", product_judge), ("@end_code", end_code), ("@message", message));
 		}
 
 		internal static string UpdateCurProduct(this Dispatcher dispatcher, string j_file_name, string img_create_time, string cell_id, string uuid, string ftp_path, string state, string user_id)
@@ -686,29 +696,29 @@ namespace PELRIMEX.Logic
 			return "update tb_cur_product \r\n" + $"  set insp_state = 'E', \r\n" + $"      insp_user = '{user_id}', \r\n" + "      insp_time = sysdatetime(), \r\n" + $"      insp_judge = '{insp_judge}', \r\n" + $"      insp_end_cd = {end_cd}, \r\n" + $"      insp_ng_cause = '{insp_cause}', \r\n" + "      update_time = SYSDATETIME() \r\n" + $"where uuid = '{uuid}' \r\n";
 		}
 
-		internal static string UpdateCurProductStateNull(this Dispatcher dispatcher, string j_file_name, string img_create_time, string cell_id, string uuid)
+		internal static Queries.QueryStruct UpdateCurProductStateNull(this Dispatcher dispatcher, string j_file_name, string img_create_time, string cell_id, string uuid)
 		{
-			return $"update tb_cur_product \r\n" + $"            set insp_state = null, \r\n" + $"                insp_start = null, \r\n" + $"                insp_user = null, \r\n" + $"                update_time = SYSDATETIME() \r\n" + $"          where uuid = '{uuid}' \r\n";
+			return new Queries.QueryStruct($"update tb_cur_product \r\n" + $"            set insp_state = null, \r\n" + $"                insp_start = null, \r\n" + $"                insp_user = null, \r\n" + $"                update_time = SYSDATETIME() \r\n" + $"          where uuid = @uuid \r\n", ("@uuid", uuid));
 		}
 
-		internal static string SelectOldWaitJudgeData(this Dispatcher dispatcher, string user_id)
+		internal static Queries.QueryStruct SelectOldWaitJudgeData(this Dispatcher dispatcher, string user_id)
 		{
-			return $" select * from getOldWaitCell('{user_id}')";
+			return new Queries.QueryStruct($" select * from getOldWaitCell(@user_id)", ("@user_id", user_id));
 		}
 
-		internal static string SelectDispatching(this Dispatcher dispatcher, string eqp_id)
+		internal static Queries.QueryStruct SelectDispatching(this Dispatcher dispatcher, string eqp_id)
 		{
 			string result = string.Empty;
 
 			if (Engine.Instance.SystemType == 1)
 			{
-				result = "select a.review_pc_ip, c.user_id, c.state,  CONVERT(CHAR(19), isnull(c.live_time, dateadd(day, -60, SYSDATETIME()) ), 120) live_time \r\n" + "  from tb_dispatch_eqp a, \r\n" + "       ( select rpc.review_pc_ip,  \r\n" + "                isnull(min(rpc.last_insp_time), dateadd(day, -60, SYSDATETIME())) last_insp_time,  \r\n" + "                isnull(min(cp.insp_time), dateadd(day, -60, SYSDATETIME())) insp_time,  \r\n" + "                count(*) cnt \r\n" + "           from tb_review_pc rpc \r\n" + "                left outer join tb_cur_product cp \r\n" + "                 on rpc.review_pc_ip = cp.review_pc_ip \r\n" + "           group by rpc.review_pc_ip ) b, \r\n" + "       tb_user c \r\n" + "where a.eqp_id = '" + eqp_id + "' \r\n" + "   and a.review_pc_ip = b.review_pc_ip \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n" + " order by b.cnt, last_insp_time, b.insp_time";
+				result = "select a.review_pc_ip, c.user_id, c.state,  CONVERT(CHAR(19), isnull(c.live_time, dateadd(day, -60, SYSDATETIME()) ), 120) live_time \r\n" + "  from tb_dispatch_eqp a, \r\n" + "       ( select rpc.review_pc_ip,  \r\n" + "                isnull(min(rpc.last_insp_time), dateadd(day, -60, SYSDATETIME())) last_insp_time,  \r\n" + "                isnull(min(cp.insp_time), dateadd(day, -60, SYSDATETIME())) insp_time,  \r\n" + "                count(*) cnt \r\n" + "           from tb_review_pc rpc \r\n" + "                left outer join tb_cur_product cp \r\n" + "                 on rpc.review_pc_ip = cp.review_pc_ip \r\n" + "           group by rpc.review_pc_ip ) b, \r\n" + "       tb_user c \r\n" + "where a.eqp_id = @eqp_id \r\n" + "   and a.review_pc_ip = b.review_pc_ip \r\n" + "   and a.review_pc_ip = c.review_pc_ip \r\n" + " order by b.cnt, last_insp_time, b.insp_time";
 			}
 			else
 			{
-				result = $" select * from getWorkCell2('{eqp_id}')";
+				result = " select * from getWorkCell2(@eqp_id)";
 			}
-			return result;
+			return new Queries.QueryStruct(result, ("@eqp_id", eqp_id));
 		}
 
 		internal static string SelectHoldProduct(this Dispatcher dispatcher, string user_id, string j_file_name, string eqp_id, string flag)
@@ -802,6 +812,21 @@ namespace PELRIMEX.Logic
 			return " delete from tb_reason_bridge \r\n" + " where vision_type = '" + vision_type + "' \r\n";
 		}
 
+		internal static int Execute(this DOBS.Framework.DB.MSSQL.Engine db, Queries.QueryStruct query, int retry = 0)
+		{
+			return db.Execute(query.Query, retry, query.Paramenters);
+		}
+
+		internal static string GetValue(this DOBS.Framework.DB.MSSQL.Engine db, Queries.QueryStruct query, int retry = 0)
+		{
+			return db.GetValue(query.Query, retry, query.Paramenters);
+		}
+
+		internal static DataTable GetData(this DOBS.Framework.DB.MSSQL.Engine db, Queries.QueryStruct query, int retry = 0)
+		{
+			return db.GetData(query.Query, retry, query.Paramenters);
+		}
+
 		internal record QueryStruct : IDisposable
 		{
 			internal string Query { get; set; } = string.Empty;
@@ -810,6 +835,13 @@ namespace PELRIMEX.Logic
 
 			internal QueryStruct()
 			{
+			}
+
+			/// <summary>값은 @이름 으로 전달됩니다.</summary>
+			internal QueryStruct(string pQuery, params (string Name, object Value)[] pParameters)
+			{
+				Query = pQuery;
+				Paramenters = pParameters.Select(_p => new System.Data.SqlClient.SqlParameter(_p.Name, _p.Value)).ToArray();
 			}
 
 			public void Dispose()

@@ -91,7 +91,7 @@ namespace PELRIMEX.Logic.Processor
             catch (Exception ex)
             {
                 Engine.Instance.Logger.ERROR($"{name} 가져오기 실패 - {ex.Message}");
-                Engine.Instance.DBManagement.Execute(Queries.InsertDavinciHist(this, recvTime, name, received, imgCount, "NG", ex.Message.Replace("'", "''")), 3);
+                Engine.Instance.DBManagement.Execute(Queries.InsertDavinciHist(this, recvTime, name, received, imgCount, "NG", ex.Message), 3);
             }
             string backup = Directory.CreateDirectory(Path.Combine(ShareFolder, "Backup", DateTime.Now.ToString("yyyyMMdd"))).FullName;
             foreach (string moving in new[] { file, pMarker }.Where(File.Exists))

@@ -97,7 +97,7 @@ namespace PELRIMEX.Logic.Processor
                     error = ex.InnerException?.Message ?? ex.Message;
                 }
             }
-            Engine.Instance.DBManagement.Execute(Queries.InsertSPCHist(this, pType.ToString(), pInspEqpID, pCount, pFileName, error == null ? "OK" : "NG", (error ?? string.Empty).Replace("'", "''")), 3);
+            Engine.Instance.DBManagement.Execute(Queries.InsertSPCHist(this, pType.ToString(), pInspEqpID, pCount, pFileName, error == null ? "OK" : "NG", error ?? string.Empty), 3);
             if (error != null)
                 Engine.Instance.Logger.ERROR($"SPC+ 보고 실패 {pFileName} - {error}");
             return error == null;
