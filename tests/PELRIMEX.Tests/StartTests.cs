@@ -68,9 +68,20 @@ namespace PELRIMEX.Tests
 
                 mProgram.OnForm(() => { CmdManagement.Instance.Process("no such command"); return 0; });
                 Assert.Equal(Color.Red, mProgram.OnForm(() => log.Items[0].ForeColor));
+
+                // at level 4 nothing is logged, a failed update included
+                mProgram.OnForm(() => { CmdManagement.Instance.Process("loglevel 4"); return 0; });
+                DB.Execute("alter table tb_enviroment add constraint level_4 check (code2 <> 'LOG_LEVEL' or value_i = 4) not valid");
+                mProgram.OnForm(() => { LogManagement.Instance.SetLevel(2); return 0; });
+                Assert.Equal(DOBS.Framework.Loggers.eLevel.NONE, (DOBS.Framework.Loggers.eLevel)LogManagement.Instance.WriteLevel);
+
+                string saved = Path.Combine(Path.GetTempPath(), "pelrimex-log.xml");
+                LogManagement.Instance.Save(saved);
+                Assert.StartsWith("<?xml", File.ReadAllText(saved), StringComparison.Ordinal);
             }
             finally
             {
+                DB.Execute("alter table tb_enviroment drop constraint if exists level_4");
                 mProgram.OnForm(() => { CmdManagement.Instance.Process("loglevel 1"); return 0; });
             }
         }
@@ -82,6 +93,8 @@ namespace PELRIMEX.Tests
             DB.Execute("insert into tb_review_pc(review_pc_ip, id, state) values('127.0.0.5', 'RPC05', 'N')");
             var grid = mProgram.Control<DataGridView>("grdRPC");
             bool HasRow() => mProgram.OnForm(() => grid.Rows.Cast<DataGridViewRow>().Any(_r => (string)_r.Cells["ADDRESS"].Value == "127.0.0.5" && (string)_r.Cells["ID"].Value == "RPC05"));
+            using (var reset = new System.Net.Sockets.TcpClient { LingerState = new System.Net.Sockets.LingerOption(true, 0) })
+                reset.Connect(System.Net.IPAddress.Loopback, 4750);
             using (var client = new Client(4750, "127.0.0.5"))
             {
                 string trnxID = client.Send("LINK");
@@ -91,6 +104,13 @@ namespace PELRIMEX.Tests
                 Assert.True(HasRow());
             }
             Assert.True(SpinWait.SpinUntil(() => !HasRow(), 5000));
+        }
+
+        [Fact]
+        public void A_listener_that_cannot_bind_fails_its_start()
+        {
+            var server = new PELRIMEX.Tools.TCPServer { ListeningIP = "192.0.2.1", ListeningPort = 4799 };
+            Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => server.Start());
         }
 
         [Fact]

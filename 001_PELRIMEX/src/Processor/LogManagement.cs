@@ -84,15 +84,16 @@ namespace PELRIMEX.Processor
             }
             catch (System.Data.SqlClient.SqlException sqle)
             {
-                // When logging a failure, ERROR is assumed to return non-null. If the level is
-                // above ERROR, the Substring call below throws inside the catch block.
+                // ERROR returns null when the level is above ERROR, and then nothing is mirrored.
                 pLog = Instance.ERROR($"SqlException - 서버 로그 레벨 설정 실패.\r\n{sqle}");
-                ((UI.FrmMain)Manager.Instance.MainForm).AddLog(pLog.Substring(pLog.LastIndexOf(']') + 2, pLog.Length - (pLog.LastIndexOf(']') + 2)), System.Drawing.Color.Red, true);
+                if (pLog != null)
+                    ((UI.FrmMain)Manager.Instance.MainForm).AddLog(pLog.Substring(pLog.LastIndexOf(']') + 2, pLog.Length - (pLog.LastIndexOf(']') + 2)), System.Drawing.Color.Red, true);
             }
             catch (Exception e)
             {
                 pLog = Instance.ERROR($"서버 로그 레벨 설정 실패.\r\n{e}");
-                ((UI.FrmMain)Manager.Instance.MainForm).AddLog(pLog.Substring(pLog.LastIndexOf(']') + 2, pLog.Length - (pLog.LastIndexOf(']') + 2)), System.Drawing.Color.Red, true);
+                if (pLog != null)
+                    ((UI.FrmMain)Manager.Instance.MainForm).AddLog(pLog.Substring(pLog.LastIndexOf(']') + 2, pLog.Length - (pLog.LastIndexOf(']') + 2)), System.Drawing.Color.Red, true);
             }
         }
         /// <summary>
@@ -198,7 +199,8 @@ namespace PELRIMEX.Processor
                 {
                     var tmpLog = mInstance;
                     XmlSerializer x = new XmlSerializer(typeof(LogManagement));
-                    XmlTextWriter writer = new XmlTextWriter(xmlStream, Encoding.UTF8);
+                    // No byte-order mark here: the StreamWriter above writes the file's only one.
+                    XmlTextWriter writer = new XmlTextWriter(xmlStream, new UTF8Encoding(false));
                     writer.Formatting = Formatting.Indented;
                     x.Serialize(writer, tmpLog);
                     tmpLog = null;

@@ -307,6 +307,7 @@ namespace PELRIMEX.Processor
                     {
                         var tmp = Convert.FromBase64String(result.CloseStatusDescription);
                         var errMsg = Encoding.UTF8.GetString(tmp, 0, tmp.Length);
+                        LogManagement.Instance.ERROR($"{fileName} - {errMsg}");
                         return false;
                     }
                     else if (result.MessageType == WebSocketMessageType.Binary)
@@ -318,6 +319,7 @@ namespace PELRIMEX.Processor
                             rB = Convert.FromBase64String(resValue["ERR_MSG"]);
                             var tmpMsg = Convert.FromBase64String(Encoding.UTF8.GetString(rB));
                             var errMsg = Encoding.UTF8.GetString(tmpMsg);
+                            LogManagement.Instance.ERROR($"{fileName} - {errMsg}");
                             return false;
                         }
                         else
@@ -478,7 +480,7 @@ namespace PELRIMEX.Processor
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex);
+                LogManagement.Instance.ERROR(ex);
             }
         }
 

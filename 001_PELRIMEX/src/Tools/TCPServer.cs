@@ -209,17 +209,16 @@ namespace PELRIMEX.Tools
         private void DoAcceptSocketCallback(IAsyncResult ar)
         {
             TcpListener listener = null;
+            Socket socket = null;
             try
             {
                 listener = (TcpListener)ar.AsyncState;
-                Socket socket = listener.EndAcceptSocket(ar);
+                socket = listener.EndAcceptSocket(ar);
                 socket.NoDelay = true;
                 socket.ReceiveBufferSize = BufferSize;
                 socket.SendBufferSize = BufferSize;
-                // Only the text before the first ':' is kept, so for an IPv6 endpoint this yields
-                // a fragment of the address rather than the full host; the result is never null,
-                // so the ?? fallback does not apply.
-                string ip = socket.RemoteEndPoint.ToString().Split(':')[0] ?? string.Empty;
+                // The remote address without the port, IPv4 or IPv6, as TcpSocket keeps it in IP.
+                string ip = ((IPEndPoint)socket.RemoteEndPoint).Address.ToString();
                 if (ip.Length > 0)
                 {
                     // With system type 2 each remote address may hold only one connection: an
@@ -267,13 +266,22 @@ namespace PELRIMEX.Tools
             }
             catch (TaskCanceledException) { }
             catch (OperationCanceledException) { }
-            catch (SocketException) { }
+            catch (SocketException)
+            {
+                // A client that resets right after connecting: its socket is closed and the next
+                // accept is queued, as below.
+                socket?.Close();
+                if (!mCancel.Token.IsCancellationRequested)
+                {
+                    listener.BeginAcceptSocket(new AsyncCallback(DoAcceptSocketCallback), listener);
+                }
+            }
             catch (ObjectDisposedException) { }
             catch (Exception ex)
             {
                 LogManagement.Instance.ERROR(ex);
                 // After an unexpected error the accept loop is re-armed unless shutdown was
-                // requested; the specific exceptions caught above end the loop without re-arming.
+                // requested; the cancellation and disposal exceptions above end the loop.
                 if (!mCancel.Token.IsCancellationRequested)
                 {
                     listener.BeginAcceptSocket(new AsyncCallback(DoAcceptSocketCallback), listener);
@@ -281,7 +289,7 @@ namespace PELRIMEX.Tools
             }
         }
 
-        private void StartListener(CancellationToken token)
+        private void StartListener(CancellationToken token, Action pListening)
         {
             IPAddress ip = IPAddress.Any;
             // An empty or null ListeningIP means listen on all interfaces; any other value must
@@ -292,6 +300,7 @@ namespace PELRIMEX.Tools
             }
             TcpListener tcp = new TcpListener(ip, ListeningPort);
             tcp.Start();
+            pListening();
             try
             {
                 tcp.BeginAcceptSocket(new AsyncCallback(DoAcceptSocketCallback), tcp);
@@ -329,12 +338,14 @@ namespace PELRIMEX.Tools
                     mCancel = new CancellationTokenSource();
                 }
 
-                // Listening runs on a thread-pool thread, so Start returns before the listener is
-                // bound and a bind failure is not thrown to the caller.
+                // Listening runs on a thread-pool thread. Start returns once the listener is bound,
+                // and a bind failure, which ends that thread, is thrown to the caller.
+                var listening = new TaskCompletionSource<bool>();
                 Task.Run(() =>
                 {
-                    StartListener(mCancel.Token);
-                });
+                    StartListener(mCancel.Token, () => listening.SetResult(true));
+                }).ContinueWith(_t => listening.TrySetException(_t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+                listening.Task.GetAwaiter().GetResult();
             }
             catch (Exception)
             {

@@ -112,9 +112,9 @@ public partial class FrmMain : Form
                             }
                             lstLog.EnsureVisible(0);
                             
-                            // Once there are more than 3000 rows, the bottom row, which is the
-                            // oldest, is removed. Only one row is removed per call.
-                            if (lstLog.Items.Count > 3000)
+                            // Once there are more than 3000 rows, the bottom rows, which are the
+                            // oldest, are removed down to 3000.
+                            while (lstLog.Items.Count > 3000)
                             {
                                 lstLog.Items.RemoveAt(lstLog.Items.Count - 1);
                             }
@@ -158,7 +158,7 @@ public partial class FrmMain : Form
                 }
                 lstLog.EnsureVisible(0);
 
-                if (lstLog.Items.Count > 3000)
+                while (lstLog.Items.Count > 3000)
                 {
                     lstLog.Items.RemoveAt(lstLog.Items.Count - 1);
                 }
@@ -210,7 +210,7 @@ public partial class FrmMain : Form
                     // Waits until Notepad accepts input so its main window handle exists. Then the
                     // entry text goes into its "Edit" child with WM_SETTEXT. Any failure is
                     // swallowed, and nothing opens.
-                    var vProcess = System.Diagnostics.Process.Start("notepad.exe");
+                    using var vProcess = System.Diagnostics.Process.Start("notepad.exe");
                     vProcess.WaitForInputIdle();
                     lstLog.PointToScreen(lstLog.Location);
 
@@ -412,7 +412,7 @@ public partial class FrmMain : Form
                 },
             };
 
-            vColumns[2].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
+            vColumns[3].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
 
             // Other methods in this form look up these columns by the names "ID", "ADDRESS",
             // "USER_ID" and "STATE".
@@ -641,6 +641,7 @@ public partial class FrmMain : Form
                     else
                     {
                         grdEQP.Rows.RemoveAt(vIndex);
+                        return;
                     }
                     break;
                 }
