@@ -564,14 +564,14 @@ namespace PELRIMEX.Logic
 
 		internal static Queries.QueryStruct Delete(this DSIF msg, string pEqpID, string pRPCIPList)
 		{
-			string[] list = pRPCIPList.Replace("'", "").Split(',');
-			return new Queries.QueryStruct($"delete from tb_dispatch_eqp where eqp_id = @eqp_id and review_pc_ip in ({string.Join(", ", RPCParameters(list).Select(_p => _p.Item1))}) ", new (string, object)[] { ("@eqp_id", pEqpID) }.Concat(RPCParameters(list)).ToArray());
+			(string, object)[] rpc = RPCParameters(pRPCIPList.Replace("'", "").Split(','));
+			return new Queries.QueryStruct($"delete from tb_dispatch_eqp where eqp_id = @eqp_id and review_pc_ip in ({string.Join(", ", rpc.Select(_p => _p.Item1))}) ", new (string, object)[] { ("@eqp_id", pEqpID) }.Concat(rpc).ToArray());
 		}
 
 		internal static Queries.QueryStruct DeleteHist(this DSIF msg, string pEqpID, string pRPCIPList, string pDelUser, string pDelPCIP)
 		{
-			string[] list = pRPCIPList.Replace("'", "").Split(',');
-			return new Queries.QueryStruct("insert into tb_dispatch_del_hist(txn_time, eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, @del_user, @del_pc_ip \r\n" + "   from tb_dispatch_eqp \r\n" + $"  where eqp_id = @eqp_id \r\n" + $"    and review_pc_ip in ({string.Join(", ", RPCParameters(list).Select(_p => _p.Item1))}) \r\n", new (string, object)[] { ("@del_user", pDelUser), ("@del_pc_ip", pDelPCIP), ("@eqp_id", pEqpID) }.Concat(RPCParameters(list)).ToArray());
+			(string, object)[] rpc = RPCParameters(pRPCIPList.Replace("'", "").Split(','));
+			return new Queries.QueryStruct("insert into tb_dispatch_del_hist(txn_time, eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, review_pc_ip, create_time, create_user, create_pc_ip, comment, @del_user, @del_pc_ip \r\n" + "   from tb_dispatch_eqp \r\n" + $"  where eqp_id = @eqp_id \r\n" + $"    and review_pc_ip in ({string.Join(", ", rpc.Select(_p => _p.Item1))}) \r\n", new (string, object)[] { ("@del_user", pDelUser), ("@del_pc_ip", pDelPCIP), ("@eqp_id", pEqpID) }.Concat(rpc).ToArray());
 		}
 
 		/// <summary>리뷰PC 주소 목록의 파라미터 (@rpc0, @rpc1, ...)</summary>
