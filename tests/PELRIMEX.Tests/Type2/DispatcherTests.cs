@@ -113,6 +113,8 @@ namespace PELRIMEX.Tests.Type2
             Assert.Equal("N 1 D1", DB.GetValue("select concat_ws(' ', is_rpt_spc, tot_count, insp_user) from tb_skip_data where flag = 'OTHER'"));
             Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select insp_judge from tb_hist_product where flag = 'OTHER'") == "K", 3000));
             Assert.Contains("RTN_CD=1", Ask(client, "HOLD", "J_FILE_NAME=F1.json EQP_ID=INSP1 FLAG=OTHER UUID=U0002 IS_SET=1"));
+            Assert.Equal("0", Ask(client, "HOLD", "J_FILE_NAME=O'F.json EQP_ID=INSP1 FLAG=DLNG UUID=U0000 IS_SET=1").Parsing("RTN_CD"));
+            Assert.Equal("H", State("U0000"));
             Assert.Equal("0", Ask(client, "SKIP", "USER_ID=D1 J_FILE_NAME=O'F.json EQP_ID=INSP1 FLAG=DLNG").Parsing("RTN_CD"));
             Assert.Equal("0 D1", DB.GetValue("select concat_ws(' ', tot_count, insp_user) from tb_skip_data where j_file_name = 'O''F.json'"));
         }
