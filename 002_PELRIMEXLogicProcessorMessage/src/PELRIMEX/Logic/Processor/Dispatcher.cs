@@ -99,8 +99,7 @@ namespace PELRIMEX.Logic.Processor
                     string path = cell["pathnname"].ToString();
                     var cluster = Engine.Instance.DFS_FTP_Info?.FirstOrDefault(_c => path.Contains(_c.Key)).Value;
                     string ftpPath = cluster?.Path == null ? string.Empty : $"{cluster.Value.Path}:{cluster.Value.Count}";
-                    using (var query = Queries.UpdateCurProduct(this, cell["uuid"].ToString(), ftpPath, "W", pUser.ID))
-                        db.Execute(query.Query, 3, query.Paramenters);
+                    db.Execute(Queries.UpdateCurProduct(this, cell["uuid"].ToString(), ftpPath, "W", pUser.ID), 3);
 
                     pUser.isWorking = true;
                     pUser.Request("RREQ", string.Join(" ", new[] { "J_FILE_NAME", "IMG_CREATE_TIME", "CELL_ID", "UUID", "EQP_ID", "INSP_EQP_ID", "INSP_EQP_NM", "LOT_ID", "VISION_TYPE", "FLAG" }
