@@ -28,6 +28,9 @@ namespace PELRIMEX.Tests
             return trnxID;
         }
 
+        /// <summary>Sends pName and returns its "pName_R" answer of the same TRNX_ID.</summary>
+        internal string Ask(string pName, string pBody) => Receive($"{pName}_R TRNX_ID={Send(pName, pBody)}");
+
         internal void SendRaw(string pText)
         {
             byte[] data = Encoding.UTF8.GetBytes(pText + "\u0003");

@@ -21,8 +21,6 @@ namespace PELRIMEX.Tests
 
         private static string B64(string pText) => Convert.ToBase64String(Encoding.UTF8.GetBytes(pText));
 
-        private static string Ask(Client pClient, string pName, string pBody) => pClient.Receive($"{pName}_R TRNX_ID={pClient.Send(pName, pBody)}");
-
         private static string AskCode(Client pClient, string pName, string pBody)
         {
             string trnxID = pClient.Send(pName, pBody);
@@ -64,8 +62,8 @@ namespace PELRIMEX.Tests
             Assert.Equal("Kim O'A", DB.GetValue("select name from tb_user where user_id = 'A1'"));
 
             Assert.Equal("0", AskCode(client, "CADM", $"USER_ID=A1 USER_PW={B64("p'w")}"));
-            Assert.Contains("Password is incorrect", Ask(client, "CADM", $"USER_ID=A1 USER_PW={B64("no")}"));
-            Assert.Contains("has no authority", Ask(client, "CADM", $"USER_ID=A2 USER_PW={B64("pw2")}"));
+            Assert.Contains("Password is incorrect", client.Ask("CADM", $"USER_ID=A1 USER_PW={B64("no")}"));
+            Assert.Contains("has no authority", client.Ask("CADM", $"USER_ID=A2 USER_PW={B64("pw2")}"));
             Assert.Equal("1", AskCode(client, "CADM", $"USER_ID=A9 USER_PW={B64("pw")}"));
 
             Assert.Equal("0", AskCode(client, "USER", "TYPE=3 USER_ID=A2 ACT_USER=admin"));
@@ -82,22 +80,22 @@ namespace PELRIMEX.Tests
             using var first = new Client(4750, "127.0.0.33");
             using var second = new Client(4750, "127.0.0.34");
 
-            string link = Ask(first, "LINK", "");
+            string link = first.Ask("LINK", "");
             Assert.Contains("REVIEWPC_NAME=RPC33 USER_LIST= STATUS=EQL:Y,EQL_NAS:", link);
 
-            string logn = Ask(first, "LOGN", "USER_ID=L1");
+            string logn = first.Ask("LOGN", "USER_ID=L1");
             Assert.Contains("RTN_CD=0 ERR_DESC=[] STATUS=EQL:Y,EQL_NAS:", logn);
             Assert.Equal(("L1", "ON"), Grid("127.0.0.33"));
             Assert.Equal("Y", DB.GetValue("select state from tb_user where user_id = 'L1'"));
-            Assert.Equal("9", Ask(second, "LOGN", "USER_ID=L1").Parsing("RTN_CD"));
-            Assert.Equal("1", Ask(second, "LOGN", "USER_ID=L9").Parsing("RTN_CD"));
-            Assert.Equal("0", Ask(second, "LOGN", "USER_ID=L'2").Parsing("RTN_CD"));
+            Assert.Equal("9", second.Ask("LOGN", "USER_ID=L1").Parsing("RTN_CD"));
+            Assert.Equal("1", second.Ask("LOGN", "USER_ID=L9").Parsing("RTN_CD"));
+            Assert.Equal("0", second.Ask("LOGN", "USER_ID=L'2").Parsing("RTN_CD"));
             using (var again = new Client(4750, "127.0.0.33"))
-                Assert.Contains("USER_LIST=L1", Ask(again, "LINK", ""));
+                Assert.Contains("USER_LIST=L1", again.Ask("LINK", ""));
 
-            Assert.Equal("0", Ask(first, "LOGR", "USER_ID=L1").Parsing("RTN_CD"));
+            Assert.Equal("0", first.Ask("LOGR", "USER_ID=L1").Parsing("RTN_CD"));
             Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select state from tb_user where user_id = 'L1'") == "R", 3000));
-            Assert.Equal("0", Ask(first, "LOGF", "USER_ID=L1").Parsing("RTN_CD"));
+            Assert.Equal("0", first.Ask("LOGF", "USER_ID=L1").Parsing("RTN_CD"));
             Assert.Equal("N", DB.GetValue("select state from tb_user where user_id = 'L1'"));
             Assert.Equal("OFF", Grid("127.0.0.33").State);
         }

@@ -37,12 +37,10 @@ namespace PELRIMEX.Tests.Type2
 
         private static string Body(string pRequest) => pRequest.Substring(pRequest.IndexOf(' ', pRequest.IndexOf("TRNX_ID=")) + 1).Split(new[] { " TIME=" }, StringSplitOptions.None)[0];
 
-        private static string Ask(Client pClient, string pName, string pBody) => pClient.Receive($"{pName}_R TRNX_ID={pClient.Send(pName, pBody)}");
-
         private static Client LogOn(string pIP)
         {
             var client = new Client(4750, pIP);
-            Assert.Contains("RTN_CD=0", Ask(client, "LOGN", "USER_ID=D1 EQP_LIST=F1.json:INSP1:DLNG"));
+            Assert.Contains("RTN_CD=0", client.Ask("LOGN", "USER_ID=D1 EQP_LIST=F1.json:INSP1:DLNG"));
             return client;
         }
 
@@ -83,8 +81,8 @@ namespace PELRIMEX.Tests.Type2
             Logic.Engine.Instance.SetS9F9TimeoutTime(1);
             try
             {
-                Ask(client, "LINK", "");
-                Ask(client, "LINK", "");
+                client.Ask("LINK", "");
+                client.Ask("LINK", "");
                 Assert.Contains("UUID=U0000", client.Receive("RREQ"));
                 Assert.Equal("W", State("U0000"));
                 Assert.True(SpinWait.SpinUntil(() => State("U0000") == "null", 5000));
@@ -99,23 +97,23 @@ namespace PELRIMEX.Tests.Type2
         public void HOLD_and_SKIP_change_the_cells_until_the_group_waits_for_its_report()
         {
             using var client = new Client(4750, "127.0.0.73");
-            Assert.Equal("0", Ask(client, "HOLD", $"{Group} UUID=U0000 IS_SET=1").Parsing("RTN_CD"));
+            Assert.Equal("0", client.Ask("HOLD", $"{Group} UUID=U0000 IS_SET=1").Parsing("RTN_CD"));
             Assert.Equal("H", State("U0000"));
-            Assert.Equal("0", Ask(client, "HOLD", $"{Group} UUID=U0000 IS_SET=0").Parsing("RTN_CD"));
-            Assert.Equal("0", Ask(client, "HOLD", $"{Group} UUID=U0001 IS_SET=0").Parsing("RTN_CD"));
+            Assert.Equal("0", client.Ask("HOLD", $"{Group} UUID=U0000 IS_SET=0").Parsing("RTN_CD"));
+            Assert.Equal("0", client.Ask("HOLD", $"{Group} UUID=U0001 IS_SET=0").Parsing("RTN_CD"));
             Assert.Equal("E", State("U0001"));
-            Assert.Contains("RTN_CD=1 ERR_DESC=[SPC+ report waiting", Ask(client, "HOLD", $"{Group} UUID=U0001 IS_SET=1"));
-            Assert.Contains("RTN_CD=1 ERR_DESC=[SPC+ report waiting", Ask(client, "SKIP", $"USER_ID=D1 {Group}"));
+            Assert.Contains("RTN_CD=1 ERR_DESC=[SPC+ report waiting", client.Ask("HOLD", $"{Group} UUID=U0001 IS_SET=1"));
+            Assert.Contains("RTN_CD=1 ERR_DESC=[SPC+ report waiting", client.Ask("SKIP", $"USER_ID=D1 {Group}"));
             Assert.Equal("E", State("U0001"));
 
-            Assert.Contains("ID does not exist", Ask(client, "SKIP", "USER_ID=D9 J_FILE_NAME=F1.json EQP_ID=INSP1 FLAG=OTHER"));
-            Assert.Equal("0", Ask(client, "SKIP", "USER_ID=D1 J_FILE_NAME=F1.json EQP_ID=INSP1 FLAG=OTHER").Parsing("RTN_CD"));
+            Assert.Contains("ID does not exist", client.Ask("SKIP", "USER_ID=D9 J_FILE_NAME=F1.json EQP_ID=INSP1 FLAG=OTHER"));
+            Assert.Equal("0", client.Ask("SKIP", "USER_ID=D1 J_FILE_NAME=F1.json EQP_ID=INSP1 FLAG=OTHER").Parsing("RTN_CD"));
             Assert.Equal("N 1 D1", DB.GetValue("select concat_ws(' ', is_rpt_spc, tot_count, insp_user) from tb_skip_data where flag = 'OTHER'"));
             Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select insp_judge from tb_hist_product where flag = 'OTHER'") == "K", 3000));
-            Assert.Contains("RTN_CD=1", Ask(client, "HOLD", "J_FILE_NAME=F1.json EQP_ID=INSP1 FLAG=OTHER UUID=U0002 IS_SET=1"));
-            Assert.Equal("0", Ask(client, "HOLD", "J_FILE_NAME=O'F.json EQP_ID=INSP1 FLAG=DLNG UUID=U0000 IS_SET=1").Parsing("RTN_CD"));
+            Assert.Contains("RTN_CD=1", client.Ask("HOLD", "J_FILE_NAME=F1.json EQP_ID=INSP1 FLAG=OTHER UUID=U0002 IS_SET=1"));
+            Assert.Equal("0", client.Ask("HOLD", "J_FILE_NAME=O'F.json EQP_ID=INSP1 FLAG=DLNG UUID=U0000 IS_SET=1").Parsing("RTN_CD"));
             Assert.Equal("H", State("U0000"));
-            Assert.Equal("0", Ask(client, "SKIP", "USER_ID=D1 J_FILE_NAME=O'F.json EQP_ID=INSP1 FLAG=DLNG").Parsing("RTN_CD"));
+            Assert.Equal("0", client.Ask("SKIP", "USER_ID=D1 J_FILE_NAME=O'F.json EQP_ID=INSP1 FLAG=DLNG").Parsing("RTN_CD"));
             Assert.Equal("0 D1", DB.GetValue("select concat_ws(' ', tot_count, insp_user) from tb_skip_data where j_file_name = 'O''F.json'"));
         }
 
@@ -123,14 +121,14 @@ namespace PELRIMEX.Tests.Type2
         public void RESN_and_RSBV_write_reasons()
         {
             using var client = new Client(4750, "127.0.0.74");
-            Assert.Contains("RTN_CD=0", Ask(client, "RESN", "ACTION=0 R_TYPE=R1 REASON=[bad 'edge']"));
-            Assert.Contains("RTN_CD=0", Ask(client, "RESN", "ACTION=1 R_TYPE=R1 REASON=[worse edge]"));
+            Assert.Contains("RTN_CD=0", client.Ask("RESN", "ACTION=0 R_TYPE=R1 REASON=[bad 'edge']"));
+            Assert.Contains("RTN_CD=0", client.Ask("RESN", "ACTION=1 R_TYPE=R1 REASON=[worse edge]"));
             Assert.Equal("worse edge", DB.GetValue("select reason from tb_reason where r_type = 'R1'"));
-            Assert.Contains("RTN_CD=0", Ask(client, "RESN", "ACTION=9 R_TYPE=R1"));
+            Assert.Contains("RTN_CD=0", client.Ask("RESN", "ACTION=9 R_TYPE=R1"));
             Assert.Equal("", DB.GetValue("select reason from tb_reason where r_type = 'R1'"));
 
-            Assert.Contains("RTN_CD=0", Ask(client, "RSBV", "VISION_TYPE=SEPA REASON_LIST=R1,R2"));
-            Assert.Contains("RTN_CD=0", Ask(client, "RSBV", "VISION_TYPE=SEPA REASON_LIST=R3"));
+            Assert.Contains("RTN_CD=0", client.Ask("RSBV", "VISION_TYPE=SEPA REASON_LIST=R1,R2"));
+            Assert.Contains("RTN_CD=0", client.Ask("RSBV", "VISION_TYPE=SEPA REASON_LIST=R3"));
             Assert.Equal("R3", DB.GetValue("select string_agg(r_type, ',') from tb_reason_bridge where vision_type = 'SEPA'"));
         }
 
@@ -138,10 +136,10 @@ namespace PELRIMEX.Tests.Type2
         public void RGST_registers_HWIDs_until_the_licence_quantity_refuses()
         {
             using var client = new Client(4750, "127.0.0.75");
-            Assert.Equal("0", Ask(client, "RGST", "HWID=H1 PC_NAME=PC1 IS_ADD=1").Parsing("RTN_CD"));
-            Assert.Equal("0", Ask(client, "RGST", "HWID=H2 PC_NAME=PC2 IS_ADD=1").Parsing("RTN_CD"));
-            Assert.Contains("Exceeded authorized license quantity", Ask(client, "RGST", "HWID=H3 PC_NAME=PC3 IS_ADD=1"));
-            Assert.Equal("0", Ask(client, "RGST", "HWID=H2 IS_ADD=0").Parsing("RTN_CD"));
+            Assert.Equal("0", client.Ask("RGST", "HWID=H1 PC_NAME=PC1 IS_ADD=1").Parsing("RTN_CD"));
+            Assert.Equal("0", client.Ask("RGST", "HWID=H2 PC_NAME=PC2 IS_ADD=1").Parsing("RTN_CD"));
+            Assert.Contains("Exceeded authorized license quantity", client.Ask("RGST", "HWID=H3 PC_NAME=PC3 IS_ADD=1"));
+            Assert.Equal("0", client.Ask("RGST", "HWID=H2 IS_ADD=0").Parsing("RTN_CD"));
             Assert.Equal("H1", DB.GetValue("select string_agg(unique_key, ',') from tb_authority_key"));
         }
 
@@ -173,7 +171,7 @@ namespace PELRIMEX.Tests.Type2
         public void LOGF_logs_the_user_off()
         {
             using var client = LogOn("127.0.0.78");
-            Assert.Contains("RTN_CD=0", Ask(client, "LOGF", ""));
+            Assert.Contains("RTN_CD=0", client.Ask("LOGF", ""));
             Assert.Equal("N", DB.GetValue("select state from tb_user where user_id = 'D1'"));
             Assert.Equal("", JPCAgent.Instance.Users["127.0.0.78"].ID);
         }

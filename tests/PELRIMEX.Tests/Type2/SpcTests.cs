@@ -51,8 +51,6 @@ namespace PELRIMEX.Tests.Type2
 
         private static DBManagement DB => DBManagement.Instance;
 
-        private static string Ask(Client pClient, string pName, string pBody) => pClient.Receive($"{pName}_R TRNX_ID={pClient.Send(pName, pBody)}");
-
         private static void Cell(string pFlag, string pNo, string pState) => DB.Execute("insert into tb_cur_product(j_file_name, img_create_time, cell_id, uuid, insp_eqp_id, flag, insp_state) "
             + $"values('G.json', '2023031509000{pNo}', 'C{pNo}', 'G{pFlag}{pNo}', 'INSP9', '{pFlag}', {(pState == null ? "null" : $"'{pState}'")})");
 
@@ -60,7 +58,7 @@ namespace PELRIMEX.Tests.Type2
         public void A_log_on_is_reported()
         {
             using var client = new Client(4750, "127.0.0.91");
-            Ask(client, "LOGN", "USER_ID=S1");
+            client.Ask("LOGN", "USER_ID=S1");
             Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select rtn_cd from tb_spc_hist where type = 1") == "OK", 10000));
             string report = File.ReadAllText(Directory.GetFiles(mReceived, "LOGIN_S1_*.json").Single());
             Assert.Contains("\"USER_ID\":\"S1\"", report);
@@ -81,10 +79,10 @@ namespace PELRIMEX.Tests.Type2
             Assert.DoesNotContain("GOPEN", report);
 
             using var client = new Client(4750, "127.0.0.92");
-            Assert.Contains("Report completed", Ask(client, "HOLD", "J_FILE_NAME=G.json EQP_ID=INSP9 FLAG=DONE UUID=GDONE0 IS_SET=1"));
-            Assert.Contains("Report completed", Ask(client, "SKIP", "USER_ID=S1 J_FILE_NAME=G.json EQP_ID=INSP9 FLAG=DONE"));
+            Assert.Contains("Report completed", client.Ask("HOLD", "J_FILE_NAME=G.json EQP_ID=INSP9 FLAG=DONE UUID=GDONE0 IS_SET=1"));
+            Assert.Contains("Report completed", client.Ask("SKIP", "USER_ID=S1 J_FILE_NAME=G.json EQP_ID=INSP9 FLAG=DONE"));
 
-            Assert.Equal("0", Ask(client, "SKIP", "USER_ID=S1 J_FILE_NAME=G.json EQP_ID=INSP9 FLAG=OPEN").Parsing("RTN_CD"));
+            Assert.Equal("0", client.Ask("SKIP", "USER_ID=S1 J_FILE_NAME=G.json EQP_ID=INSP9 FLAG=OPEN").Parsing("RTN_CD"));
             Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select is_rpt_spc from tb_skip_data where flag = 'OPEN'") == "Y", 10000));
             Assert.Equal("2", DB.GetValue("select count(*) from tb_spc_hist where type = 2"));
 
@@ -98,7 +96,7 @@ namespace PELRIMEX.Tests.Type2
         {
             SPCManagement.Instance.Address = "ws://127.0.0.1:8095/ROS_send";
             using var client = new Client(4750, "127.0.0.93");
-            Ask(client, "LOGN", "USER_ID=S1");
+            client.Ask("LOGN", "USER_ID=S1");
             Assert.True(SpinWait.SpinUntil(() => DB.GetValue("select rtn_cd from tb_spc_hist where type = 1") == "NG", 15000));
             Assert.NotEqual("", DB.GetValue("select err_msg from tb_spc_hist where type = 1"));
         }
