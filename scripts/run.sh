@@ -49,8 +49,8 @@ case "${1:-}" in
     install
     database
     cd "$top"
-    dotnet build 001_PELRIMEX
-    bin="$top/001_PELRIMEX/bin/Debug/net48"
+    dotnet build PELRIMEX
+    bin="$top/PELRIMEX/bin/Debug/net48"
     sed -i "s#<SystemType>.*</SystemType>#<SystemType>${2:-1}</SystemType>#" "$bin/Config.xml"
     if [ "${2:-1}" = 2 ] && ! ss -ltn | grep -q ':8084 '; then
       setsid /usr/bin/python3 "$top/stubs/SpcServer/spc_server.py" 8084 /tmp/pelrimex-spc >/tmp/pelrimex-spc.log 2>&1 &
