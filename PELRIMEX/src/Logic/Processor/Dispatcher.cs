@@ -29,7 +29,7 @@ namespace PELRIMEX.Logic.Processor
         /// SelectDispatching 의 순서대로 pSkipIP 를 제외하고 처음 찾은 리뷰PC 에 배정하며,
         /// 성공하면 0, 배정할 리뷰PC 가 없으면 ErrorCodes.NotFoundReviewPC 를 돌려줍니다.
         /// </summary>
-        internal int DispatChingLock(Common pEqpUser, string pFtpAddr, string pMessage, string pSkipIP)
+        internal int DispatchingLock(Common pEqpUser, string pFtpAddr, string pMessage, string pSkipIP)
         {
             string locID = ExternalMethods.Parsing(pMessage, "LOC_ID");
             string eqpID = ExternalMethods.Parsing(pMessage, "EQP_ID");
@@ -79,7 +79,7 @@ namespace PELRIMEX.Logic.Processor
         /// 사용자를 기다리는 이전 셀이 먼저이고, 없으면 사용자의 배정 규칙에 맞는 다음 셀입니다.
         /// 배정하면 0, 배정할 셀이 없으면 ErrorCodes.NotFoundRule 을 돌려줍니다.
         /// </summary>
-        internal int DispatChingLock(Common pUser, string pMessage)
+        internal int DispatchingLock(Common pUser, string pMessage)
         {
             DOBS.Framework.DB.MSSQL.Engine db = mUserDB.TryGetValue(pUser, out var own) ? own : Engine.Instance.DBManagement;
             lock (mLock)

@@ -96,7 +96,7 @@ namespace PELRIMEX.Logic.Processor.Message
                         && ExternalMethods.Parsing(pMessage, "JOB_PROC") != "1" && ExternalMethods.Parsing(pMessage, "HOLD_PROC") != "1")
                     {
                         System.Threading.Thread.Sleep(100);
-                        Dispatcher.Instance.DispatChingLock(pUser, pMessage);
+                        Dispatcher.Instance.DispatchingLock(pUser, pMessage);
                     }
                 }
 

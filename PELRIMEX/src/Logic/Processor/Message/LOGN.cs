@@ -129,7 +129,7 @@ namespace PELRIMEX.Logic.Processor.Message
                     if (eqp_list.Length > 0 || (jb != "1" && sp != "1"))
                     {
                         System.Threading.Thread.Sleep(500);
-                        Processor.Dispatcher.Instance.DispatChingLock(pUser, pMessage);
+                        Processor.Dispatcher.Instance.DispatchingLock(pUser, pMessage);
                     }
                 }
             }

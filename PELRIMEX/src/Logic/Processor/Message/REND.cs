@@ -146,7 +146,7 @@ namespace PELRIMEX.Logic.Processor.Message
                             if (reJudge.Length <= 0 || reJudge != "1")
                             {
                                 // 자동 제품 할당 처리
-                                Processor.Dispatcher.Instance.DispatChingLock(pUser, pMessage);
+                                Processor.Dispatcher.Instance.DispatchingLock(pUser, pMessage);
                             }
                             else
                             {

@@ -25,7 +25,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
             GC.SuppressFinalize(this);
         }
 
-        internal int DispatChing(Common pEqpUser, string pMessage, string pSKipIP = "")
+        internal int Dispatching(Common pEqpUser, string pMessage, string pSkipIP = "")
         {
             string lEqpID = ExternalMethods.Parsing(pMessage, "EQP_ID");
             string lLotID = ExternalMethods.Parsing(pMessage, "LOT_ID");
@@ -127,7 +127,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
 
             Engine.Instance?.DBManagement?.Execute(Queries.DeleteProduct(this, lLotID, lTrayID, lProductID, lEqpID));
 
-            return Dispatcher.Instance.DispatChingLock(pEqpUser, lIP, pMessage, pSKipIP);
+            return Dispatcher.Instance.DispatchingLock(pEqpUser, lIP, pMessage, pSkipIP);
         }
 
         public void Processing(Common pUser, string pMessage)
@@ -162,7 +162,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                     return;
                 }
 
-                int lRet = DispatChing(pUser, pMessage);
+                int lRet = Dispatching(pUser, pMessage);
                 pUser?.Response($"MSG=S6F22 {pMessage.Substring(10, lEndIndex - 10)} ACK_CD={(lRet > 0 ? 1 : lRet)}");
                 lResMsgSnd = true;
                 if (lRet > 0)
