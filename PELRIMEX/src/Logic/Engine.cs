@@ -365,7 +365,7 @@ namespace PELRIMEX.Logic
             finally { System.Threading.Interlocked.Decrement(ref this.TaskCount); }
         }
 
-        internal void RaiseEvendUserState(Common pUser, bool pIsLogOn)
+        internal void RaiseEventUserState(Common pUser, bool pIsLogOn)
         {
             try
             {

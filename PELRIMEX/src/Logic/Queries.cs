@@ -660,7 +660,7 @@ namespace PELRIMEX.Logic
 			Queries.QueryStruct result = new Queries.QueryStruct();
 			result.Query = "update tb_cur_product \r\n            set ftp_path = @ftp_path, \r\n                insp_state = @state, \r\n                insp_start = SYSDATETIME(), \r\n                insp_user = @user_id, \r\n                update_time = SYSDATETIME() \r\n          where uuid = @uuid \r\n";
 
-			result.Paramenters = new System.Data.SqlClient.SqlParameter[4]
+			result.Parameters = new System.Data.SqlClient.SqlParameter[4]
 			{
 				new System.Data.SqlClient.SqlParameter
 				{
@@ -814,24 +814,24 @@ namespace PELRIMEX.Logic
 
 		internal static int Execute(this DOBS.Framework.DB.MSSQL.Engine db, Queries.QueryStruct query, int retry = 0)
 		{
-			return db.Execute(query.Query, retry, query.Paramenters);
+			return db.Execute(query.Query, retry, query.Parameters);
 		}
 
 		internal static string GetValue(this DOBS.Framework.DB.MSSQL.Engine db, Queries.QueryStruct query, int retry = 0)
 		{
-			return db.GetValue(query.Query, retry, query.Paramenters);
+			return db.GetValue(query.Query, retry, query.Parameters);
 		}
 
 		internal static DataTable GetData(this DOBS.Framework.DB.MSSQL.Engine db, Queries.QueryStruct query, int retry = 0)
 		{
-			return db.GetData(query.Query, retry, query.Paramenters);
+			return db.GetData(query.Query, retry, query.Parameters);
 		}
 
 		internal record QueryStruct : IDisposable
 		{
 			internal string Query { get; set; } = string.Empty;
 
-			internal System.Data.SqlClient.SqlParameter[] Paramenters { get; set; }
+			internal System.Data.SqlClient.SqlParameter[] Parameters { get; set; }
 
 			internal QueryStruct()
 			{
@@ -841,12 +841,12 @@ namespace PELRIMEX.Logic
 			internal QueryStruct(string pQuery, params (string Name, object Value)[] pParameters)
 			{
 				Query = pQuery;
-				Paramenters = pParameters.Select(_p => new System.Data.SqlClient.SqlParameter(_p.Name, _p.Value)).ToArray();
+				Parameters = pParameters.Select(_p => new System.Data.SqlClient.SqlParameter(_p.Name, _p.Value)).ToArray();
 			}
 
 			public void Dispose()
 			{
-				Paramenters = null;
+				Parameters = null;
 			}
 		}
 	}

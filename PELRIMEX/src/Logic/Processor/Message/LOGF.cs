@@ -40,7 +40,7 @@ namespace PELRIMEX.Logic.Processor.Message
                 pUser.Response("LOGF_R " + pMessage.Substring(5, timeIndex - 5) + " RTN_CD=0 ERR_DESC=[]");
                 pUser.ID = string.Empty;
                 pUser.Name = string.Empty;
-                Engine.Instance.RaiseEvendUserState(pUser, false);
+                Engine.Instance.RaiseEventUserState(pUser, false);
             }
             catch (System.Data.SqlClient.SqlException e)
             {

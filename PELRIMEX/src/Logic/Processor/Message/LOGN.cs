@@ -64,7 +64,7 @@ namespace PELRIMEX.Logic.Processor.Message
 
                 if (Engine.Instance.SystemType == 1)
                 {
-                    Engine.Instance.RaiseEvendUserState(pUser, true);
+                    Engine.Instance.RaiseEventUserState(pUser, true);
                     Engine.Instance.DBManagement.Execute(Queries.UpdateUserN(this, pUser.IP));
                 }
 
@@ -99,7 +99,7 @@ namespace PELRIMEX.Logic.Processor.Message
                     if (eqp_list.Length > 0)
                     {
                         pUser.EqpList = eqp_list;
-                        Engine.Instance.RaiseEvendUserState(pUser, true);
+                        Engine.Instance.RaiseEventUserState(pUser, true);
                         Engine.Instance.DBManagement.Execute(Queries.DeleteUserDispatchRule(this, id));
                         Engine.Instance.DBManagement.Execute(Queries.InsertUserDispatchRule(this, id, eqp_list));
                     }
@@ -111,7 +111,7 @@ namespace PELRIMEX.Logic.Processor.Message
                             {
                                 pUser.EqpList = string.Join(",", dt.Select().Select(_r => $"{_r["j_file_name"]}:{_r["insp_eqp_id"]}:{_r["flag"]}"));
                             }
-                            Engine.Instance.RaiseEvendUserState(pUser, true);
+                            Engine.Instance.RaiseEventUserState(pUser, true);
                         }
                     }
 

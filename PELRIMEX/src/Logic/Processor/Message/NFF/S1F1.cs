@@ -62,7 +62,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                     pUser?.Response(pMessage: "MSG=S1F2 " + lTimestamp);
                     Thread.Sleep(100);
                     pUser?.Request(1, 3, lLocID, "EQP_ID=" + lEqpID, Engine.Instance.S9F9_TimeoutInterval);
-                    Engine.Instance.RaiseEvendUserState(pUser, false);
+                    Engine.Instance.RaiseEventUserState(pUser, false);
                 }
                 else
                 {

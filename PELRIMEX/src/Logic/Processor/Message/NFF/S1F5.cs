@@ -56,7 +56,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 pUser.ROS_MODE = lReadyOn == "ON";
                 lReadyOn = lReadyOn == "ON" ? "Y" : "N";
                 pUser?.Response(pMessage: "MSG=S1F6 " + pMessage.Substring(9, lEndIndex - 9));
-                Engine.Instance.RaiseEvendUserState(pUser, pUser.ROS_MODE);
+                Engine.Instance.RaiseEventUserState(pUser, pUser.ROS_MODE);
                 Engine.Instance.DBManagement.Execute(Queries.UpdateEqpInfo(this, lEqpID, pUser.IP, lReadyOn), 3);
                 try
                 {
