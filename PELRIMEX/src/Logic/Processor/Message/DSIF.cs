@@ -35,53 +35,53 @@ namespace PELRIMEX.Logic.Processor.Message
                 pUser.Alive();
                 string sUser_IP = pUser.IP;
 
-                string sPCName = ExternalMethods.Parsing(pMessage, "EQP_ID").Trim();
-                string optReviewPC = ExternalMethods.Parsing(pMessage, "RM_RPC").Trim();
-                string optAdmin = ExternalMethods.Parsing(pMessage, "AD_RPC").Trim();
+                string sEqpID = ExternalMethods.Parsing(pMessage, "EQP_ID").Trim();
+                string optRemoveRPC = ExternalMethods.Parsing(pMessage, "RM_RPC").Trim();
+                string optAddRPC = ExternalMethods.Parsing(pMessage, "AD_RPC").Trim();
                 string optUser = ExternalMethods.Parsing(pMessage, "ACT_USER").Trim();
 
-                if (optReviewPC.Length > 0)
+                if (optRemoveRPC.Length > 0)
                 {
-                    var Query = Queries.DeleteHist(this, sPCName, optReviewPC, optUser, sUser_IP);
-                    Engine.Instance.DBManagement.Execute(Query, 3);
+                    var query = Queries.DeleteHist(this, sEqpID, optRemoveRPC, optUser, sUser_IP);
+                    Engine.Instance.DBManagement.Execute(query, 3);
 
-                    Query = Queries.Delete(this, sPCName, optReviewPC);
-                    Engine.Instance.DBManagement.Execute(Query, 3);
+                    query = Queries.Delete(this, sEqpID, optRemoveRPC);
+                    Engine.Instance.DBManagement.Execute(query, 3);
 
-                    string[] arr = optReviewPC.Replace("'", "").Split(',');
+                    string[] arr = optRemoveRPC.Replace("'", "").Split(',');
                     for (int j = 0; j < arr.Length; j++)
                     {
                         try
                         {
                             if (Engine.Instance.JPCUsers.TryGetValue(arr[j], out var common))
                             {
-                                common.Request("ESTA", "STATUS=" + sPCName + ":-," + sPCName + "_NAS:-");
+                                common.Request("ESTA", "STATUS=" + sEqpID + ":-," + sEqpID + "_NAS:-");
                             }
                         }
                         catch (Exception) { }
                     }
                 }
-                if (optAdmin.Length > 0)
+                if (optAddRPC.Length > 0)
                 {
-                    string[] arr = optAdmin.Split(',');
-                    string optCnmac = "N";
-                    if (Engine.Instance.Requestors.TryGetValue(sPCName, out var common2))
+                    string[] arr = optAddRPC.Split(',');
+                    string optConnected = "N";
+                    if (Engine.Instance.Requestors.TryGetValue(sEqpID, out _))
                     {
-                        optCnmac = "Y";
+                        optConnected = "Y";
                     }
                     for (int j = 0; j < arr.Length; j++)
                     {
                         try
                         {
-                            if (Engine.Instance.JPCUsers.TryGetValue(arr[j], out var common3))
+                            if (Engine.Instance.JPCUsers.TryGetValue(arr[j], out var common))
                             {
-                                common3.Request("ESTA", "STATUS=" + sPCName + ":" + optCnmac + "," + sPCName + "_NAS:" + FTPChecker.Instance.GetState(sPCName));
+                                common.Request("ESTA", "STATUS=" + sEqpID + ":" + optConnected + "," + sEqpID + "_NAS:" + FTPChecker.Instance.GetState(sEqpID));
                             }
                         }
                         catch (Exception) { }
                     }
-                    var Query = Queries.Add(this, sPCName, arr, optUser, sUser_IP);
-                    Engine.Instance.DBManagement.Execute(Query, 3);
+                    var query = Queries.Add(this, sEqpID, arr, optUser, sUser_IP);
+                    Engine.Instance.DBManagement.Execute(query, 3);
                 }
                 pUser.Response("DSIF_R RTN_CD=0 TRNX_ID=" + ExternalMethods.Parsing(pMessage, "TRNX_ID"));
             }

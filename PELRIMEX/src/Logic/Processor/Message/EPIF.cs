@@ -29,7 +29,7 @@ namespace PELRIMEX.Logic.Processor.Message
         public void Processing(Common pUser, string pMessage)
         {
             string query;
-            string rtnChk;
+            string type;
             string eqpId;
             string ftpPath;
             string memo;
@@ -38,13 +38,13 @@ namespace PELRIMEX.Logic.Processor.Message
             {
                 pUser.Alive();
                 query = string.Empty;
-                rtnChk = ExternalMethods.Parsing(pMessage, "TYPE");
+                type = ExternalMethods.Parsing(pMessage, "TYPE");
                 eqpId = ExternalMethods.Parsing(pMessage, "EQP_ID");
                 ftpPath = ExternalMethods.Parsing(pMessage, "FTP_PATH");
                 memo = ExternalMethods.Parsing(pMessage, "MEMO");
                 user = ExternalMethods.Parsing(pMessage, "ACT_USER").Trim();
 
-                if (rtnChk == "0")
+                if (type == "0")
                 {
                     var qrySelectEqp = Queries.ExistID(this, eqpId);
                     if (Engine.Instance.DBManagement.GetValue(qrySelectEqp, 0).Length > 0)
@@ -54,7 +54,7 @@ namespace PELRIMEX.Logic.Processor.Message
                     }
                     query = Queries.Add(this, eqpId, ftpPath, user, pUser.IP, memo);
                 }
-                else if (rtnChk == "1")
+                else if (type == "1")
                 {
                     query = Queries.Update(this, eqpId, ftpPath, user, pUser.IP, memo);
                 }
@@ -92,7 +92,7 @@ namespace PELRIMEX.Logic.Processor.Message
 
                 Engine.Instance.DBManagement.Execute(query, 3);
 
-                if (rtnChk == "2" && Engine.Instance.SystemType == (int)EquipmentType.Main)
+                if (type == "2" && Engine.Instance.SystemType == (int)EquipmentType.Main)
                 {
                     query = Queries.DeleteDispatchHist(this, eqpId, user, pUser.IP);
                     Engine.Instance.DBManagement.Execute(query, 3);

@@ -41,22 +41,22 @@ namespace PELRIMEX.Logic.Processor.Message
                 }
 
                 // 중복 접속 검사
-                string connectErro = string.Empty;
+                string connectError = string.Empty;
                 foreach (var item in Engine.Instance.JPCUsers)
                 {
                     if (item.Value.ID == id)
                     {
-                        if (Engine.Instance.SystemType == 1) connectErro = $"'{id}' is already connected with {item.Value.Name} '{item.Key}'";
-                        else connectErro = $"'{id}' is already connected with '{item.Key}'";
+                        if (Engine.Instance.SystemType == 1) connectError = $"'{id}' is already connected with {item.Value.Name} '{item.Key}'";
+                        else connectError = $"'{id}' is already connected with '{item.Key}'";
                         break;
                     }
                 }
 
                 pUser.Alive();
 
-                if (connectErro.Length > 0)
+                if (connectError.Length > 0)
                 {
-                    pUser.Response($"LOGN_R {pMessage.Substring(5, index - 5)} RTN_CD=9 ERR_DESC=[{connectErro}]");
+                    pUser.Response($"LOGN_R {pMessage.Substring(5, index - 5)} RTN_CD=9 ERR_DESC=[{connectError}]");
                     return;
                 }
 
@@ -75,25 +75,25 @@ namespace PELRIMEX.Logic.Processor.Message
                 {
                     // 리뷰PC socket 및 nas 연결 상태 응답 송신
                     // ex) LOGN_R LOT_ID=SDJWM86251 TIME=HH:MM:SS.MS RTN_CD=0 ERR_DESC=[] STATUS=EQ_NAME1:1,EQ_NAME1_NAS:1,EQ_NAME2:1,EQ_NAME2_NAS:0,EQ_NAME3:1,EQ_NAME3_NAS:0
-                    string temp = string.Empty;
+                    string status = string.Empty;
                     using (var dt = Engine.Instance?.DBManagement?.GetData(Queries.SelectEqpStatsNFtpAddr(this, pUser.IP)))
                     {
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             for (int n = 0; n < dt.Rows.Count; n++)
                             {
-                                temp += $"{(n > 0?",":"")}{dt.Rows[n]["eqp_id"]}:{dt.Rows[n]["state"]}";
-                                temp += $",{dt.Rows[n]["eqp_id"]}_NAS:{FTPChecker.Instance.GetState(dt.Rows[n]["eqp_id"].ToString(), dt.Rows[n]["ftp_path"].ToString())}";
+                                status += $"{(n > 0?",":"")}{dt.Rows[n]["eqp_id"]}:{dt.Rows[n]["state"]}";
+                                status += $",{dt.Rows[n]["eqp_id"]}_NAS:{FTPChecker.Instance.GetState(dt.Rows[n]["eqp_id"].ToString(), dt.Rows[n]["ftp_path"].ToString())}";
                             }
                         }
                     }
-                    pUser.Response("LOGN_R " + pMessage.Substring(5, index - 5) + " RTN_CD=0 ERR_DESC=[] " + $"STATUS={temp}");
+                    pUser.Response("LOGN_R " + pMessage.Substring(5, index - 5) + " RTN_CD=0 ERR_DESC=[] " + $"STATUS={status}");
                 }
                 else
                 {
                     // 리뷰PC 고유 특성 값
-                    string jb = ExternalMethods.Parsing(pMessage, "JOB_PROC");
-                    string sp = ExternalMethods.Parsing(pMessage, "HOLD_PROC");
+                    string jobProc = ExternalMethods.Parsing(pMessage, "JOB_PROC");
+                    string holdProc = ExternalMethods.Parsing(pMessage, "HOLD_PROC");
                     string eqp_list = ExternalMethods.Parsing(pMessage, "EQP_LIST");
 
                     if (eqp_list.Length > 0)
@@ -126,7 +126,7 @@ namespace PELRIMEX.Logic.Processor.Message
                     Processor.Dispatcher.Instance.DBOpen(pUser);
 
                     // 리뷰대기큐 순환시키면서 작업할당
-                    if (eqp_list.Length > 0 || (jb != "1" && sp != "1"))
+                    if (eqp_list.Length > 0 || (jobProc != "1" && holdProc != "1"))
                     {
                         System.Threading.Thread.Sleep(500);
                         Processor.Dispatcher.Instance.DispatchingLock(pUser, pMessage);

@@ -31,7 +31,7 @@ namespace PELRIMEX.Logic.Processor.Message
 
         public void Processing(Common pUser, string pMessage)
         {
-            string fpGlass = ExternalMethods.Parsing(pMessage, "PRODUCT_JDG");
+            string productJudge = ExternalMethods.Parsing(pMessage, "PRODUCT_JDG");
             string endcd = ExternalMethods.Parsing(pMessage, "END_CD");
             if (Engine.Instance.SystemType == 1)
             {
@@ -59,7 +59,7 @@ namespace PELRIMEX.Logic.Processor.Message
                         lotID,
                         trayID,
                         productID,
-                        fpGlass,
+                        productJudge,
                         ExternalMethods.Int32(endcd),
                         pUser.ID,
                         pMessage));
@@ -109,7 +109,7 @@ namespace PELRIMEX.Logic.Processor.Message
                 string uuid = ExternalMethods.Parsing(pMessage, "UUID");
                 string imgFile = ExternalMethods.Parsing(pMessage, "IMG_FILE");
                 string ngCode = ExternalMethods.Parsing(pMessage, "NG_CD");
-                string inspSause = ExternalMethods.Parsing(pMessage, "INSP_CAUSE");
+                string inspCause = ExternalMethods.Parsing(pMessage, "INSP_CAUSE");
                 string isHold = ExternalMethods.Parsing(pMessage, "IS_HOLD");
                 string reJudge = ExternalMethods.Parsing(pMessage, "RE_JUDGE");
                 string imgPath = string.Empty;
@@ -139,7 +139,7 @@ namespace PELRIMEX.Logic.Processor.Message
 
                         // 리뷰대기큐 비우기
                         if (endcd.Length <= 0 || !int.TryParse(endcd, out _)) endcd = "0";
-                        Engine.Instance.DBManagement.Execute(@$"exec dbo.endwork '{Quote(pUser.ID)}', '{Quote(uuid)}', '{Quote(fpGlass)}', {endcd}, '{Quote(ngCode)}', '{Quote(inspSause)}', '{Quote(imgPath)}'");
+                        Engine.Instance.DBManagement.Execute(@$"exec dbo.endwork '{Quote(pUser.ID)}', '{Quote(uuid)}', '{Quote(productJudge)}', {endcd}, '{Quote(ngCode)}', '{Quote(inspCause)}', '{Quote(imgPath)}'");
 
                         if (isHold.Length <= 0 || isHold == "0")
                         {

@@ -61,9 +61,9 @@ namespace PELRIMEX.Logic.Processor.Message
                     else
                     {
                         Engine.Instance?.Logger?.WARN($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] {pUser.ID} 의 검사요청 거부로 Re Dispatching...");
-                        if (Engine.Instance.MsgProcessor.TryGetValue("S6F21", out var lSvr))
+                        if (Engine.Instance.MsgProcessor.TryGetValue("S6F21", out var lProcessor))
                         {
-                            int lRes = ((S6F21)lSvr).Dispatching(null, pMessage, pUser.IP);
+                            int lRes = ((S6F21)lProcessor).Dispatching(null, pMessage, pUser.IP);
 
                             if (lRes == 0)
                                 Engine.Instance?.Logger?.INFO($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] {lEqpID} Re Dispatching 성공");

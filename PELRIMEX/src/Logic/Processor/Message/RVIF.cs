@@ -67,7 +67,7 @@ namespace PELRIMEX.Logic.Processor.Message
                     var lSoundData = new List<byte>();
 
                     for (int i = 0; i < lRawData.Length; i += 2)
-                        lSoundData.Add(Convert.ToByte(lRawData.Substring(i, i+2-i), 16));
+                        lSoundData.Add(Convert.ToByte(lRawData.Substring(i, 2), 16));
 
                     if (lSoundName.Length > 50)
                         lSoundName = lSoundName.Substring(0, 50);

@@ -41,7 +41,7 @@ namespace PELRIMEX.Logic.Processor.Message
 
         public void Processing(Common pUser, string pMessage)
         {
-            var TIME = pMessage.IndexOf(" TIME=");
+            var index = pMessage.IndexOf(" TIME=");
 
             try
             {
@@ -50,7 +50,7 @@ namespace PELRIMEX.Logic.Processor.Message
 
                 Queries.QueryStruct lQry = null;
 
-                string lTy = ExternalMethods.Parsing(pMessage, "USER_ID");
+                string lID = ExternalMethods.Parsing(pMessage, "USER_ID");
                 string lPw = ExternalMethods.Parsing(pMessage, "USER_PW");
 
                 if (lPw.Length > 0)
@@ -62,20 +62,20 @@ namespace PELRIMEX.Logic.Processor.Message
 
                 if (lType == "1")       // add
                 {
-                    lQry = Queries.InsertUser(this, lTy, lPw,
+                    lQry = Queries.InsertUser(this, lID, lPw,
                         ExternalMethods.Parsing(pMessage, "USER_NAME"), ExternalMethods.Parsing(pMessage, "DEPART"), ExternalMethods.Parsing(pMessage, "GROUP"),
                         ExternalMethods.Parsing(pMessage, "MEMO"), lUserID);
 
                 }
                 else if (lType == "2")  // edit
                 {
-                    lQry = Queries.UpdateUser(this, lTy, lPw,
+                    lQry = Queries.UpdateUser(this, lID, lPw,
                         ExternalMethods.Parsing(pMessage, "USER_NAME"), ExternalMethods.Parsing(pMessage, "DEPART"), ExternalMethods.Parsing(pMessage, "GROUP"),
                         ExternalMethods.Parsing(pMessage, "MEMO"), lUserID);
                 }
                 else if (lType == "3")  // delete
                 {
-                    lQry = Queries.DeleteUser(this, lTy, lUserID);
+                    lQry = Queries.DeleteUser(this, lID, lUserID);
                 }
                 else
                 {
@@ -85,7 +85,7 @@ namespace PELRIMEX.Logic.Processor.Message
 
                 Engine.Instance.DBManagement.Execute(lQry);
 
-                pUser.Response($"USER_R RTN_CD=0 {pMessage.Substring(5, TIME-5)}");
+                pUser.Response($"USER_R RTN_CD=0 {pMessage.Substring(5, index-5)}");
 
             }
             catch (SqlException ex)

@@ -91,9 +91,8 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                         {
                             if (lMsgData.Contains("FILE:"))
                             {
-                                string lTemp = lMsgData;
                                 int lReadFrom = lMsgData.IndexOf("FILE:") + 5;
-                                if (lTemp.Substring(lReadFrom, lTemp.Length - lReadFrom).Length <= 0)
+                                if (lMsgData.Substring(lReadFrom, lMsgData.Length - lReadFrom).Length <= 0)
                                 {
                                     Engine.Instance.Logger.ERROR(pEqpUser.ID + " 에서 수신된 S6F21 메시지에 IMG 의 FILE DATA 없음. Dispatching 불가.");
                                     return ErrorCodes.MessageError;
@@ -111,8 +110,8 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 }
             }
 
-            string lIP = Engine.Instance.DBManagement.GetValue(Queries.SelectFtpAddr(this, lEqpID));
-            if (lIP.Length <= 0)
+            string lFtpAddr = Engine.Instance.DBManagement.GetValue(Queries.SelectFtpAddr(this, lEqpID));
+            if (lFtpAddr.Length <= 0)
             {
                 if (pEqpUser != null)
                 {
@@ -127,7 +126,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
 
             Engine.Instance?.DBManagement?.Execute(Queries.DeleteProduct(this, lLotID, lTrayID, lProductID, lEqpID));
 
-            return Dispatcher.Instance.DispatchingLock(pEqpUser, lIP, pMessage, pSkipIP);
+            return Dispatcher.Instance.DispatchingLock(pEqpUser, lFtpAddr, pMessage, pSkipIP);
         }
 
         public void Processing(Common pUser, string pMessage)
@@ -146,19 +145,19 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 if (!pUser.ROS_MODE)
                 {
                     Engine.Instance.Logger.WARN($"{pUser.ID} 에서 S6F21을 수신했으나 현재 RSO_MODE=OFF 상태여서 SKip 처리");
-                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + $" ACK_CD={1}");
+                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + " ACK_CD=1");
                     return;
                 }
                 if (lEqpID.Length <= 0 || lModel.Length <= 0 || lProductID.Length <= 0)
                 {
                     Engine.Instance.Logger.ERROR($"{pUser.ID} 에서 S6F21을 수신메시지에 필수항목 누락. Skip 처리");
-                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + $" ACK_CD={1}");
+                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + " ACK_CD=1");
                     return;
                 }
                 if (pUser.ID != lEqpID)
                 {
                     Engine.Instance.Logger.ERROR($"{pUser.ID} 에서 S6F21을 수신메시지의 EQP_ID값과 틀림. Skip 처리");
-                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + $" ACK_CD={1}");
+                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + " ACK_CD=1");
                     return;
                 }
 
@@ -177,7 +176,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] SqlException - {ex.Message}");
                 if (!lResMsgSnd)
                 {
-                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + $" ACK_CD={1}");
+                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + " ACK_CD=1");
                     Thread.Sleep(100);
                 }
                 pUser?.Request(6, 75, lLocID, $"EQP_ID={lEqpID} PRODUCT_ID={lProductID} REVIEWPC_NAME= REVIEWPC_IP= REVIEWER_ID= " +
@@ -196,7 +195,7 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 }
                 if (!lResMsgSnd)
                 {
-                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + $" ACK_CD={1}");
+                    pUser?.Response("MSG=S6F22 " + pMessage.Substring(10, lEndIndex - 10) + " ACK_CD=1");
                     Thread.Sleep(100);
                 }
                 pUser?.Request(6, 75, lLocID, $"EQP_ID={lEqpID} PRODUCT_ID={lProductID} REVIEWPC_NAME= REVIEWPC_IP= REVIEWER_ID= " +

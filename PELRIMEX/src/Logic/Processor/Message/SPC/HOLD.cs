@@ -44,7 +44,7 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
         #region << Interfaces >>
         public void Processing(Common pUser, string pMessage)
         {
-            var TIME = pMessage.IndexOf(" TIME=");
+            var index = pMessage.IndexOf(" TIME=");
 
             try
             {
@@ -69,7 +69,7 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
                         Queries.UpdateCurProduct(this, lFileName, lTime, lCellID, lUUID, lIsSet == "1" ? "H" : "E"));
 
                     pUser.Response($"HOLD_R " +
-                                   $"{pMessage[5..TIME]} " +
+                                   $"{pMessage[5..index]} " +
                                    $"RTN_CD=0 ERR_DESC=[]");
                 }
                 else
@@ -79,13 +79,13 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
                         if (CultureInfo.CurrentCulture.Name.ToLower() == "ko-kr")
                         {
                             pUser.Response($"HOLD_R " +
-                                           $"{pMessage[5..TIME]} " +
+                                           $"{pMessage[5..index]} " +
                                            $"RTN_CD=1 ERR_DESC=[SPC+로 보고 대기중이라 보류 설정을 할 수 없습니다.]");
                         }
                         else
                         {
                             pUser.Response($"HOLD_R " +
-                                           $"{pMessage[5..TIME]} " +
+                                           $"{pMessage[5..index]} " +
                                            $"RTN_CD=1 ERR_DESC=[SPC+ report waiting, so hold setting is not possible.]");
                         }
                     }
@@ -94,13 +94,13 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
                         if (CultureInfo.CurrentCulture.Name.ToLower() == "ko-kr")
                         {
                             pUser.Response($"HOLD_R " +
-                                           $"{pMessage[5..TIME]} " +
+                                           $"{pMessage[5..index]} " +
                                            $"RTN_CD=1 ERR_DESC=[SPC+로 보고 완료하여 보류 설정을 할 수 없습니다.]");
                         }
                         else
                         {
                             pUser.Response($"HOLD_R " +
-                                           $"{pMessage[5..TIME]} " +
+                                           $"{pMessage[5..index]} " +
                                            $"RTN_CD=1 ERR_DESC=[Report completed at SPC+. HOLD cannot be set.]");
                         }
                     }
@@ -109,12 +109,12 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
             catch (SqlException ex)
             {
                 Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] SqlException - {ex.Message}");
-                pUser.Response($"HOLD_R {pMessage[5..TIME]} RTN_CD=1 ERR_DESC=[{ex.Message}]");
+                pUser.Response($"HOLD_R {pMessage[5..index]} RTN_CD=1 ERR_DESC=[{ex.Message}]");
             }
             catch (Exception ex)
             {
                 Engine.Instance?.Logger?.ERROR($"[{pUser.Type}][{pUser.IP}:{pUser.Port}] {ex.Message}");
-                pUser.Response($"HOLD_R {pMessage[5..TIME]} RTN_CD=1 ERR_DESC=[{ex.Message}]");
+                pUser.Response($"HOLD_R {pMessage[5..index]} RTN_CD=1 ERR_DESC=[{ex.Message}]");
             }
         }
         #endregion

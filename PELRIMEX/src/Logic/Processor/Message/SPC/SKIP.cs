@@ -49,8 +49,8 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
                 string flag = ExternalMethods.Parsing(pMessage, "FLAG");
                 string eqp_id = ExternalMethods.Parsing(pMessage, "EQP_ID");
 
-                string v = Engine.Instance.DBManagement.GetValue(Queries.SelectCompleteWork(this, j_file_name, flag, eqp_id));
-                if (v.Length <= 0 || v == "0")
+                string done = Engine.Instance.DBManagement.GetValue(Queries.SelectCompleteWork(this, j_file_name, flag, eqp_id));
+                if (done.Length <= 0 || done == "0")
                 {
                     Engine.Instance.DBManagement.Execute(Queries.InsertSkipData(this, id, j_file_name, eqp_id, flag), 3);
                     pUser.Response("SKIP_R " + pMessage.Substring(5, idx - 5) + " RTN_CD=0 ERR_DESC=[]");
@@ -65,7 +65,7 @@ namespace PELRIMEX.Logic.Processor.Message.SPC
                 }
                 else
                 {
-                    if (v != "Y")
+                    if (done != "Y")
                     {
                         if (System.Globalization.CultureInfo.CurrentCulture.Name.ToLower() == "ko-kr")
                         {
