@@ -116,9 +116,7 @@ namespace PELRIMEX.Logic
 
 		internal static Queries.QueryStruct InsertSPCHist(this SPCManagement msg, string type, string insp_eqp_id, int img_cnt, string file_name, string rtn_cd, string err_msg)
 		{
-			string text = " insert into tb_spc_hist(txn_time, type, insp_eqp_id, img_cnt, file_name, rtn_cd, err_msg) \r\n";
-
-			return new Queries.QueryStruct(text + $"values(SYSDATETIME(), @type, @insp_eqp_id, @img_cnt, @file_name, @rtn_cd, @err_msg) ", ("@type", type), ("@insp_eqp_id", insp_eqp_id), ("@img_cnt", img_cnt), ("@file_name", file_name), ("@rtn_cd", rtn_cd), ("@err_msg", err_msg.Length > 1000 ? err_msg.Substring(0, 999) : err_msg));
+			return new Queries.QueryStruct(" insert into tb_spc_hist(txn_time, type, insp_eqp_id, img_cnt, file_name, rtn_cd, err_msg) \r\n" + $"values(SYSDATETIME(), @type, @insp_eqp_id, @img_cnt, @file_name, @rtn_cd, @err_msg) ", ("@type", type), ("@insp_eqp_id", insp_eqp_id), ("@img_cnt", img_cnt), ("@file_name", file_name), ("@rtn_cd", rtn_cd), ("@err_msg", err_msg.Length > 1000 ? err_msg.Substring(0, 999) : err_msg));
 		}
 
 		internal static string SelectCompleteGroup(this SPCManagement msg)
@@ -218,7 +216,7 @@ namespace PELRIMEX.Logic
 
 		internal static Queries.QueryStruct InsertUserDispatchRule(this LOGN msg, string user_id, string eqp_list)
 		{
-			string text = " insert into tb_dispatch_rule(user_id, sort_idx, j_file_name, insp_eqp_id, flag) values\r\n";
+			string query = " insert into tb_dispatch_rule(user_id, sort_idx, j_file_name, insp_eqp_id, flag) values\r\n";
 			string[] entries = eqp_list.Split(',');
 			var parameters = new List<(string, object)> { ("@user_id", user_id) };
 
@@ -226,11 +224,11 @@ namespace PELRIMEX.Logic
 			while (i < entries.Length)
 			{
 				string[] parts = entries[i].Split(':');
-				text += $"{((i > 0) ? "," : "")}(@user_id, {i}, @j_file_name{i}, @insp_eqp_id{i}, @flag{i}) ";
+				query += $"{((i > 0) ? "," : "")}(@user_id, {i}, @j_file_name{i}, @insp_eqp_id{i}, @flag{i}) ";
 				parameters.AddRange(new (string, object)[] { ($"@j_file_name{i}", parts[0]), ($"@insp_eqp_id{i}", parts[1]), ($"@flag{i}", parts[2]) });
 				i++;
 			}
-			return new Queries.QueryStruct(text, parameters.ToArray());
+			return new Queries.QueryStruct(query, parameters.ToArray());
 		}
 
 		internal static Queries.QueryStruct SelectUserDispatchRule(this LOGN msg, string user_id)
@@ -315,9 +313,9 @@ namespace PELRIMEX.Logic
 
 		internal static Queries.QueryStruct InsertSkipData(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
 		{
-			string text = "  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = @j_file_name \r\n" + "  and insp_eqp_id = @insp_eqp_id \r\n" + "  and flag = @flag ";
+			string countQuery = "  select count(*) \r\n" + "   from tb_cur_product with(nolock) \r\n" + "where j_file_name = @j_file_name \r\n" + "  and insp_eqp_id = @insp_eqp_id \r\n" + "  and flag = @flag ";
 
-			return new Queries.QueryStruct("insert into tb_skip_data(j_file_name, insp_eqp_id, flag, is_rpt_spc, tot_count, insp_user, cr_time) \r\n" + $" select @new_j_file_name, @new_insp_eqp_id, @new_flag, 'N', ({text}), @user_id, SYSDATETIME() \r\n" + "   where not exists ( select 1 \r\n" + "                        from tb_skip_data a with(nolock) \r\n" + "                      where a.j_file_name = @j_file_name \r\n" + "                        and a.insp_eqp_id = @insp_eqp_id \r\n" + "                        and a.flag = @flag ) \r\n", ("@new_j_file_name", j_file_name), ("@new_insp_eqp_id", insp_eqp_id), ("@new_flag", flag), ("@user_id", user_id), ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag));
+			return new Queries.QueryStruct("insert into tb_skip_data(j_file_name, insp_eqp_id, flag, is_rpt_spc, tot_count, insp_user, cr_time) \r\n" + $" select @new_j_file_name, @new_insp_eqp_id, @new_flag, 'N', ({countQuery}), @user_id, SYSDATETIME() \r\n" + "   where not exists ( select 1 \r\n" + "                        from tb_skip_data a with(nolock) \r\n" + "                      where a.j_file_name = @j_file_name \r\n" + "                        and a.insp_eqp_id = @insp_eqp_id \r\n" + "                        and a.flag = @flag ) \r\n", ("@new_j_file_name", j_file_name), ("@new_insp_eqp_id", insp_eqp_id), ("@new_flag", flag), ("@user_id", user_id), ("@j_file_name", j_file_name), ("@insp_eqp_id", insp_eqp_id), ("@flag", flag));
 		}
 
 		internal static Queries.QueryStruct InsertSkipHist(this SKIP msg, string user_id, string j_file_name, string insp_eqp_id, string flag)
@@ -402,7 +400,7 @@ namespace PELRIMEX.Logic
 
 		internal static string InsertBasisInfo(this RVIF msg, string pIP, string[] pLimitTimes, string[] pShortcutKeys)
 		{
-			string text = "insert into tb_review_info(review_pc_ip, type1, type2, value_i) \r\n" + "Values";
+			string query = "insert into tb_review_info(review_pc_ip, type1, type2, value_i) \r\n" + "Values";
 			(string, string)[] keys;
 			int shortcutOffset;
 
@@ -436,24 +434,22 @@ namespace PELRIMEX.Logic
 			while (i < pLimitTimes.Length)
 			{
 				var key = keys[i];
-				text += $"{((i == 0) ? "" : ",\r\n")}('{pIP}', '{key.Item1}', '{key.Item2}', {pLimitTimes[i]})";
+				query += $"{((i == 0) ? "" : ",\r\n")}('{pIP}', '{key.Item1}', '{key.Item2}', {pLimitTimes[i]})";
 				i++;
 			}
 			i = 0;
 			while (i < pShortcutKeys.Length)
 			{
 				var key = keys[i + shortcutOffset];
-				text += $",\r\n('{pIP}', '{key.Item1}', '{key.Item2}', {pShortcutKeys[i]}) ";
+				query += $",\r\n('{pIP}', '{key.Item1}', '{key.Item2}', {pShortcutKeys[i]}) ";
 				i++;
 			}
-			return text;
+			return query;
 		}
 
 		internal static string InsertBasisInfoSound(this RVIF msg, string pIP, string pFileName)
 		{
-			string text = "insert into tb_review_info(review_pc_ip, type1, type2, value_s, value_o) \r\n" + "Values";
-
-			return text + $"('{pIP}', 'SOUND', 'START', '{((pFileName.Length > 50) ? pFileName.Substring(0, 49) : pFileName)}', @file_data) \r\n";
+			return "insert into tb_review_info(review_pc_ip, type1, type2, value_s, value_o) \r\n" + "Values" + $"('{pIP}', 'SOUND', 'START', '{((pFileName.Length > 50) ? pFileName.Substring(0, 49) : pFileName)}', @file_data) \r\n";
 		}
 
 		internal static string Add(this EPIF msg, string pEqpID, string pFTPPath, string pCreateUser, string pCreatePCIP, string pMemo)
@@ -473,14 +469,14 @@ namespace PELRIMEX.Logic
 
 		internal static string DeleteHist(this EPIF msg, string pEqpID, string pDelUser, string pDelPCIP)
 		{
-			string text = $"eqp_id = '{pEqpID}' \r\n";
+			string condition = $"eqp_id = '{pEqpID}' \r\n";
 
 			if (Engine.Instance.SystemType == 1)
 			{
-				return $"insert into tb_eqp_del_hist(txn_time, eqp_id, loc_id, ftp_path, eqp_ip, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, loc_id, ftp_path, eqp_ip, create_time, create_user, create_pc_ip, " + $"        update_time, update_user, update_pc_ip, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_eqp_list \r\n" + "  where " + text;
+				return $"insert into tb_eqp_del_hist(txn_time, eqp_id, loc_id, ftp_path, eqp_ip, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, loc_id, ftp_path, eqp_ip, create_time, create_user, create_pc_ip, " + $"        update_time, update_user, update_pc_ip, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_eqp_list \r\n" + "  where " + condition;
 			}
 
-			return $"insert into tb_eqp_del_hist(txn_time, eqp_id, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, create_time, create_user, create_pc_ip, " + $"        update_time, update_user, update_pc_ip, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_eqp_list \r\n" + "  where " + text;
+			return $"insert into tb_eqp_del_hist(txn_time, eqp_id, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), eqp_id, create_time, create_user, create_pc_ip, " + $"        update_time, update_user, update_pc_ip, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + "   from tb_eqp_list \r\n" + "  where " + condition;
 		}
 
 		internal static string DeleteDispatchHist(this EPIF msg, string pEqpID, string pDelUser, string pDelPCIP)
@@ -525,9 +521,9 @@ namespace PELRIMEX.Logic
 
 		internal static string DeleteHist(this RPIF msg, string pRPCIP, string pDelUser, string pDelPCIP)
 		{
-			string text = $"review_pc_ip = '{pRPCIP}' \r\n";
+			string condition = $"review_pc_ip = '{pRPCIP}' \r\n";
 
-			return $"insert into tb_review_pc_del_hist(txn_time, review_pc_ip, id, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, state, last_insp_time, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), '{pRPCIP}', id, create_time, create_user, create_pc_ip, update_time, update_user, update_pc_ip, " + $"        state, last_insp_time, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + $"   from tb_review_pc \r\n" + $"  where " + $"{text}";
+			return $"insert into tb_review_pc_del_hist(txn_time, review_pc_ip, id, create_time, create_user, create_pc_ip, " + $"                               update_time, update_user, update_pc_ip, state, last_insp_time, comment, del_user, del_pc_ip) \r\n" + $" select SYSDATETIME(), '{pRPCIP}', id, create_time, create_user, create_pc_ip, update_time, update_user, update_pc_ip, " + $"        state, last_insp_time, comment,'{pDelUser}', '{pDelPCIP}' \r\n" + $"   from tb_review_pc \r\n" + $"  where " + $"{condition}";
 		}
 
 		internal static string DeleteDispatchHist(this RPIF msg, string pRPCIP, string pDelUser, string pDelPCIP)
@@ -557,9 +553,9 @@ namespace PELRIMEX.Logic
 
 		internal static Queries.QueryStruct Add(this DSIF msg, string pEqpID, string[] pAddRPCList, string pCreateUser, string pCreatePCIP)
 		{
-			string text = string.Join(",", Enumerable.Select(pAddRPCList, (string _rpc, int _i) => $"(@eqp_id, @rpc{_i}, SYSDATETIME(), @create_user, @create_pc_ip)"));
+			string values = string.Join(",", Enumerable.Select(pAddRPCList, (string _rpc, int _i) => $"(@eqp_id, @rpc{_i}, SYSDATETIME(), @create_user, @create_pc_ip)"));
 
-			return new Queries.QueryStruct("insert into tb_dispatch_eqp(eqp_id, review_pc_ip, create_time, create_user, create_pc_ip) \r\n" + "values" + text, new (string, object)[] { ("@eqp_id", pEqpID), ("@create_user", pCreateUser), ("@create_pc_ip", pCreatePCIP) }.Concat(RPCParameters(pAddRPCList)).ToArray());
+			return new Queries.QueryStruct("insert into tb_dispatch_eqp(eqp_id, review_pc_ip, create_time, create_user, create_pc_ip) \r\n" + "values" + values, new (string, object)[] { ("@eqp_id", pEqpID), ("@create_user", pCreateUser), ("@create_pc_ip", pCreatePCIP) }.Concat(RPCParameters(pAddRPCList)).ToArray());
 		}
 
 		internal static Queries.QueryStruct Delete(this DSIF msg, string pEqpID, string pRPCIPList)
@@ -723,40 +719,40 @@ namespace PELRIMEX.Logic
 
 		internal static string SelectHoldProduct(this Dispatcher dispatcher, string user_id, string j_file_name, string eqp_id, string flag)
 		{
-			string text = "  select b.j_file_name, b.insp_eqp_id, b.flag, count(*) cnt \r\n" + "    from tb_user a with(nolock), tb_cur_product b with(nolock) \r\n" + "  where a.user_id = '" + user_id + "' \r\n" + "     and a.state = 'Y' \r\n";
+			string query = "  select b.j_file_name, b.insp_eqp_id, b.flag, count(*) cnt \r\n" + "    from tb_user a with(nolock), tb_cur_product b with(nolock) \r\n" + "  where a.user_id = '" + user_id + "' \r\n" + "     and a.state = 'Y' \r\n";
 
 			if (j_file_name.Length > 0)
 			{
-				text = text + "    and b.j_file_name = '" + j_file_name + "' \r\n";
+				query = query + "    and b.j_file_name = '" + j_file_name + "' \r\n";
 			}
 			else
 			{
-				text += "    and b.j_file_name is not null \r\n";
+				query += "    and b.j_file_name is not null \r\n";
 			}
 
 			if (eqp_id.Length > 0)
 			{
-				text = text + "    and b.insp_eqp_id = '" + eqp_id + "' \r\n";
+				query = query + "    and b.insp_eqp_id = '" + eqp_id + "' \r\n";
 			}
 			else
 			{
-				text += "    and b.insp_eqp_id is not null \r\n";
+				query += "    and b.insp_eqp_id is not null \r\n";
 			}
 
-			text += "    and b.insp_state = 'H' \r\n";
+			query += "    and b.insp_state = 'H' \r\n";
 
 			if (flag.Length > 0)
 			{
-				text = text + "    and b.flag = '" + flag + "' \r\n";
+				query = query + "    and b.flag = '" + flag + "' \r\n";
 			}
 			else
 			{
-				text += "    and b.flag is not null \r\n";
+				query += "    and b.flag is not null \r\n";
 			}
 
-			text += "    and b.insp_user = a.user_id \r\n  group by b.j_file_name, b.insp_eqp_id, b.flag";
+			query += "    and b.insp_user = a.user_id \r\n  group by b.j_file_name, b.insp_eqp_id, b.flag";
 
-			return text;
+			return query;
 		}
 
 		internal static string InsertProductHist(this Dispatcher dispatcher, string user_id, string j_file_name, string img_create_time, string cell_id, string uuid, string ftp_path, string insp_judge, string insp_cause, string end_cd)
@@ -796,15 +792,15 @@ namespace PELRIMEX.Logic
 
 		internal static string InsertReasonByVisionType(string vision_type, string[] reason_list)
 		{
-			string text = " insert into tb_reason_bridge(vision_type, r_type) \r\n" + " values";
+			string query = " insert into tb_reason_bridge(vision_type, r_type) \r\n" + " values";
 
 			int i = 0;
 			while (i < reason_list.Length)
 			{
-				text += $"{((i > 0) ? "," : "")}('{vision_type}', '{reason_list[i]}') ";
+				query += $"{((i > 0) ? "," : "")}('{vision_type}', '{reason_list[i]}') ";
 				i++;
 			}
-			return text;
+			return query;
 		}
 
 		internal static string DeleteReasonByVisionType(string vision_type)
