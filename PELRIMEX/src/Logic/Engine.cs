@@ -188,16 +188,16 @@ namespace PELRIMEX.Logic
                 {
                     if (pUser.Type != "EQP" || pUser.ID.Length <= 0) return;
 
-                    string select_dispatch_queeue = string.Empty;
+                    string select_dispatch_queue = string.Empty;
 
-                    select_dispatch_queeue = "  select a.review_pc_ip  \r\n";
-                    select_dispatch_queeue += "   from tb_dispatch_eqp a, \r\n";
-                    select_dispatch_queeue += "        tb_eqp_list b \r\n";
-                    select_dispatch_queeue += " where a.eqp_id = '" + pUser.ID.Replace("'", "''") + "' \r\n";
-                    select_dispatch_queeue += "    and a.eqp_id = b.eqp_id \r\n";
-                    select_dispatch_queeue += "   and b.state = 'N' \r\n";
+                    select_dispatch_queue = "  select a.review_pc_ip  \r\n";
+                    select_dispatch_queue += "   from tb_dispatch_eqp a, \r\n";
+                    select_dispatch_queue += "        tb_eqp_list b \r\n";
+                    select_dispatch_queue += " where a.eqp_id = '" + pUser.ID.Replace("'", "''") + "' \r\n";
+                    select_dispatch_queue += "    and a.eqp_id = b.eqp_id \r\n";
+                    select_dispatch_queue += "   and b.state = 'N' \r\n";
 
-                    using (DataTable dt = Engine.Instance?.DBManagement?.GetData(select_dispatch_queeue))
+                    using (DataTable dt = Engine.Instance?.DBManagement?.GetData(select_dispatch_queue))
                     {
                         if (dt != null && dt.Rows.Count > 0)
                         {
@@ -232,14 +232,14 @@ namespace PELRIMEX.Logic
             if (this.SystemType == 2)
                 order = "Message.SPC";
 
-            foreach (Type? l in Assembly.GetExecutingAssembly().GetTypes().Where(_type =>
+            foreach (Type? type in Assembly.GetExecutingAssembly().GetTypes().Where(_type =>
                 _type.Namespace != null &&
                 _type.BaseType != null &&
                 _type.ReflectedType == null &&
                 (_type.Namespace.EndsWith("Message") || _type.Namespace.EndsWith(order))
                 && !_type.Name.EndsWith("ICommon")))
             {
-                this.MsgProcessor.TryAdd(l.Name, Assembly.GetExecutingAssembly().CreateInstance(l.FullName) as Logic.Processor.Message.ICommon);
+                this.MsgProcessor.TryAdd(type.Name, Assembly.GetExecutingAssembly().CreateInstance(type.FullName) as Logic.Processor.Message.ICommon);
             }
 
             this.ReloadInfo();
@@ -278,9 +278,9 @@ namespace PELRIMEX.Logic
                     if (MSG.Trim().Length > 0 && TRNX_ID.Trim().Length > 0)
                     {
                         #region check response message.
-                        int irtn;
-                        if (pUser.Type == "EQP" && int.TryParse(MSG.Substring(MSG.IndexOf('F') + 1, MSG.Length - (MSG.IndexOf('F') + 1)), out irtn)
-                            && irtn > 0 && irtn % 2 == 0)
+                        int function;
+                        if (pUser.Type == "EQP" && int.TryParse(MSG.Substring(MSG.IndexOf('F') + 1, MSG.Length - (MSG.IndexOf('F') + 1)), out function)
+                            && function > 0 && function % 2 == 0)
                         {
                             pUser.RemoveTimeout(TRNX_ID);
                         }
@@ -389,7 +389,7 @@ namespace PELRIMEX.Logic
                             switch (stype)
                             {
                                 case "S9F9":
-                                    Interlocked.Exchange(ref Instance.S9F9_TimeoutInterval, (long)(ExternalMethods.Int32(dt.Rows[i]["value_i"].ToString()) * 1000));
+                                    Interlocked.Exchange(ref Instance.S9F9_TimeoutInterval, ExternalMethods.Int32(dt.Rows[i]["value_i"].ToString()) * 1000);
                                     break;
 
                                 case "CHECK_MS":
@@ -491,7 +491,7 @@ namespace PELRIMEX.Logic
 
         public void SetS9F9TimeoutTime(long pValue)
         {
-            Interlocked.Exchange(ref Instance.S9F9_TimeoutInterval, (long)(pValue * 1000));
+            Interlocked.Exchange(ref Instance.S9F9_TimeoutInterval, pValue * 1000);
         }
 
         public long SetFtpTimeoutTime(long pValue)
