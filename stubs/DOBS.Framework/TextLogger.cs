@@ -25,8 +25,8 @@ namespace DOBS.Framework
         /// <summary>Files older than this many days are deleted; 0 or less keeps them all.</summary>
         public int BackupDay { get; set; } = 30;
         public Loggers.eRollingStyle RollingStyle { get; set; } = Loggers.eRollingStyle.Date;
-        /// <summary>The lowest level written (an eLevel; also compares with numbers, as callers do).</summary>
-        public LogLevel WriteLevel { get; set; } = Loggers.eLevel.INFO;
+        /// <summary>The lowest level written.</summary>
+        public Loggers.eLevel WriteLevel { get; set; } = Loggers.eLevel.INFO;
         /// <summary>Kept as given; the line layout is fixed.</summary>
         public string Pattern { get; set; }
 
@@ -34,14 +34,14 @@ namespace DOBS.Framework
         {
         }
 
-        public TextLogger(string pFolderName, string pLogTitle, int pBacupDay, Loggers.eRollingStyle pLogMode, Loggers.eLevel pWriteLevel = Loggers.eLevel.INFO, string pPettern = null)
+        public TextLogger(string pFolderName, string pLogTitle, int pBackupDay, Loggers.eRollingStyle pLogMode, Loggers.eLevel pWriteLevel = Loggers.eLevel.INFO, string pPattern = null)
         {
             FolderName = pFolderName;
             LogTitle = pLogTitle;
-            BackupDay = pBacupDay;
+            BackupDay = pBackupDay;
             RollingStyle = pLogMode;
             WriteLevel = pWriteLevel;
-            Pattern = pPettern;
+            Pattern = pPattern;
         }
 
         /// <summary>Registers the logger with Loggers.Stop and creates its folder; pCleanNow deletes old files at once.</summary>

@@ -60,7 +60,7 @@ namespace PELRIMEX.Tests
             {
                 mProgram.OnForm(() => { box.Text = "loglevel 2"; CmdManagement.Instance.Process("loglevel 2"); return 0; });
                 Assert.Equal("2", DB.GetValue(PELRIMEX.Processor.Queries.LogLevel));
-                Assert.Equal(DOBS.Framework.Loggers.eLevel.WARN, (DOBS.Framework.Loggers.eLevel)LogManagement.Instance.WriteLevel);
+                Assert.Equal(DOBS.Framework.Loggers.eLevel.WARN, LogManagement.Instance.WriteLevel);
                 Assert.Contains("loglevel 2", mProgram.OnForm(() => log.Items[0].SubItems[1].Text));
                 Assert.Equal("", mProgram.OnForm(() => box.Text));
                 string file = Directory.GetFiles(LogManagement.Instance.FolderName).OrderBy(File.GetLastWriteTime).Last();
@@ -73,7 +73,7 @@ namespace PELRIMEX.Tests
                 mProgram.OnForm(() => { CmdManagement.Instance.Process("loglevel 4"); return 0; });
                 DB.Execute("alter table tb_enviroment add constraint level_4 check (code2 <> 'LOG_LEVEL' or value_i = 4) not valid");
                 mProgram.OnForm(() => { LogManagement.Instance.SetLevel(2); return 0; });
-                Assert.Equal(DOBS.Framework.Loggers.eLevel.NONE, (DOBS.Framework.Loggers.eLevel)LogManagement.Instance.WriteLevel);
+                Assert.Equal(DOBS.Framework.Loggers.eLevel.NONE, LogManagement.Instance.WriteLevel);
 
                 string saved = Path.Combine(Path.GetTempPath(), "pelrimex-log.xml");
                 LogManagement.Instance.Save(saved);

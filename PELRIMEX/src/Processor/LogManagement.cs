@@ -19,7 +19,7 @@ namespace PELRIMEX.Processor
         public LogManagement() : base()
         {
         }
-        public LogManagement(string pFolderName, string pLogTitle, int pBacupDay, DOBS.Framework.Loggers.eRollingStyle pLogMode, DOBS.Framework.Loggers.eLevel pWriteLevel = DOBS.Framework.Loggers.eLevel.INFO, string pPettern = null) : base(pFolderName, pLogTitle, pBacupDay, pLogMode, pWriteLevel, pPettern)
+        public LogManagement(string pFolderName, string pLogTitle, int pBackupDay, DOBS.Framework.Loggers.eRollingStyle pLogMode, DOBS.Framework.Loggers.eLevel pWriteLevel = DOBS.Framework.Loggers.eLevel.INFO, string pPattern = null) : base(pFolderName, pLogTitle, pBackupDay, pLogMode, pWriteLevel, pPattern)
         {
             Start(true);
         }
@@ -105,7 +105,7 @@ namespace PELRIMEX.Processor
         {
             // DEBUG is written only at level 0. Frame 1 of the stack trace is the caller, which
             // gets recorded as the log source.
-            if (WriteLevel > 0) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.DEBUG) return null;
             return Write(DOBS.Framework.Loggers.eLevel.DEBUG, pLog, new StackTrace().GetFrame(1).GetMethod(), MainFormLog);
         }
 
@@ -113,7 +113,7 @@ namespace PELRIMEX.Processor
         {
             // A null delegate is ignored, and the message is built only when the level lets it
             // through.
-            if (WriteLevel > 0 || pLog == null) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.DEBUG || pLog == null) return null;
             return Write(DOBS.Framework.Loggers.eLevel.DEBUG, pLog.Invoke(), new StackTrace().GetFrame(1).GetMethod(), MainFormLog);
         }
         /// <summary>
@@ -123,7 +123,7 @@ namespace PELRIMEX.Processor
         /// <returns></returns>
         public override string INFO(string pLog)
         {
-            if (WriteLevel > 1) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.INFO) return null;
             return Write(DOBS.Framework.Loggers.eLevel.INFO, pLog, new StackTrace().GetFrame(1).GetMethod(), MainFormLog);
         }
 
@@ -131,7 +131,7 @@ namespace PELRIMEX.Processor
         {
             // This overload has no null check, so a null delegate throws when the level permits
             // INFO.
-            if (WriteLevel > 1) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.INFO) return null;
             return Write(DOBS.Framework.Loggers.eLevel.INFO, pLog.Invoke(), new StackTrace().GetFrame(1).GetMethod(), MainFormLog);
         }
         /// <summary>
@@ -141,13 +141,13 @@ namespace PELRIMEX.Processor
         /// <returns></returns>
         public override string WARN(string pLog)
         {
-            if (WriteLevel > 2) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.WARN) return null;
             return Write(DOBS.Framework.Loggers.eLevel.WARN, pLog, new StackTrace().GetFrame(1).GetMethod(), MainFormLog);
         }
 
         public override string WARN(Func<string> pLog)
         {
-            if (WriteLevel > 2 || pLog == null) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.WARN || pLog == null) return null;
             // Unlike the other overloads, this one passes null in place of MainFormLog.
             return Write(DOBS.Framework.Loggers.eLevel.WARN, pLog.Invoke(), new StackTrace().GetFrame(1).GetMethod(), null);
         }
@@ -158,7 +158,7 @@ namespace PELRIMEX.Processor
         /// <returns></returns>
         public override string ERROR(string pLog)
         {
-            if (WriteLevel > 3 || pLog == null) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.ERROR || pLog == null) return null;
             return Write(DOBS.Framework.Loggers.eLevel.ERROR, pLog, new StackTrace().GetFrame(1).GetMethod(), MainFormLog);
         }
         /// <summary>
@@ -168,7 +168,7 @@ namespace PELRIMEX.Processor
         /// <returns></returns>
         public override string ERROR(Func<string> pLog)
         {
-            if (WriteLevel > 3 || pLog == null) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.ERROR || pLog == null) return null;
             return Write(DOBS.Framework.Loggers.eLevel.ERROR, pLog.Invoke(), new StackTrace().GetFrame(1).GetMethod(), MainFormLog);
         }
         /// <summary>
@@ -178,7 +178,7 @@ namespace PELRIMEX.Processor
         /// <returns></returns>
         public override string ERROR(Exception e)
         {
-            if (WriteLevel > 3 || e == null) return null;
+            if (WriteLevel > DOBS.Framework.Loggers.eLevel.ERROR || e == null) return null;
             // The returned string is the composed message and not the formatted line returned by
             // Write. Callers that trim it at ']' will see something different.
             string pLog = $"{e.Message} {e.StackTrace}";
