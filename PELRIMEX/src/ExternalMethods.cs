@@ -178,25 +178,25 @@ namespace PELRIMEX
         /// </summary>
         public static DialogResult ShowMessageBox(this Form pCtrl, string pText, string pCaption, MessageBoxButtons pMessageBoxButtons = MessageBoxButtons.OK, MessageBoxIcon pMessageBoxIcon = MessageBoxIcon.Hand, MessageBoxDefaultButton pMessageBoxDefaultButton = MessageBoxDefaultButton.Button1)
         {
-            DialogResult resut = DialogResult.OK;
+            DialogResult result = DialogResult.OK;
             try
             {
                 if (pCtrl.InvokeRequired)
                 {
                     pCtrl.Invoke((MethodInvoker)delegate
                     {
-                        resut = MessageBox.Show(pCtrl, pText, pCaption, pMessageBoxButtons, pMessageBoxIcon, pMessageBoxDefaultButton);
+                        result = MessageBox.Show(pCtrl, pText, pCaption, pMessageBoxButtons, pMessageBoxIcon, pMessageBoxDefaultButton);
                     });
                 }
                 else
                 {
-                    resut = MessageBox.Show(pCtrl, pText, pCaption, pMessageBoxButtons, pMessageBoxIcon, pMessageBoxDefaultButton);
+                    result = MessageBox.Show(pCtrl, pText, pCaption, pMessageBoxButtons, pMessageBoxIcon, pMessageBoxDefaultButton);
                 }
             }
             catch (Exception)
             {
             }
-            return resut;
+            return result;
         }
 
         /// <summary>

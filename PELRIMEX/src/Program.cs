@@ -80,7 +80,7 @@ namespace PELRIMEX
                 dRet.Add(dRnd.Next(2));
             }
 
-            // The file name embeds the date, equipment pelrimex, the record count twice and the full
+            // The file name embeds the date, the equipment IDs, the record count twice and the full
             // timestamp. For example,
             // 20230315_A1AFOL027_A1AFOL027-25_47000_47000_20230315090000.json.
             string filePath = $@"D:\DAVINCI\{dt:yyyyMMdd}_{Eqp_ID}_{INSP_EQP_ID}_{mpa_SEQ}_{mpa_SEQ}_{dt:yyyyMMddHHmmss}.json";

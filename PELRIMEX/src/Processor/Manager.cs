@@ -127,8 +127,8 @@ namespace PELRIMEX.Processor
 
                 // The stored level applies only when it parses to an integer inside the enum
                 // range. Otherwise the level from the config XML stays in effect.
-                string LogLevel = DBManagement.Instance.GetValue(Queries.LogLevel, 0);
-                if (LogLevel.Length > 0 && int.TryParse(LogLevel, out int level) && level >= 0 && level < Enum.GetValues(typeof(DOBS.Framework.Loggers.eLevel)).Length)
+                string logLevel = DBManagement.Instance.GetValue(Queries.LogLevel, 0);
+                if (logLevel.Length > 0 && int.TryParse(logLevel, out int level) && level >= 0 && level < Enum.GetValues(typeof(DOBS.Framework.Loggers.eLevel)).Length)
                 {
                     LogManagement.Instance.WriteLevel = (DOBS.Framework.Loggers.eLevel)level;
                 }

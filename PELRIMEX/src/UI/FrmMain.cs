@@ -626,9 +626,9 @@ public partial class FrmMain : Form
     }
     internal void UpdateEQPState(string pDevice, string pIP, bool? pState)
     {
-        void vAction1()
+        void vAction()
         {
-            int vIndex = 0; vIndex = 0;
+            int vIndex = 0;
             for (; vIndex < grdEQP.RowCount; vIndex++)
             {
                 if (grdEQP["ADDRESS", vIndex].Value.ToString() == pIP && grdEQP["DEVICE", vIndex].Value.ToString() == pDevice)
@@ -687,11 +687,11 @@ public partial class FrmMain : Form
 
         if(grdEQP.InvokeRequired)
         {
-            grdEQP.Invoke(new Action(() => vAction1()));
+            grdEQP.Invoke(new Action(() => vAction()));
         }
         else
         {
-            vAction1();
+            vAction();
         }
     }
 
