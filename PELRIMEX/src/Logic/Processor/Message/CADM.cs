@@ -32,7 +32,6 @@ namespace PELRIMEX.Logic.Processor.Message
             try
             {
                 pUser.Alive();
-                var val = string.Empty;
 
                 var id = ExternalMethods.Parsing(pMessage, "USER_ID").Trim();
                 var pw = ExternalMethods.Decrypt(ExternalMethods.Parsing(pMessage, "USER_PW").Trim());

@@ -38,16 +38,16 @@ namespace PELRIMEX.Logic.Processor.Message.NFF
                 {
                     if (pUser.ID.Length <= 0 && lEqpID.Length > 0)
                     {
-                        if(Engine.Instance.Requestors.TryGetValue(lEqpID, out var lTempUser))
+                        if(Engine.Instance.Requestors.TryGetValue(lEqpID, out var lLiveUser))
                         {
-                            lTempUser.Cause = "아이디 (" + lEqpID + ") 설비 중복 연결. 기존 연결 해제";
-                            Engine.Instance.Logger.WARN($"[{lTempUser.Type}][{lTempUser.IP}:{lTempUser.Port}] 설비아이디 ({lEqpID}) 설비 중복 연결. 기존 연결 해제 시작");
-                            lTempUser.Stop(true);
-                            while (lTempUser.State)
+                            lLiveUser.Cause = "아이디 (" + lEqpID + ") 설비 중복 연결. 기존 연결 해제";
+                            Engine.Instance.Logger.WARN($"[{lLiveUser.Type}][{lLiveUser.IP}:{lLiveUser.Port}] 설비아이디 ({lEqpID}) 설비 중복 연결. 기존 연결 해제 시작");
+                            lLiveUser.Stop(true);
+                            while (lLiveUser.State)
                             {
                                 Thread.Sleep(1);
                             }
-                            Engine.Instance.Logger.INFO($"[{lTempUser.Type}][{lTempUser.IP}:{lTempUser.Port}] 설비아이디 ({lEqpID}) 설비 중복 연결. 기존 연결 해제 성공");
+                            Engine.Instance.Logger.INFO($"[{lLiveUser.Type}][{lLiveUser.IP}:{lLiveUser.Port}] 설비아이디 ({lEqpID}) 설비 중복 연결. 기존 연결 해제 성공");
                         }
                         pUser.ID = lEqpID;
                         if (Engine.Instance.Requestors.TryAdd(pUser.ID, pUser))
